@@ -1,0 +1,25 @@
+using Serilog;
+using SolManConnector.SapSolManService.Constants;
+using SolManConnector.SapSolManService.Model.SymbioExportStructure;
+using SolManConnector.Utilities;
+using Symbio.Service.Core.ConfigStore;
+using Symbio.Service.Core.Data;
+using Symbio.Service.Core.Error;
+using Symbio.Service.Core.Mvc.Exceptions;
+
+namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
+{
+    /// <summary>
+    /// Handles one kind of corona element, adding it to the structure and removing ones deleted on
+    /// the other side.
+    /// </summary>
+    public interface ICoronaCreator
+    {
+        void AddCoronaElementToJsonStructure(JsonStructure jsonStructure, Element coronaParent, Element coronaElement, ExternalSystemDataSolMan systemData, string elementId);
+        /// <summary>
+        /// Returns the name of the complex custom attribute this creator reads and writes.
+        /// </summary>
+        string GetNameOfComxplexCustomAttribute();
+        void RemoveSymbioDeletedItemsFromSolman(Element element, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData, string customAttributeName);
+    }
+}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using Microsoft.Extensions.Configuration;
+using Serilog;
+using SolManConnector.Configurations;
+using SolManConnector.SapSolManService.Constants;
+using Symbio.Service.Core.Clients;
+using Symbio.Service.Core.ConfigStore;
+using Symbio.Service.Core.Data.Json;
+using SolManConnector.SapSolManBL.ImportBL;
+using SolManConnector.SapSolManService.Model.SymbioExportStructure;
+using SolManConnector.Utilities;
+
+namespace SolManConnector.SapSolManBL.ExportBL
+{
+    /// <summary>
+    /// Syncs one diagram version into a diagram element of the SAP side.
+    /// </summary>
+    public interface ISolManDiagramExportBL
+    {
+        /// <summary>
+        /// createdDiagrams is shared between calls, so a diagram made once can be found again in
+        /// the same run.
+        /// </summary>
+        void SynchronizeDiagram(ExternalSystemDataSolMan systemData, string symbioDiagramElementVersionId, string solManDiagramElementId, JsonStructure jsonStructure, Dictionary<string, string> createdDiagrams);
+    }
+}
