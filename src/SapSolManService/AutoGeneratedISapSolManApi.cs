@@ -31,7 +31,7 @@ namespace SolManConnector.SapSolManService
             this.requestBuilder = requestBuilder;
         }
         
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.Document.DocumentRoot> SolManConnector.SapSolManService.ISapSolManApi.CreateDocumentAsync(string branchId, string docTypeName, string docTitle, string documentUrl, string language)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.Document.DocumentRoot> SolManConnector.SapSolManService.ISapSolManApi.CreateDocumentAsync(string branchId, string docTypeName, string docTitle, string documentUrl, string language)
         {
             
             var arguments = new object[] { branchId, docTypeName, docTitle, documentUrl, language };
@@ -40,7 +40,7 @@ namespace SolManConnector.SapSolManService
             var func = requestBuilder.BuildRestResultFuncForMethod("CreateDocumentAsync", new Type[] { typeof(string), typeof(string), typeof(string), typeof(string), typeof(string) }	);
             // The cast follows the interface's return type; if they differ, the cast fails at run
             // time.
-            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.Document.DocumentRoot>)func(Client, arguments);
+            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.Document.DocumentRoot>)func(Client, arguments);
         }
 
         System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.Branches.Branches> SolManConnector.SapSolManService.ISapSolManApi.GetAllBranchesForSolutionAsync(string filterM)
@@ -60,28 +60,28 @@ namespace SolManConnector.SapSolManService
             return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.Solutions.Solutions>)func(Client, arguments);
         }
 
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.RootObject> SolManConnector.SapSolManService.ISapSolManApi.GetAllStructureAsync(string branchId, string scopeId)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.RootObject> SolManConnector.SapSolManService.ISapSolManApi.GetAllStructureAsync(string branchId, string scopeId)
         {
             
             var arguments = new object[] { branchId, scopeId };
             var func = requestBuilder.BuildRestResultFuncForMethod("GetAllStructureAsync", new Type[] { typeof(string), typeof(string) }	);
-            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.RootObject>)func(Client, arguments);
+            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.RootObject>)func(Client, arguments);
         }
 
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.Document.DocumentRoot> SolManConnector.SapSolManService.ISapSolManApi.GetDocument(string branchId, string documentId)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.Document.DocumentRoot> SolManConnector.SapSolManService.ISapSolManApi.GetDocument(string branchId, string documentId)
         {
             
             var arguments = new object[] { branchId, documentId };
             var func = requestBuilder.BuildRestResultFuncForMethod("GetDocument", new Type[] { typeof(string), typeof(string) }	);
-            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.Document.DocumentRoot>)func(Client, arguments);
+            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.Document.DocumentRoot>)func(Client, arguments);
         }
 
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.DocumentType.DocumentTypesRoot> SolManConnector.SapSolManService.ISapSolManApi.GetDocumentTypeAsync(string solutionId)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.DocumentType.DocumentTypesRoot> SolManConnector.SapSolManService.ISapSolManApi.GetDocumentTypeAsync(string solutionId)
         {
             
             var arguments = new object[] { solutionId };
             var func = requestBuilder.BuildRestResultFuncForMethod("GetDocumentTypeAsync", new Type[] { typeof(string) }	);
-            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.DocumentType.DocumentTypesRoot>)func(Client, arguments);
+            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.DocumentType.DocumentTypesRoot>)func(Client, arguments);
         }
 
         /// <summary>
@@ -95,12 +95,12 @@ namespace SolManConnector.SapSolManService
             return (System.Threading.Tasks.Task<string>)func(Client, arguments);
         }
 
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.RootObject> SolManConnector.SapSolManService.ISapSolManApi.GetExecutablesAsync(string branchId, string scopeId)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.RootObject> SolManConnector.SapSolManService.ISapSolManApi.GetExecutablesAsync(string branchId, string scopeId)
         {
             
             var arguments = new object[] { branchId, scopeId };
             var func = requestBuilder.BuildRestResultFuncForMethod("GetExecutablesAsync", new Type[] { typeof(string), typeof(string) }	);
-            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.RootObject>)func(Client, arguments);
+            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.RootObject>)func(Client, arguments);
         }
 
         System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.LogicalComponentGroupSetRoot> SolManConnector.SapSolManService.ISapSolManApi.GetLogicalComponentGroupSetAsync(string solutionId)
@@ -111,12 +111,12 @@ namespace SolManConnector.SapSolManService
             return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.LogicalComponentGroupSetRoot>)func(Client, arguments);
         }
 
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.ScopeSetRoot> SolManConnector.SapSolManService.ISapSolManApi.GetScopes(string solutionId)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.ScopeSetRoot> SolManConnector.SapSolManService.ISapSolManApi.GetScopes(string solutionId)
         {
             
             var arguments = new object[] { solutionId };
             var func = requestBuilder.BuildRestResultFuncForMethod("GetScopes", new Type[] { typeof(string) }	);
-            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.EvvitorExportStructure.ScopeSetRoot>)func(Client, arguments);
+            return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.ScopeSetRoot>)func(Client, arguments);
         }
 
         /// <summary>

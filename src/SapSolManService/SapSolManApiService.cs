@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using Refit;
 using SolManConnector.SapSolManBL;
-using Evvitor.Service.Core.ConfigStore;
+using Symbio.Service.Core.ConfigStore;
 
 namespace SolManConnector.SapSolManService
 {

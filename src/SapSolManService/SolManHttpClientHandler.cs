@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using SolManConnector.SapSolManBL;
-using Evvitor.Service.Core.ConfigStore;
+using Symbio.Service.Core.ConfigStore;
 
 namespace SolManConnector.SapSolManService
 {
@@ -36,7 +36,7 @@ namespace SolManConnector.SapSolManService
             _password = externalSystem.SolManPassword;
             _csrfToken = csrfToken;
             _cookies = cookies;
-            _tenantId = externalSystem.EvvitorTenantId;
+            _tenantId = externalSystem.SymbioTenantId;
             _configStore = configStore;
             _externalSystem = externalSystem;
             ServerCertificateCustomValidationCallback = (m, ce, ch, e) => e == SslPolicyErrors.None;

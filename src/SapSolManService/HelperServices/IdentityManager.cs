@@ -1,5 +1,4 @@
 using System;
-using Symbio.Service.Core.Data;
 using System.Security.Cryptography;
 using System.Text;
 

@@ -1,0 +1,30 @@
+using SapSolManConnector;
+using SolManConnector.SapSolManService.HelperServices;
+using Xunit;
+
+namespace SolManConnector.Tests
+{
+    public class HelperTests
+    {
+        [Fact]
+        public void PasswordUtility_DecryptGivesBackWhatEncryptHid()
+        {
+            var cipher = PasswordUtility.Encrypt("s3cret pass");
+
+            Assert.NotEqual("s3cret pass", cipher);
+            Assert.Equal("s3cret pass", PasswordUtility.Decrypt(cipher));
+        }
+
+        [Fact]
+        public void IdentityManager_SameInputSameId_OtherInputOtherId()
+        {
+            var id = IdentityManager.GetSolManIds("4711", "ProcessStep");
+
+            Assert.Equal(22, id.Length);
+            Assert.Matches("^[A-Za-z0-9]+$", id);
+            Assert.Equal(id, IdentityManager.GetSolManIds("4711", "ProcessStep"));
+            Assert.NotEqual(id, IdentityManager.GetSolManIds("4712", "ProcessStep"));
+            Assert.Equal(id + id.Substring(0, 8), IdentityManager.GetSolManIds("4711", "ProcessStep", 30));
+        }
+    }
+}
