@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Symbio.Service.Core.ConfigStore;
-using Symbio.Service.Core.Data;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using SolManConnector.SapSolManBL;
 using Symbio.Service.Core.Data;
-using Symbio.Service.Core.SymbioApi;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;

@@ -12,7 +12,6 @@ using SolManConnector.SapSolManService.Model.SymbioExportStructure.Graphic;
 using SolManConnector.SapSolManService.ProcessStructureService;
 using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
-using Symbio.Service.Core;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
 

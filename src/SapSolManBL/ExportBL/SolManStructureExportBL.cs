@@ -3,7 +3,6 @@ using Refit;
 using Serilog;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
-using Symbio.Service.Core.Mvc;
 using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;

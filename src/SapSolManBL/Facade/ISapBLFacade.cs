@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Symbio.Service.Core.ConfigStore;
 using System.Collections.Generic;
 using SolManConnector.SapSolManBL.ConsolidationBL;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
@@ -11,8 +10,6 @@ using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.Utilities;
 using Symbio.Service.Core.Data;
-using Symbio.Service.Core.Error;
-using Symbio.Service.Core.Mvc.Exceptions;
 using System.Threading.Tasks;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape;

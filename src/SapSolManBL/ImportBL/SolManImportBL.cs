@@ -14,7 +14,6 @@ using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
-using Symbio.Service.Core.GenericClient;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

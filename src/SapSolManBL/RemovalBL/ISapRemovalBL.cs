@@ -6,7 +6,6 @@ using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.Utilities;
-using Symbio.Service.Core.Data.Validation;
 
 namespace SolManConnector.SapSolManBL.RemovalBL
 {

@@ -8,8 +8,6 @@ using Serilog.Context;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Connector;
 using Symbio.Service.Core.Events;
-using Symbio.Service.Core.SymbioApi;
-using Symbio.Service.Core.Utilities;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManBL.Facade;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;

@@ -7,7 +7,6 @@ using Serilog.Context;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Connector;
 using Symbio.Service.Core.Events;
-using Symbio.Service.Core.SymbioApi;
 
 namespace SapSolManConnector.EventHandlers
 {

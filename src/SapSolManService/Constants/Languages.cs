@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Symbio.Service.Core.ConfigStore;
 
 namespace SolManConnector.SapSolManService.Constants
 {

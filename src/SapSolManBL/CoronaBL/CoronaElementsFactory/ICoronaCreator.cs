@@ -2,10 +2,7 @@ using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.Utilities;
-using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
-using Symbio.Service.Core.Error;
-using Symbio.Service.Core.Mvc.Exceptions;
 
 namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
 {

@@ -6,7 +6,6 @@ using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.Utilities;
-using Attribute = Symbio.Service.Core.Data.Attribute;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 
 namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory

@@ -6,10 +6,7 @@ using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.Utilities;
-using Symbio.Service.Core.ConfigStore;
-using Symbio.Service.Core.Mvc.Extensions.ActionResults;
 using Element = Symbio.Service.Core.Data.Element;
-using ElementCollection = Symbio.Service.Core.Data.ElementCollection;
 using StereotypeModel = Symbio.Service.Core.Data.StereotypeModel;
 
 namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL

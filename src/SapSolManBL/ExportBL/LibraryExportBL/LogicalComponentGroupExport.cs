@@ -11,7 +11,6 @@ using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.SymbioServiceBL;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
-using Symbio.Service.Core.Util;
 using Serilog;
 using SolManConnector.SapSolManService;
 using SolManConnector.Utility;
