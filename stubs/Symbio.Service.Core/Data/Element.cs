@@ -57,7 +57,7 @@ namespace Symbio.Service.Core.Data
         public List<Element> Content { get; set; } = new List<Element>();
 
         /// <summary>
-        /// The ancestors of the element, from the top of its tree down to its parent.
+        /// The ancestors of the element, from its parent up to the top of its tree.
         /// </summary>
         public List<Element> RootPath { get; set; } = new List<Element>();
 
@@ -96,14 +96,16 @@ namespace Symbio.Service.Core.Data
         }
 
         /// <summary>
-        /// Drops the attributes that a write must not send back: the ones the platform sets itself.
+        /// Keeps only the attributes "name" and "state1", so the element can be sent in a tree
+        /// write without its other values.
         /// </summary>
         public void RemoveUnnecessaryAttributes()
         {
-            foreach (var name in PlatformAttributes) Attributes.Remove(name);
+            foreach (var name in new List<string>(Attributes.Keys))
+            {
+                if (name != "name" && name != "state1") Attributes.Remove(name);
+            }
         }
-
-        private static readonly string[] PlatformAttributes = { "state1", "version", "creationDate", "modificationDate", "author" };
     }
 
     /// <summary>
