@@ -518,6 +518,19 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             return element;
         }
 
+        /// <summary>
+        /// The nodes in the groups of the given types under a node, e.g. the document nodes in the
+        /// DOCUGRP of a process step.
+        /// </summary>
+        protected List<SectionNode> GetGroupChildNodes(string nodeId, JsonStructure jsonStructure, params string[] groupTypes)
+        {
+            if (string.IsNullOrWhiteSpace(nodeId) || !jsonStructure.SectionStructures.TryGetValue(nodeId, out var childrenIds))
+                return new List<SectionNode>();
+
+            var groupChildrenIds = groupTypes.SelectMany(groupType => jsonStructure.GetRelatedGroupChildrenIds(childrenIds, groupType)).ToHashSet();
+            return jsonStructure.SectionNodes.Where(x => groupChildrenIds.Contains(x.SectionNodeId)).ToList();
+        }
+
         protected Element GetLastReleasedVersionFromElementCollection(string idAttribute, string id, ElementCollection elementColl)
         {
             Element element = null;
@@ -622,6 +635,16 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             
             relatedIds.Add(localId);
             return relatedIds;
+        }
+
+        /// <summary>
+        /// The SolMan id of a document node as documents carry it in "customSolmandocumentid": its
+        /// KWOBJID, or the node's own id when it has none (best practice documents).
+        /// </summary>
+        protected string GetSolManDocumentId(SectionNode documentNode)
+        {
+            var documentId = documentNode.GetAttributeValue("KWOBJID");
+            return string.IsNullOrEmpty(documentId) ? documentNode.SectionNodeId : documentId;
         }
 
         /// <summary>
