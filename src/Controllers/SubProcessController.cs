@@ -8,7 +8,6 @@ using System.Text;
 using System;
 using Serilog.Context;
 using SolManConnector.Models;
-using SolManConnector.Symbio.SymbioPublic;
 using SolManConnector.SapSolManBL.Facade;
 
 namespace SolManConnector.Controllers

@@ -2,8 +2,6 @@ using Refit;
 using Serilog;
 using Symbio.Service.Core.Data;
 using Symbio.Service.Core.SymbioApi;
-using SolManConnector.SapSolManBL.BusinessLogicBase;
-using SolManConnector.SapSolManBL.ConnectorControlServices.Configuration;
 using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManService.HelperServices;
 using System;

@@ -1,7 +1,6 @@
 using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 
 namespace SolManConnector.SapSolManBL.ConsolidationBL
 {

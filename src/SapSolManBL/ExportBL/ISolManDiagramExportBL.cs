@@ -1,14 +1,12 @@
 using System.Collections.Generic;
 using Microsoft.Extensions.Configuration;
 using Serilog;
-using SolManConnector.Configurations;
 using SolManConnector.SapSolManService.Constants;
 using Symbio.Service.Core.Clients;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data.Json;
 using SolManConnector.SapSolManBL.ImportBL;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 
 namespace SolManConnector.SapSolManBL.ExportBL
 {

@@ -9,7 +9,6 @@ using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure.Graphic;
-using SolManConnector.SapSolManService.ProcessStructureService;
 using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
 using Symbio.Service.Core;

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using SolManConnector.SapSolManBL.ExportBL.LibraryExportBL;
-using SolManConnector.SapSolManService.Model.SymbioExportStructure.ModelOriginal;
 using SolManConnector.SapSolManService.Utility;
 using SolManConnector.ZFSpecificLogic;
 using Symbio.Service.Core;

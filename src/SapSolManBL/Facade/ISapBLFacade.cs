@@ -9,7 +9,6 @@ using SolManConnector.SapSolManBL.ImportBL;
 using SolManConnector.SapSolManBL.RemovalBL;
 using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 using Symbio.Service.Core.Data;
 using Symbio.Service.Core.Error;
 using Symbio.Service.Core.Mvc.Exceptions;

@@ -2,7 +2,6 @@ using Symbio.Service.Core.Data;
 using SolManConnector.SapSolManBL.ImportBL;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.Models;
-using SolManConnector.Utilities;
 using System.Collections.Generic;
 using Serilog;
 using SolManConnector.Controllers;

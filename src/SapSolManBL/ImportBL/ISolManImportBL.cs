@@ -3,7 +3,6 @@ using Serilog;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 
 namespace SolManConnector.SapSolManBL.ImportBL
 {

@@ -1,8 +1,6 @@
 #nullable enable
 using Microsoft.AspNetCore.Http;
 using Serilog;
-using SolManConnector.Connector.Data.SapSolMan;
-using SolManConnector.SapSolManBL.CopyObjectBL;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManBL.ExportBL;

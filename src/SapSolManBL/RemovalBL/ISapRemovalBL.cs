@@ -5,7 +5,6 @@ using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 using Symbio.Service.Core.Data.Validation;
 
 namespace SolManConnector.SapSolManBL.RemovalBL

@@ -1,6 +1,5 @@
 using Serilog;
 using SolManConnector.SapSolManBL;
-using SolManConnector.SapSolManConnector.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.SymbioServiceBL;

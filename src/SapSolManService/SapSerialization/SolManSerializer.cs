@@ -1,10 +1,6 @@
 using Newtonsoft.Json;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.SapSolManService.Model.SymbioExportStructure.Diagram;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure.Document;
-using SolManConnector.SapSolManService.Model.SymbioExportStructure.Execs;
-using SolManConnector.SapSolManService.Model.SymbioExportStructure.Links;
-using SolManConnector.SapSolManService.Model.SymbioExportStructure.ProcessStep;
 
 namespace SolManConnector.SapSolManService.SapSerialization
 {

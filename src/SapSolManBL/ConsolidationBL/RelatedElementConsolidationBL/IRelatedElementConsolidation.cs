@@ -1,5 +1,4 @@
 using Serilog;
-using SolManConnector.Utilities;
 using Symbio.Service.Core.Data;
 using System.Collections.Generic;
 using SolManConnector.SapSolManService.Constants;

@@ -2,7 +2,6 @@ using Serilog;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Symbio.SymbioPublic;
 using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
 using Symbio.Service.Core.ConfigStore;

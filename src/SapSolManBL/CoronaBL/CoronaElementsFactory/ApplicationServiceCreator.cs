@@ -3,8 +3,6 @@ using Serilog;
 using SolManConnector.Models;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.SapSolManService.SolutionManagerTreeService;
-using SolManConnector.SymbioRestService;
 using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
 using Symbio.Service.Core.Data;

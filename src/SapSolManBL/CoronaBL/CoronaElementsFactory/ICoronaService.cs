@@ -1,7 +1,6 @@
 using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 using Symbio.Service.Core.Data;
 
 namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory

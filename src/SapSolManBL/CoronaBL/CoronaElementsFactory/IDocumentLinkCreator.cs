@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 using Attribute = Symbio.Service.Core.Data.Attribute;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 

@@ -2,7 +2,6 @@ using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
-using SolManConnector.Utilities;
 using System.Collections.Generic;
 using System.Linq;
 

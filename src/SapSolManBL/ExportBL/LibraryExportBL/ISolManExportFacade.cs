@@ -5,7 +5,6 @@ using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
-using SolManConnector.Utilities;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Mvc.Extensions.ActionResults;
 using Element = Symbio.Service.Core.Data.Element;

@@ -1,4 +1,3 @@
-using SolManConnector.Model.Symbio;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;

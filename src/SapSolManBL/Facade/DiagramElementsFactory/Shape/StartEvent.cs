@@ -1,5 +1,4 @@
 using Serilog;
-using SolManConnector.Model.Symbio;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure.Graphic;
