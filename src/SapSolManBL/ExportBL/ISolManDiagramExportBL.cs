@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using Microsoft.Extensions.Configuration;
 using Serilog;
-using SolManConnector.Configurations;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManBL.ImportBL;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 
 namespace SolManConnector.SapSolManBL.ExportBL
 {

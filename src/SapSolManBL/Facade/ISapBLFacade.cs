@@ -8,7 +8,6 @@ using SolManConnector.SapSolManBL.ImportBL;
 using SolManConnector.SapSolManBL.RemovalBL;
 using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 using Symbio.Service.Core.Data;
 using System.Threading.Tasks;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory;

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.Utilities;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 
 namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory

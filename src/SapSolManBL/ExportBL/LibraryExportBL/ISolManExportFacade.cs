@@ -5,7 +5,6 @@ using Serilog;
 using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
-using SolManConnector.Utilities;
 using Element = Symbio.Service.Core.Data.Element;
 using StereotypeModel = Symbio.Service.Core.Data.StereotypeModel;
 
