@@ -102,13 +102,13 @@ public class SolManStore
         if (HttpMethods.IsGet(request.Method))
         {
             if (Regex.IsMatch(route, "^/SolutionSet$"))
-                return Json(Results(_solutions, null, "SolutionId", "SolutionTitle"));
+                return Json(Results(_solutions, null, "SolutionId", "SolutionName"));
 
             if (Regex.IsMatch(route, "^/BranchSet$"))
             {
                 var filter = Regex.Match(request.Query["$filter"].ToString(), "SolutionId eq " + Quoted);
                 var solutionId = filter.Success ? Unquote(filter.Groups[1].Value) : null;
-                return Json(Results(_branches, solutionId, "BranchId", "BranchTitle", "SolutionId"));
+                return Json(Results(_branches, solutionId, "BranchId", "BranchName", "SolutionId"));
             }
 
             match = Regex.Match(route, "^/SolutionSet\\(" + Quoted + "\\)/(ScopeSet|DocumentTypeSet|LogicalComponentGroupSet)$");
@@ -118,9 +118,9 @@ public class SolManStore
                 switch (match.Groups[2].Value)
                 {
                     case "ScopeSet":
-                        return Json(Results(_scopes, solutionId, "ScopeId", "ScopeTitle"));
+                        return Json(Results(_scopes, solutionId, "ScopeId", "ScopeName"));
                     case "DocumentTypeSet":
-                        return Json(Results(_documentTypes, solutionId, "DoctypeId", "DoctypeTitle"));
+                        return Json(Results(_documentTypes, solutionId, "DoctypeId", "DoctypeName"));
                     default:
                         return Json(Results(_logicalComponentGroups, solutionId, "LogicalComponentGroupId", "LogicalComponentGroupTitle", "SolutionId"));
                 }

@@ -15,13 +15,13 @@ namespace SolManConnector.SapSolManService.Model.Branches
     public class BranchesResult
     {
         [JsonProperty("results")]
-        public List<Branch> Items { get; set; }
+        public List<Branch> Results { get; set; }
     }
 
     public class Branch
     {
         public string BranchId { get; set; }
-        public string BranchTitle { get; set; }
+        public string BranchName { get; set; }
         public string SolutionId { get; set; }
     }
 }

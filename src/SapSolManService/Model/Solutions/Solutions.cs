@@ -15,12 +15,12 @@ namespace SolManConnector.SapSolManService.Model.Solutions
     public class SolutionsResult
     {
         [JsonProperty("results")]
-        public List<Solution> Items { get; set; }
+        public List<Solution> Results { get; set; }
     }
 
     public class Solution
     {
         public string SolutionId { get; set; }
-        public string SolutionTitle { get; set; }
+        public string SolutionName { get; set; }
     }
 }

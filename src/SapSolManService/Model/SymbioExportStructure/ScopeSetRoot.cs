@@ -15,12 +15,12 @@ namespace SolManConnector.SapSolManService.Model.SymbioExportStructure
     public class Scopes
     {
         [JsonProperty("results")]
-        public List<Scope> Items { get; set; }
+        public List<Scope> Results { get; set; }
     }
 
     public class Scope
     {
         public string ScopeId { get; set; }
-        public string ScopeTitle { get; set; }
+        public string ScopeName { get; set; }
     }
 }

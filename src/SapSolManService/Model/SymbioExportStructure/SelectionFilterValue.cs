@@ -5,6 +5,12 @@ namespace SolManConnector.SapSolManService.Model.SymbioExportStructure
     /// </summary>
     public class SelectionFilterValue
     {
+        public SelectionFilterValue(string value, string text)
+        {
+            this.Value = value;
+            this.Text = text;
+        }
+
         public string Value { get; set; }
         public string Text { get; set; }
     }

@@ -21,6 +21,6 @@ namespace SolManConnector.SapSolManService.Model.SymbioExportStructure.DocumentT
     public class DocumentTypes
     {
         public string DoctypeId { get; set; }
-        public string DoctypeTitle { get; set; }
+        public string DoctypeName { get; set; }
     }
 }
