@@ -13,6 +13,7 @@ using Serilog;
 using Symbio.Service.Core.Connector;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.ConfigStore.SqlServer;
+using SolManConnector;
 
 namespace SapSolManConnector
 {

@@ -190,7 +190,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
             }
 
             _symbioService.CreateOrUpdateElementAsync(symbioElementCollection, systemData.SymbioApiUrl, systemData.SymbioToken,
-                                                         type: "Processes",
+                                                         facet: "Processes",
                                                          view: "Detail",
                                                          systemData.MandatoryLanguages,
                                                          callerName: $"{nameof(AddCustomSolmanIDsForDiagramElements)}").Wait();
@@ -211,10 +211,10 @@ namespace SolManConnector.SapSolManBL.ExportBL
                 var foundSymbioElements = _symbioService.GetElements(
                                                                 systemData.SymbioApiUrl,
                                                                 systemData.SymbioToken,
-                                                                type: "bestPracticeTasks",
-                                                                view: "Detail",
-                                                                names: null,
-                                                                filters: $"id -eq '{solManEntityRefId}'");
+                                                                facet: "bestPracticeTasks",
+                                                                facetView: "Detail",
+                                                                select: null,
+                                                                filter: $"id -eq '{solManEntityRefId}'");
                 if (foundSymbioElements == null)
                     return;
 
@@ -415,7 +415,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     relatedCollection.Elements = new List<Element> { element };
 
                     _symbioService.CreateOrUpdateElementAsync(relatedCollection, systemData.SymbioApiUrl, systemData.SymbioToken,
-                                                              type: "Processes",
+                                                              facet: "Processes",
                                                               view: "Detail",
                                                               systemData.MandatoryLanguages,
                                                               callerName: $"{nameof(AddRelatedForContentElement)}").Wait();
@@ -445,7 +445,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     var roleID = GetRefIDFromGUID(solManParentId, diagram);
 
                     Element symbioRoleElement;
-                    var symbioRoleElementCollection = _symbioService.GetElements(systemData.SymbioApiUrl, systemData.SymbioToken, type: "Roles", view: "Detail", names: null, filters: $"id -eq '{roleID}'");
+                    var symbioRoleElementCollection = _symbioService.GetElements(systemData.SymbioApiUrl, systemData.SymbioToken, facet: "Roles", facetView: "Detail", select: null, filter: $"id -eq '{roleID}'");
 
                     // When no role with this id exists, it is fetched or created through the
                     // export facade.

@@ -49,7 +49,7 @@ namespace SolManConnector.SapSolManBL.Facade
         /// </summary>
         JsonStructure GetWholeStructure(ExternalSystemDataSolMan systemData, string scopeId = null);
 
-        bool InsertLibraryElements<T>(ExternalSystemDataSolMan systemData, JsonStructure jsonStructure) where T : ISolManExportBl;
+        bool InsertLibraryElements<T>(ExternalSystemDataSolMan systemData, JsonStructure jsonStructure = null) where T : ISolManExportBl;
 
         /// <summary>
         /// The controller calls this with null system data and only the tenant id.

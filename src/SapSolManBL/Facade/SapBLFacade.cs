@@ -117,7 +117,7 @@ namespace SolManConnector.SapSolManBL.Facade
             try
             {
                 systemData ??= GetSystemData(id);
-                var symbioStereotypes = _symbioService.GetAllStereotypesFromSymbio(systemData.SymbioApiUrl, systemData.SymbioToken)
+                var symbioStereotypes = _symbioService.GetAllStereotypesFromSymbio(systemData.SymbioApiUrl, systemData.SymbioToken).Values
                     .ToLookup(x => x.ExternalId);
 
                 var stereotypes = new List<StereotypeModel>();

@@ -43,7 +43,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
             IConfigStore configStore,
             string scopeId = "SAP_DEFAULT_SCOPE");
 
-        (DocumentNode documentNode, string message) GetDocument(
+        (DocumentNode Document, string DocLink) GetDocument(
             ExternalSystemDataSolMan externalSystem,
             string documentId,
             IConfigStore configStore);

@@ -28,7 +28,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
         {
         }
 
-        public override (List<Element> AddedItems, List<Element> RemovedItems, bool NeedsUpdate) CompareStructures(Dictionary<Element, SectionNode> solmanRelated, List<Element> symbioRelated)
+        public override (List<Element> relationsToCreate, List<Element> relationsToRemove, bool hasRelationChanged) CompareStructures(Dictionary<Element, SectionNode> solmanRelated, List<Element> symbioRelated)
         {
             var addedItems = new List<Element>();
             var removedItems = new List<Element>();

@@ -40,7 +40,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
             }
         }
 
-        public virtual (List<Element> toAdd, List<Element> toRemove, bool hasChange) CompareStructures(Dictionary<Element, SectionNode> solmanRelated, List<Element> symbioRelated)
+        public virtual (List<Element> relationsToCreate, List<Element> relationsToRemove, bool hasRelationChanged) CompareStructures(Dictionary<Element, SectionNode> solmanRelated, List<Element> symbioRelated)
         {
             List<Element> toAdd = new List<Element>();
             List<Element> toRemove = new List<Element>();

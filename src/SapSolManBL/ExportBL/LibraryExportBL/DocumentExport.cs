@@ -123,7 +123,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             try
             {
                 var documentTypes = _solManServiceWrapper.GetAllDocumentTypesAsync(systemData, _configStore).Result;
-                var stereotypes = documentTypes.Select(x => CreateNewStereotypeElement("SolMan_" + x.DoctypeTitle, SymbioStereotypeTypes.DOCUMENTTYPE, x.DoctypeId, symbioStereotypes, systemData, false)).ToList();
+                var stereotypes = documentTypes.Select(x => CreateNewStereotypeElement("SolMan_" + x.DoctypeName, SymbioStereotypeTypes.DOCUMENTTYPE, x.DoctypeId, symbioStereotypes, systemData, false)).ToList();
                 Log.Verbose("GetStereotypesForInsertion: Creating document type Stereotypes finished.");
                 return stereotypes;
             }

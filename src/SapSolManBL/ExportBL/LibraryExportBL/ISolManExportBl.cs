@@ -21,7 +21,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
 
         bool CreateNewVersionAndUpdateElement(Symbio.Service.Core.Data.Element element, string facetName, ExternalSystemDataSolMan systemData);
 
-        (Symbio.Service.Core.Data.Element element, bool hasRelationChanged) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure);
+        (Symbio.Service.Core.Data.Element element, bool createdNew) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure);
 
         List<string> GetRelatedIdsFromSolmanStructure(string baseStructureNodeId, JsonStructure jsonStructure, string type);
 

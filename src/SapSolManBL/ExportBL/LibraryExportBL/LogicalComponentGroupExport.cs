@@ -111,7 +111,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             }
         }
 
-        public override (Element, bool created) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
+        public override (Element element, bool createdNew) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
         {
             Log.Verbose("GetOrCreate: Started creating or getting logical component group.");
             try
@@ -199,8 +199,9 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                     systemData.SymbioApiUrl,
                     systemData.SymbioToken,
                     "it",
-                    mandatoryLanguages: systemData.MandatoryLanguages,
-                    contextToLog: nameof(SyncLibraryElements)
+                    "Detail",
+                    systemData.MandatoryLanguages,
+                    callerName: nameof(SyncLibraryElements)
                 ).Result;
 
                 // The parent link is made only after saving, because linking needs the saved
@@ -246,8 +247,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                     systemData.SymbioToken,
                     "it",
                     "tree",
-                    mandatoryLanguages: systemData.MandatoryLanguages,
-                    contextToLog: nameof(AddApplicationElementsToHierarchyAsync)
+                    systemData.MandatoryLanguages,
+                    callerName: nameof(AddApplicationElementsToHierarchyAsync)
                 ));
                 return itSystemsElementCollection;
             }
@@ -341,8 +342,9 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                     systemData.SymbioApiUrl,
                     systemData.SymbioToken,
                     "it",
-                    mandatoryLanguages: systemData.MandatoryLanguages,
-                    contextToLog: nameof(CreateLogicalComponentGroupWithHierarchy)
+                    "Detail",
+                    systemData.MandatoryLanguages,
+                    callerName: nameof(CreateLogicalComponentGroupWithHierarchy)
                 )?.Result;
 
                 // The tree update runs only when the save returned at least one element. Otherwise

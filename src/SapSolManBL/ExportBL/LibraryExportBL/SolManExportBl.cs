@@ -53,6 +53,21 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             throw new NotSupportedException("AddRelated: Use the implementation suited for the concrete SolMan library object type.");
         }
 
+        public virtual (Element element, bool createdNew) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
+        {
+            throw new NotSupportedException("GetOrCreate: Use the implementation suited for the concrete SolMan library object type.");
+        }
+
+        public virtual List<string> GetRelatedIdsFromSolmanStructure(string baseStructureNodeId, JsonStructure jsonStructure, string type)
+        {
+            throw new NotSupportedException("GetRelatedIdsFromSolmanStructure: Use the implementation suited for the concrete SolMan library object type.");
+        }
+
+        public virtual bool SyncLibraryElements(JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
+        {
+            throw new NotSupportedException("SyncLibraryElements: Use the implementation suited for the concrete SolMan library object type.");
+        }
+
         public Element CreateNewVersion(string versionId, ExternalSystemDataSolMan systemData)
         {
             try

@@ -1,5 +1,4 @@
 using Serilog;
-using SolManConnector.SapSolManBL.ExportBL.LibraryExportBL.LibraryExportInterfaces;
 using SolManConnector.SapSolManBL.ExportBL;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using Symbio.Service.Core.Data;

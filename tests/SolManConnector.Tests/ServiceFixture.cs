@@ -1,0 +1,155 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace SolManConnector.Tests
+{
+    /// <summary>
+    /// Starts the two stand-ins (SolMan and the platform) on free loopback ports and the service as
+    /// its Program builds it, with a config store file of its own.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public const string PlatformToken = "platform-token-1";
+        private readonly Process _solMan;
+        private readonly Process _platform;
+        private readonly WebApplicationFactory<SapSolManConnector.Program> _factory;
+
+        public ServiceFixture()
+        {
+            Root = FindRoot();
+            SolManUrl = StartStandIn("SolManStandIn", out _solMan);
+            PlatformUrl = StartStandIn("SymbioStandIn", out _platform);
+
+            var source = Path.Combine(Root, "src");
+            Environment.SetEnvironmentVariable("ConfigStoreConnection",
+                "Data Source=" + Path.Combine(Path.GetTempPath(), $"solman-connector-{Guid.NewGuid():N}.db"));
+            // Startup serves the Styles folder of the current directory, as when started from src/.
+            Directory.SetCurrentDirectory(source);
+            _factory = new WebApplicationFactory<SapSolManConnector.Program>()
+                .WithWebHostBuilder(builder => builder.UseContentRoot(source));
+            Service = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        }
+
+        public string Root { get; }
+        public string SolManUrl { get; }
+        public string PlatformUrl { get; }
+        public HttpClient Service { get; }
+
+        /// <summary>A client of the platform stand-in that carries its token.</summary>
+        public HttpClient Platform()
+        {
+            var client = new HttpClient { BaseAddress = new Uri(PlatformUrl) };
+            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + PlatformToken);
+            return client;
+        }
+
+        /// <summary>A client of the SolMan stand-in with the user of its data file.</summary>
+        public HttpClient SolMan()
+        {
+            var client = new HttpClient { BaseAddress = new Uri(SolManUrl) };
+            client.DefaultRequestHeaders.Add("Authorization",
+                "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("SMUSER:Welcome1")));
+            return client;
+        }
+
+        public Task<HttpResponseMessage> PostEventAsync(string json, string header = null, string value = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/events")
+            {
+                Content = new StringContent(json, Encoding.UTF8, "application/json")
+            };
+            if (header != null) request.Headers.Add(header, value);
+            return Service.SendAsync(request);
+        }
+
+        /// <summary>Waits until the condition holds, at most the given seconds.</summary>
+        public static async Task WaitForAsync(Func<Task<bool>> condition, int seconds = 120)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!await condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "The condition did not hold in time.");
+                await Task.Delay(500);
+            }
+        }
+
+        public void Dispose()
+        {
+            Service.Dispose();
+            _factory.Dispose();
+            foreach (var process in new[] { _solMan, _platform })
+            {
+                if (!process.HasExited) process.Kill(true);
+                process.Dispose();
+            }
+        }
+
+        private string StartStandIn(string name, out Process process)
+        {
+            var folder = Path.Combine(Root, "stubs", name);
+            var dll = Path.Combine(folder, "bin", Configuration, "net10.0", name + ".dll");
+            var url = $"http://127.0.0.1:{FreePort()}/";
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {url}")
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            process.OutputDataReceived += (_, _) => { };
+            process.ErrorDataReceived += (_, _) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+
+            using var client = new HttpClient();
+            for (var i = 0; i < 100; i++)
+            {
+                try
+                {
+                    client.GetAsync(url).Wait();
+                    return url;
+                }
+                catch (AggregateException)
+                {
+                    Thread.Sleep(200);
+                }
+            }
+            throw new InvalidOperationException($"The stand-in {name} did not start.");
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string Configuration =>
+            new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+
+        private static string FindRoot()
+        {
+            var directory = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(directory.FullName, "SolManConnector.sln")))
+                directory = directory.Parent;
+            return directory.FullName;
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
