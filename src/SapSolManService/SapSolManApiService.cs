@@ -57,6 +57,7 @@ namespace SolManConnector.SapSolManService
             return _sapSolManApi ?? RestService.For<ISapSolManApi>(externalSystem.SolManApiUrl,
                        new RefitSettings
                        {
+                           ContentSerializer = new NewtonsoftJsonContentSerializer(),
                            UrlParameterFormatter = new SolManUrlParameterFormatter(),
                            HttpMessageHandlerFactory = httpMessageHandler
                        });

@@ -130,7 +130,8 @@ public class SolManStore
             if (match.Success)
             {
                 var content = FindContent(Unquote(match.Groups[1].Value));
-                var scopeId = Unquote(match.Groups[2].Value);
+                // An empty scope id asks for the whole structure, as the default scope does.
+                var scopeId = Unquote(match.Groups[2].Value) is { Length: > 0 } id ? id : DefaultScope;
                 var scope = _scopes.FirstOrDefault(x => (string)x["ScopeId"] == scopeId);
                 if (content == null || scope == null)
                     return Fail(404, "Unknown branch or scope.");

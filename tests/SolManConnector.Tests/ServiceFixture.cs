@@ -9,6 +9,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Symbio.Service.Core.ConfigStore;
 using Xunit;
 
 namespace SolManConnector.Tests
@@ -70,6 +73,42 @@ namespace SolManConnector.Tests
             };
             if (header != null) request.Headers.Add(header, value);
             return Service.SendAsync(request);
+        }
+
+        /// <summary>The external system the platform links, with the SolMan stand-in's settings.</summary>
+        public string ExternalSystem(string branch = "BR_DEV") =>
+            "{\"id\":\"22222222-2222-2222-2222-222222222222\",\"type\":\"externalSystem\",\"attributes\":{" +
+            $"\"customSolmanUrl\":{{\"127\":\"{SolManUrl.TrimEnd('/')}\"}},\"customSolmanSolution\":{{\"127\":\"SOL1\"}}," +
+            $"\"customSolmanBranch\":{{\"127\":\"{branch}\"}},\"customSolmanUsername\":{{\"127\":\"SMUSER\"}}," +
+            "\"customSolmanPassword\":{\"127\":\"Welcome1\"}}}";
+
+        /// <summary>An event of the platform, in the form the SDK stand-in reads.</summary>
+        public string Event(string type, Guid tenant, string data) =>
+            $"{{\"type\":\"{type}\",\"source\":\"{PlatformUrl}\",\"sourceId\":\"{tenant}\",\"id\":\"{Guid.NewGuid()}\",\"data\":{data}}}";
+
+        public Task<HttpResponseMessage> LinkAsync(Guid tenant, string branch = "BR_DEV") =>
+            PostEventAsync(Event("externalSystemLinked", tenant, $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"externalSystem\":{ExternalSystem(branch)}}}"));
+
+        public Task<HttpResponseMessage> TokenCreatedAsync(Guid tenant) =>
+            PostEventAsync(Event("tokenCreated", tenant,
+                $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"authorizationToken\":{{\"type\":\"tokenProxy\",\"attributes\":{{\"id\":{{\"127\":\"{PlatformToken}\"}}}}}}}}"));
+
+        /// <summary>A tenant linked to the SolMan stand-in and given the platform stand-in's token.</summary>
+        public async Task<Guid> LinkedTenantAsync()
+        {
+            var tenant = Guid.NewGuid();
+            (await LinkAsync(tenant)).EnsureSuccessStatusCode();
+            (await TokenCreatedAsync(tenant)).EnsureSuccessStatusCode();
+            return tenant;
+        }
+
+        public IConfigStore ConfigStore => _factory.Services.GetRequiredService<IConfigStore>();
+
+        /// <summary>Reads a JSON answer of the platform stand-in.</summary>
+        public async Task<JObject> PlatformGetAsync(string path)
+        {
+            using var client = Platform();
+            return JObject.Parse(await client.GetStringAsync(path));
         }
 
         /// <summary>Waits until the condition holds, at most the given seconds.</summary>
