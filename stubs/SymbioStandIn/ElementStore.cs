@@ -71,10 +71,11 @@ namespace SymbioStandIn
                 if (attribute.Key == "state1" || attribute.Key == "version" || attribute.Value == null) continue;
                 foreach (var value in attribute.Value) target.SetAttributeValue(attribute.Key, value.Key, value.Value);
             }
+            // A relation to one element is held once.
             foreach (var relation in input.Related ?? new Dictionary<string, List<Element>>())
             {
                 target.Related[relation.Key] = (relation.Value ?? new List<Element>())
-                    .Where(x => x?.Id != null).Select(x => new Element { Id = x.Id, Type = x.Type }).ToList();
+                    .Where(x => x?.Id != null).DistinctBy(x => x.Id).Select(x => new Element { Id = x.Id, Type = x.Type }).ToList();
             }
             foreach (var child in input.Children ?? new List<Element>())
             {
