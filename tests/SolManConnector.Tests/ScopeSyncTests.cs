@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using SolManConnector.SapSolManBL.ExportBL;
+using Xunit;
+
+namespace SolManConnector.Tests
+{
+    /// <summary>
+    /// The scope sync pages: a SolMan scope's process structure imported into the platform.
+    /// </summary>
+    [Collection("service")]
+    public class ScopeSyncTests
+    {
+        private readonly ServiceFixture _fixture;
+
+        public ScopeSyncTests(ServiceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public async Task ScopePage_ImportsTheBestPracticeStructureWithDiagramAndLibraryElements()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var page = "/scope/" + tenant;
+            Assert.Contains("<option value=\"SCOPE_SALES\">Sales</option>", await _fixture.Service.GetStringAsync(page));
+
+            await SyncAsync(tenant, page, "SCOPE_SALES", "Sales");
+
+            var sapRoot = await ElementAsync(await _fixture.ConfigStore.GetAsync("sapProcessesRoot_" + tenant));
+            var category = await ElementAsync(sapRoot["children"].Single()["id"]);
+            Assert.Equal($"Sales 1 {DateTime.UtcNow:yyyy.MM.dd}", Attribute(category, "name"));
+            var scenario = await ChildAsync(await ChildAsync(category, "FOLDER1"), "SCN1");
+            Assert.NotNull(await ChildAsync(scenario, "PROC2"));
+            var process = await ChildAsync(scenario, "PROC1");
+            Assert.Equal(("mainProcess", "released", true), ((string)process["type"], (string)process["state"], (bool)process["setReadOnly"]));
+            Assert.Equal("user", (string)process["related"]["owner"].Single()["type"]);
+            Assert.Equal("DOC1", Attribute(process["related"]["guidelines"].Single(), "customSolmandocumentid"));
+
+            var diagram = await ChildAsync(process, "DIA1");
+            Assert.Equal("subProcess", (string)diagram["type"]);
+            var shapes = await ContentAsync(diagram);
+            Assert.Equal(new[] { "evStart EV1", "task PSR1", "task PSR2", "ruleXor GW1", "task PSR3", "evEnd EV2" },
+                shapes.Select(x => $"{x["type"]} {Attribute(x, "customSolmanid")}"));
+            Assert.Equal(2, shapes.Last()["properties"]["predecessors"].Count());
+            var step = shapes[1]["related"];
+            Assert.Equal("EXEC1", Attribute(step["transactions"].Single(), "id"));
+            Assert.Equal("PS1", Attribute(step["nonLocalBestPracticeTasks"].Single(), "id"));
+            Assert.Equal("ROLE1", Attribute(step["responsibleRole"].Single(), "id"));
+        }
+
+        [Fact]
+        public async Task CategoryPage_ImportsTheScopeProcessesUnderTheGivenCategory()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var categoryId = await NewCategoryAsync();
+            var page = $"/tenant/{tenant}/category/{categoryId}";
+            Assert.Contains("<option value=\"SAP_DEFAULT_SCOPE\">Default Scope</option>", await _fixture.Service.GetStringAsync(page));
+
+            await SyncAsync(tenant, page, "SAP_DEFAULT_SCOPE", "Default Scope");
+
+            var category = await ElementAsync(categoryId);
+            Assert.Equal("E2EROOT", Attribute(category, "customSolmanid"));
+            var process = await ChildAsync(await ChildAsync(await ChildAsync(category, "FOLDER2"), "SCN2"), "PROC3");
+            var diagram = await ChildAsync(process, "DIA3");
+            Assert.Equal(("subProcess", "COLLABDIA", "True"),
+                ((string)diagram["type"], Attribute(diagram, "customSolmandiagramtype"), Attribute(diagram, "customSolmanInitialysynced")));
+            Assert.NotEqual(true, (bool?)diagram["setReadOnly"]);
+            var shapes = await ContentAsync(diagram);
+            Assert.Equal(new[] { "evStart EV31", "task ", "evEnd EV32" }, shapes.Select(x => $"{x["type"]} {Attribute(x, "customSolmanid")}"));
+            Assert.Equal("ROLE1", Attribute(shapes[1]["related"]["responsibleRole"].Single(), "id"));
+        }
+
+        [Fact]
+        public async Task BothPages_WithoutSelectedScope_ShowNotSelectedAndImportNothing()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+
+            foreach (var page in new[] { "/scope/" + tenant, $"/tenant/{tenant}/category/{Guid.NewGuid()}" })
+            {
+                var response = await PostScopeAsync(page, "");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Contains("You have not selected a scope!", await response.Content.ReadAsStringAsync());
+            }
+            Assert.False(await _fixture.ConfigStore.ExistsAsync("lastSyncScope_" + tenant));
+        }
+
+        [Fact]
+        public async Task SecondRunOfAScope_MakesTheNextNumberedPackageCategory()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var page = "/scope/" + tenant;
+
+            await SyncAsync(tenant, page, "SCOPE_SALES", "Sales");
+            await SyncAsync(tenant, page, "SCOPE_SALES", "Sales");
+
+            var sapRoot = await ElementAsync(await _fixture.ConfigStore.GetAsync("sapProcessesRoot_" + tenant));
+            var names = new List<string>();
+            foreach (var child in sapRoot["children"])
+                names.Add(Attribute(await ElementAsync(child["id"]), "name"));
+            Assert.Equal(new[] { 1, 2 }.Select(x => $"Sales {x} {DateTime.UtcNow:yyyy.MM.dd}"), names);
+        }
+
+        [Theory]
+        [InlineData("FOLDER", false, false, "subCategory", "FOLDERGRP")]
+        [InlineData("FOLDER", false, true, "mainProcess", "FOLDERGRP")]
+        [InlineData("SCN", false, false, "mainProcess", "PROCGRP")]
+        [InlineData("PROC", false, false, "mainProcess", "DIAGRAMGRP")]
+        [InlineData("PROC", true, false, "subProcess", "DIAGRAMGRP")]
+        [InlineData("PROCDIA", false, false, "subProcess", null)]
+        [InlineData("COLLABDIA", true, false, "subProcess", null)]
+        [InlineData("REF_PROCSTEP", false, false, null, null)]
+        public void GetElementAndGroupType_MapsSolManNodeTypes(string nodeType, bool legacy, bool lastFolder, string elementType, string groupType)
+        {
+            var method = typeof(SolManStructureExportBL).GetMethod("GetElementAndGroupType", BindingFlags.NonPublic | BindingFlags.Instance);
+            var bl = new SolManStructureExportBL(null, null, null, null, null);
+
+            Assert.Equal((elementType, groupType), ((string, string))method.Invoke(bl, new object[] { nodeType, legacy, lastFolder }));
+        }
+
+        private Task<HttpResponseMessage> PostScopeAsync(string page, string scope) =>
+            _fixture.Service.PostAsync(page, new FormUrlEncodedContent(new Dictionary<string, string> { ["SelectedScope"] = scope }));
+
+        /// <summary>
+        /// Posts the scope on the page, waits until the sync has stored its result, and checks that
+        /// the page shows it.
+        /// </summary>
+        private async Task SyncAsync(Guid tenant, string page, string scope, string scopeName)
+        {
+            var resultKey = "lastSyncInfoScope_" + tenant;
+            await _fixture.ConfigStore.RemoveAsync(resultKey);
+            Assert.Equal(HttpStatusCode.Accepted, (await PostScopeAsync(page, scope)).StatusCode);
+
+            await ServiceFixture.WaitForAsync(async () => !string.IsNullOrEmpty(await _fixture.ConfigStore.GetAsync(resultKey)));
+            Assert.StartsWith($"Synchronization of the scope {scopeName} finished with success", await _fixture.ConfigStore.GetAsync(resultKey));
+            Assert.Contains($"Synchronization of the scope {scopeName} finished with success", await _fixture.Service.GetStringAsync(page));
+        }
+
+        /// <summary>A new category under the platform's process house.</summary>
+        private async Task<string> NewCategoryAsync()
+        {
+            var processHouse = (await _fixture.PlatformGetAsync("/api/facets/Processes/tree/elements"))["elements"].Single();
+            var body = $"{{\"elements\":[{{\"id\":\"{processHouse["id"]}\",\"children\":[{{\"type\":\"subCategory\",\"attributes\":{{\"name\":{{\"1033\":\"Own processes\"}}}}}}]}}]}}";
+            using var client = _fixture.Platform();
+            var answer = await client.PostAsync("/api/facets/Processes/tree/elements", new StringContent(body, Encoding.UTF8, "application/json"));
+            return (string)JObject.Parse(await answer.Content.ReadAsStringAsync())["elements"][0]["children"].Last()["id"];
+        }
+
+        private async Task<JToken> ElementAsync(object id) =>
+            (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{id}"))["elements"].Single();
+
+        /// <summary>The child of the element that holds the SolMan id.</summary>
+        private async Task<JToken> ChildAsync(JToken parent, string solManId)
+        {
+            var child = parent["children"].SingleOrDefault(x => Attribute(x, "customSolmanid") == solManId);
+            Assert.True(child != null, $"{Attribute(parent, "name")} has no child {solManId}.");
+            return await ElementAsync(child["id"]);
+        }
+
+        private async Task<JToken[]> ContentAsync(JToken diagram) =>
+            (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{diagram["versionId"]}/content"))["elements"].ToArray();
+
+        /// <summary>The attribute's value in its first language.</summary>
+        private static string Attribute(JToken element, string name) =>
+            (string)(element["attributes"]?[name] as JObject)?.Properties().FirstOrDefault()?.Value;
+    }
+}
