@@ -241,7 +241,7 @@ namespace SolManConnector.SapSolManBL.Facade
                 var systemData = GetSystemData(tenantId);
                 var element = _symbioService.GetElement(elementId, SymbioFacetNames.PROCESSES, "Detail", systemData.SymbioApiUrl, systemData.SymbioToken);
                 SyncronizeElementWithRootPathToSolMan(systemData, element);
-                return "Synchronization of the sub process to SAP Solution Manager finished with success.";
+                return "Synchronization of the sub process to SAP Solution Manager finished with success";
             }
             catch (Exception e)
             {
@@ -308,10 +308,10 @@ namespace SolManConnector.SapSolManBL.Facade
                 var time = DateTime.UtcNow.ToString(TIME_FORMAT, CultureInfo.InvariantCulture);
                 _configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SYNC_SCOPE + tenantId, time).Wait();
                 if (!success)
-                    return $"Synchronization of the scope {scopeName} failed.";
+                    return $"Synchronization of the scope {scopeName} failed";
 
                 _configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SUCESS_SYNC_SCOPE + tenantId, $"{time} - Success").Wait();
-                return $"Synchronization of the scope {scopeName} finished with success.";
+                return $"Synchronization of the scope {scopeName} finished with success";
             }
             catch (Exception e)
             {
