@@ -117,6 +117,7 @@ namespace SolManConnector.SapSolManBL.Facade
             try
             {
                 systemData ??= GetSystemData(id);
+                FillLanguages(systemData);
                 var symbioStereotypes = _symbioService.GetAllStereotypesFromSymbio(systemData.SymbioApiUrl, systemData.SymbioToken).Values
                     .ToLookup(x => x.ExternalId);
 
