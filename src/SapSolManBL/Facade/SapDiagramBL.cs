@@ -165,7 +165,7 @@ namespace SolManConnector.SapSolManBL.Facade
                 string diagramId = string.IsNullOrWhiteSpace(diagramIdAttVal) ? IdentityManager.GetSolManIds(Convert.ToString(processDiagramElement.Id), "PROCDIA", 22) : diagramIdAttVal;
                 string diagramGId = IdentityManager.GetSolManIds(Convert.ToString(processDiagramElement.Id), "NAME", 32);
                 var processIdAttVal = mainProcessElement.GetAttributeValue<string>("customSolmanid");
-                string processId = string.IsNullOrWhiteSpace(processIdAttVal) ? IdentityManager.GetSolManIds(Convert.ToString(processDiagramElement.Id), "ELEMENT", 22) : processIdAttVal;
+                string processId = string.IsNullOrWhiteSpace(processIdAttVal) ? IdentityManager.GetSolManIds(Convert.ToString(mainProcessElement.Id), "ELEMENT", 22) : processIdAttVal;
                 string processGId = IdentityManager.GetSolManIds(Convert.ToString(processDiagramElement.Id), "ELEMENT", 32);
 
                 string diagramText = processDiagramElement.GetAttributeValue<string>("name", 1033);

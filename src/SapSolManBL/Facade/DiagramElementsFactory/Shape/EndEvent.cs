@@ -57,12 +57,12 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
                     GId = elementGuidId,
                     ParentId = parentId,
                     Type = "EVENT",
-                    Name = Convert.ToString(name),
+                    Name = elementDescription,
                     Layout = layout
                 };
 
-                // The text entry uses the generated NAME id as its key, while the entity's Name
-                // holds the raw display name instead of that key.
+                // The text entry uses the generated NAME id as its key, which the entity's Name
+                // refers to.
                 diagram.SetTexts(name, elementDescription);
                 diagram.Entities.Add(entity);
                 Log.Verbose($"{nameof(CreateAndAddEntityToDiagram)}: Finished adding entity to diagram. ElementId = '{element.Id}', Type = '{element.Type}'.");
