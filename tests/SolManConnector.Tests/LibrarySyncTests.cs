@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -31,17 +30,18 @@ namespace SolManConnector.Tests
         public LibrarySyncTests(ServiceFixture fixture)
         {
             _fixture = fixture;
+            _fixture.UseNewPlatform();
         }
 
         [Fact]
         public async Task LibraryPage_SyncsEveryLibraryElementReleasedWithItsRelated()
         {
             var tenant = await _fixture.LinkedTenantAsync();
-            var before = await CountsAsync(x => (string)x["state"] == "released");
 
             await SyncAsync(tenant);
 
-            Assert.Equal(before.Select(x => Math.Max(1, x)), await CountsAsync(x => (string)x["state"] == "released"));
+            foreach (var (facet, id) in LibraryElements)
+                Assert.Single(await ElementsAsync(facet, id), x => (string)x["state"] == "released");
             var step = (await ElementsAsync("bestPracticeTasks", "PS1")).Single(x => (string)x["state"] == "released");
             Assert.Equal("EXEC1", (string)step["related"]["transactions"].Single()["attributes"]["id"]["127"]);
             Assert.Equal("LCG1", (string)step["related"]["systems"].Single()["attributes"]["id"]["127"]);
@@ -51,7 +51,6 @@ namespace SolManConnector.Tests
         public async Task ChangedInSolMan_GetsNewReleasedVersionAndOldExpires_OthersAreNotDuplicated()
         {
             var tenant = await _fixture.LinkedTenantAsync();
-            var before = await CountsAsync(x => (string)x["state"] != "expired");
             var step = "PSX" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
             await ImportToSolManAsync(ProcessStep(step, "Post Goods Issue " + step), new JObject { ["parent_occ"] = "LIBPSFOLDERGRP", ["children"] = new JArray(step) }, null);
             await SyncAsync(tenant);
@@ -67,7 +66,8 @@ namespace SolManConnector.Tests
             Assert.Equal("released", (string)changed["state"]);
             Assert.Equal((string)old["id"], (string)changed["id"]);
             Assert.Equal("Post Goods Issue (changed) " + step, (string)changed["attributes"]["name"]["1033"]);
-            Assert.Equal(before.Select(x => Math.Max(1, x)), await CountsAsync(x => (string)x["state"] != "expired"));
+            foreach (var (facet, id) in LibraryElements)
+                Assert.Single(await ElementsAsync(facet, id), x => (string)x["state"] != "expired");
         }
 
         [Fact]
@@ -107,18 +107,6 @@ namespace SolManConnector.Tests
             await _fixture.ConfigStore.RemoveAsync("lastSyncInfoLibrary_" + tenant);
             Assert.Equal(HttpStatusCode.Accepted, (await _fixture.Service.PostAsync($"/libraries/{tenant}", null)).StatusCode);
             await ServiceFixture.WaitForAsync(async () => (await _fixture.Service.GetStringAsync($"/libraries/{tenant}")).Contains(Success));
-        }
-
-        /// <summary>
-        /// How many versions of each library element match; the platform stand-in is shared by
-        /// all tests, and the scope import's parallel diagrams may have made a role twice before.
-        /// </summary>
-        private async Task<List<int>> CountsAsync(Func<JToken, bool> match)
-        {
-            var counts = new List<int>();
-            foreach (var (facet, id) in LibraryElements)
-                counts.Add((await ElementsAsync(facet, id)).Count(match));
-            return counts;
         }
 
         /// <summary>Every version of the platform's elements of a facet with the given SolMan id.</summary>

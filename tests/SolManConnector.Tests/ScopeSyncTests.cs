@@ -23,6 +23,7 @@ namespace SolManConnector.Tests
         public ScopeSyncTests(ServiceFixture fixture)
         {
             _fixture = fixture;
+            _fixture.UseNewPlatform();
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace SolManConnector.Tests
     {
         public const string PlatformToken = "platform-token-1";
         private readonly Process _solMan;
-        private readonly Process _platform;
+        private Process _platform;
         private readonly WebApplicationFactory<SapSolManConnector.Program> _factory;
 
         public ServiceFixture()
@@ -45,8 +45,19 @@ namespace SolManConnector.Tests
 
         public string Root { get; }
         public string SolManUrl { get; }
-        public string PlatformUrl { get; }
+        public string PlatformUrl { get; private set; }
         public HttpClient Service { get; }
+
+        /// <summary>
+        /// Starts a fresh platform stand-in in place of the current one, for a test whose checks
+        /// must not see what earlier tests left on the platform.
+        /// </summary>
+        public void UseNewPlatform()
+        {
+            _platform.Kill(true);
+            _platform.Dispose();
+            PlatformUrl = StartStandIn("SymbioStandIn", out _platform);
+        }
 
         /// <summary>A client of the platform stand-in that carries its token.</summary>
         public HttpClient Platform()

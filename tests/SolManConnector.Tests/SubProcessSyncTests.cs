@@ -32,6 +32,7 @@ namespace SolManConnector.Tests
         public SubProcessSyncTests(ServiceFixture fixture)
         {
             _fixture = fixture;
+            _fixture.UseNewPlatform();
         }
 
         [Fact]
@@ -45,8 +46,8 @@ namespace SolManConnector.Tests
             Assert.Contains("Synchronize the sub process", await _fixture.Service.GetStringAsync(page));
             Assert.Equal(HttpStatusCode.Accepted, (await _fixture.Service.PostAsync(page, null)).StatusCode);
             Assert.Contains("currently being synchronized", await _fixture.Service.GetStringAsync(page));
-            await ServiceFixture.WaitForAsync(async () => (await _fixture.Service.GetStringAsync(page)).Contains("finished with success., "));
-            Assert.Matches(@"finished with success\., \w+day, \d\d \w+ \d{4} ", await _fixture.Service.GetStringAsync(page));
+            await ServiceFixture.WaitForAsync(async () => (await _fixture.Service.GetStringAsync(page)).Contains("finished with success, "));
+            Assert.Matches(@"finished with success, \w+day, \d\d \w+ \d{4} ", await _fixture.Service.GetStringAsync(page));
 
             var branch = await BranchAsync();
             Assert.Equal(("SCN", "Folder"), (branch.Nodes[Id(folder)], branch.Names[Id(folder)]));
