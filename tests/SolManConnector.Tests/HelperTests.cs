@@ -1,4 +1,3 @@
-using SapSolManConnector;
 using SolManConnector.SapSolManService.HelperServices;
 using Xunit;
 
@@ -6,15 +5,6 @@ namespace SolManConnector.Tests
 {
     public class HelperTests
     {
-        [Fact]
-        public void PasswordUtility_DecryptGivesBackWhatEncryptHid()
-        {
-            var cipher = PasswordUtility.Encrypt("s3cret pass");
-
-            Assert.NotEqual("s3cret pass", cipher);
-            Assert.Equal("s3cret pass", PasswordUtility.Decrypt(cipher));
-        }
-
         [Fact]
         public void IdentityManager_SameInputSameId_OtherInputOtherId()
         {

@@ -30,7 +30,6 @@ namespace SolManConnector.Tests
         public LibrarySyncTests(ServiceFixture fixture)
         {
             _fixture = fixture;
-            _fixture.UseNewPlatform();
         }
 
         [Fact]

@@ -23,7 +23,6 @@ namespace SolManConnector.Tests
         public ScopeSyncTests(ServiceFixture fixture)
         {
             _fixture = fixture;
-            _fixture.UseNewPlatform();
         }
 
         [Fact]

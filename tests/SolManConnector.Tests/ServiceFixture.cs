@@ -48,11 +48,8 @@ namespace SolManConnector.Tests
         public string PlatformUrl { get; private set; }
         public HttpClient Service { get; }
 
-        /// <summary>
-        /// Starts a fresh platform stand-in in place of the current one, for a test whose checks
-        /// must not see what earlier tests left on the platform.
-        /// </summary>
-        public void UseNewPlatform()
+        /// <summary>Starts a fresh platform stand-in in place of the current one.</summary>
+        private void UseNewPlatform()
         {
             _platform.Kill(true);
             _platform.Dispose();
@@ -104,9 +101,13 @@ namespace SolManConnector.Tests
             PostEventAsync(Event("tokenCreated", tenant,
                 $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"authorizationToken\":{{\"type\":\"tokenProxy\",\"attributes\":{{\"id\":{{\"127\":\"{PlatformToken}\"}}}}}}}}"));
 
-        /// <summary>A tenant linked to the SolMan stand-in and given the platform stand-in's token.</summary>
+        /// <summary>
+        /// A tenant linked to the SolMan stand-in and given the token of a fresh platform stand-in,
+        /// so the test sees nothing that earlier tests left on the platform.
+        /// </summary>
         public async Task<Guid> LinkedTenantAsync()
         {
+            UseNewPlatform();
             var tenant = Guid.NewGuid();
             (await LinkAsync(tenant)).EnsureSuccessStatusCode();
             (await TokenCreatedAsync(tenant)).EnsureSuccessStatusCode();

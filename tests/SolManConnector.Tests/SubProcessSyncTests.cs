@@ -32,7 +32,6 @@ namespace SolManConnector.Tests
         public SubProcessSyncTests(ServiceFixture fixture)
         {
             _fixture = fixture;
-            _fixture.UseNewPlatform();
         }
 
         [Fact]
@@ -45,6 +44,7 @@ namespace SolManConnector.Tests
             Assert.Contains("You can only choose the sub process element", await _fixture.Service.GetStringAsync($"/tenant/{tenant}/subProcess/{main}"));
             Assert.Contains("Synchronize the sub process", await _fixture.Service.GetStringAsync(page));
             Assert.Equal(HttpStatusCode.Accepted, (await _fixture.Service.PostAsync(page, null)).StatusCode);
+            Assert.False((await _fixture.Service.PostAsync(page, null)).IsSuccessStatusCode);
             Assert.Contains("currently being synchronized", await _fixture.Service.GetStringAsync(page));
             await ServiceFixture.WaitForAsync(async () => (await _fixture.Service.GetStringAsync(page)).Contains("finished with success, "));
             Assert.Matches(@"finished with success, \w+day, \d\d \w+ \d{4} ", await _fixture.Service.GetStringAsync(page));

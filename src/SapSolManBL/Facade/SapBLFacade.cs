@@ -225,7 +225,8 @@ namespace SolManConnector.SapSolManBL.Facade
                     throw new InvalidOperationException("The element has no valid process structure (process and scenario above it).");
 
                 var jsonStructure = _importBL.CreateElementJsonStructureWithRootPathForProcesses(elementWithRootPath, systemData);
-                _consolidateBL.ConsolidateProcessElements(systemData, jsonStructure);
+                if (!_consolidateBL.ConsolidateProcessElements(systemData, jsonStructure))
+                    throw new InvalidOperationException("The related elements of the process could not be consolidated.");
                 _solManServiceWrapper.UpdateSolManStructure(systemData, jsonStructure, null, null, _configStore);
             }
             catch (Exception e)

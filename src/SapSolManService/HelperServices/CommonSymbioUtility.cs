@@ -558,7 +558,7 @@ namespace SolManConnector.SapSolManService.HelperServices
             return stereotype;
         }
 
-        private static string GetSolManDocumentId(SectionNode solManDocument)
+        public static string GetSolManDocumentId(SectionNode solManDocument)
         {
             string documentId = solManDocument.GetAttributeValue("KWOBJID");
             if (string.IsNullOrEmpty(documentId))

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
-using SolManConnector.SapSolManService.Model.SymbioExportStructure.Document;
 
 namespace SolManConnector.SapSolManService.SapSerialization
 {

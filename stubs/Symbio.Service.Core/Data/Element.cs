@@ -94,18 +94,6 @@ namespace Symbio.Service.Core.Data
             }
             values[lcid] = value;
         }
-
-        /// <summary>
-        /// Keeps only the attributes "name" and "state1", so the element can be sent in a tree
-        /// write without its other values.
-        /// </summary>
-        public void RemoveUnnecessaryAttributes()
-        {
-            foreach (var name in new List<string>(Attributes.Keys))
-            {
-                if (name != "name" && name != "state1") Attributes.Remove(name);
-            }
-        }
     }
 
     /// <summary>

@@ -16,8 +16,6 @@ namespace Symbio.Service.Core.Events
         public const string ExternalSystemUpdated = "externalSystemUpdated";
         public const string TokenCreated = "tokenCreated";
 
-        public string Id { get; set; }
-
         /// <summary>
         /// The event's type: one of the constants above, or for an element event its name such as
         /// "eventManual".

@@ -57,7 +57,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                         continue;
 
                     var documentId = document.GetAttributeValue<string>(SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID);
-                    var documentNode = documentNodes.FirstOrDefault(x => GetSolManDocumentId(x) == documentId);
+                    var documentNode = documentNodes.FirstOrDefault(x => CommonSymbioUtility.GetSolManDocumentId(x) == documentId);
                     if (documentNode != null)
                         _complexCustomAttributeService.SolManToSymbioHandleLibraryElement(baseElement, document, documentNode);
                 }
@@ -86,7 +86,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 if (documentNode == null)
                     return (null, false);
 
-                var documentId = GetSolManDocumentId(documentNode);
+                var documentId = CommonSymbioUtility.GetSolManDocumentId(documentNode);
                 if (TryGetSolManElementFromSymbio(documentId, SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, SymbioFacetNames.KNOWLEDGE, out var document, systemData))
                 {
                     if (!CompareElementData(document, documentNode, systemData, out var updatedElement) && CreateNewVersionAndUpdateElement(updatedElement, SymbioFacetNames.KNOWLEDGE, systemData))

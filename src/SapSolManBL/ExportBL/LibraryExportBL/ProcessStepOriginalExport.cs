@@ -17,7 +17,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
     /// <summary>
     /// Process step originals (PROCSTEP nodes of the process step library) as best practice tasks
     /// of the "bestPracticeTasks" facet, identified by their "id" attribute. The library folders
-    /// become best practice task categories directly under the facet's root, with the folder id in
+    /// become best practice task categories, nested as the folders are, with the folder id in
     /// "id" and the id of the folder's process steps group in "customGroupid", as the import to
     /// SolMan reads them back.
     /// </summary>
@@ -156,7 +156,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             var documents = new List<Element>();
             foreach (var documentNode in GetGroupChildNodes(processStepNode.SectionNodeId, jsonStructure, SolManObjectTypes.DOCUGRP, SolManObjectTypes.TESTGRP))
             {
-                if (TryGetSolManElementFromSymbio(GetSolManDocumentId(documentNode), SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, SymbioFacetNames.KNOWLEDGE, out var document, systemData))
+                if (TryGetSolManElementFromSymbio(CommonSymbioUtility.GetSolManDocumentId(documentNode), SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, SymbioFacetNames.KNOWLEDGE, out var document, systemData))
                     documents.Add(PrepareElementForRelated(document));
             }
             if (documents.Count > 0)

@@ -653,16 +653,6 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
         }
 
         /// <summary>
-        /// The SolMan id of a document node as documents carry it in "customSolmandocumentid": its
-        /// KWOBJID, or the node's own id when it has none (best practice documents).
-        /// </summary>
-        protected string GetSolManDocumentId(SectionNode documentNode)
-        {
-            var documentId = documentNode.GetAttributeValue("KWOBJID");
-            return string.IsNullOrEmpty(documentId) ? documentNode.SectionNodeId : documentId;
-        }
-
-        /// <summary>
         /// Parses (HTML) documents from SolMan for Symbio storage.
         /// </summary>
         /// <param name="htmlDescription">HTML description received from SolMan</param>

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace SolManConnector.SapSolManService.Model.SymbioExportStructure.Graphic
 {
