@@ -44,6 +44,9 @@ namespace SolManConnector.Tests
             var step = (await ElementsAsync("bestPracticeTasks", "PS1")).Single(x => (string)x["state"] == "released");
             Assert.Equal("EXEC1", (string)step["related"]["transactions"].Single()["attributes"]["id"]["127"]);
             Assert.Equal("LCG1", (string)step["related"]["systems"].Single()["attributes"]["id"]["127"]);
+            var document = (JArray)(await _fixture.PlatformGetAsync("/api/facets/knowledge/Detail/elements?filter=" + Uri.EscapeDataString("customSolmandocumentid -eq 'DOC1'")))["elements"];
+            Assert.Equal("released", (string)document.Single()["state"]);
+            Assert.Equal((string)document.Single()["id"], (string)step["related"]["nonLocalGuidelines"].Single()["id"]);
         }
 
         [Fact]

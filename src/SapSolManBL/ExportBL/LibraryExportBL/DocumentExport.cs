@@ -94,14 +94,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                     return (document, true);
                 }
 
-                document = CommonSymbioUtility.CreateDocumentElement(documentNode, systemData, _solManServiceWrapper, _symbioService, _configStore, _zfSpecificLogic);
-                if (document == null)
-                    return (null, false);
-
-                var createdCollection = _symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element>() { document } }, systemData.SymbioApiUrl, systemData.SymbioToken, SymbioFacetNames.KNOWLEDGE, SymbioFacetViewNames.DETAIL, systemData.MandatoryLanguages, "GetOrCreate").Result;
-                document = GetElementFromElementCollection(SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, documentId, createdCollection);
-                if (document != null)
-                    CommonSymbioUtility.AddDocumentToCategory(SymbioDocumentDefaultNames.SAPDOCUMENTS, document, systemData, _configStore, _symbioService);
+                document = CreateDocument(documentNode, systemData, _zfSpecificLogic);
 
                 Log.Verbose("{methodName}: Finished getting or creating document. ElementID={id}.", "GetOrCreate", elementId);
                 return (document, false);

@@ -9,6 +9,7 @@ using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
+using SolManConnector.ZFSpecificLogic;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
 
@@ -23,8 +24,12 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
     /// </summary>
     public class ProcessStepOriginalExport : SolManExportBl
     {
-        public ProcessStepOriginalExport(ISapSolManServiceWrapper solManServiceWrapper, ISymbioRestBL symbioService, IConfigStore configStore, ComplexCustomAttributeService complexCustomAttributeService) : base(solManServiceWrapper, symbioService, configStore, complexCustomAttributeService)
+        private readonly IZFSpecificLogic _zfSpecificLogic;
+
+        public ProcessStepOriginalExport(ISapSolManServiceWrapper solManServiceWrapper, ISymbioRestBL symbioService, IConfigStore configStore, ComplexCustomAttributeService complexCustomAttributeService,
+            IZFSpecificLogic zfSpecificLogic) : base(solManServiceWrapper, symbioService, configStore, complexCustomAttributeService)
         {
+            _zfSpecificLogic = zfSpecificLogic;
         }
 
         /// <summary>
@@ -141,8 +146,9 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
         }
 
         /// <summary>
-        /// Links the existing logical component group, executables and documents of the node to a
-        /// new process step original, under the keys the facade uses for them.
+        /// Links the existing logical component group and executables and the documents of the node
+        /// to a new process step original, under the keys the facade uses for them; a document the
+        /// platform does not hold yet is created and released.
         /// </summary>
         private void AttachExistingRelatedElements(Element processStepOriginal, SectionNode processStepNode, ElementCollection itFacetElements, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
@@ -156,7 +162,10 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             var documents = new List<Element>();
             foreach (var documentNode in GetGroupChildNodes(processStepNode.SectionNodeId, jsonStructure, SolManObjectTypes.DOCUGRP, SolManObjectTypes.TESTGRP))
             {
-                if (TryGetSolManElementFromSymbio(CommonSymbioUtility.GetSolManDocumentId(documentNode), SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, SymbioFacetNames.KNOWLEDGE, out var document, systemData))
+                if (!TryGetSolManElementFromSymbio(CommonSymbioUtility.GetSolManDocumentId(documentNode), SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, SymbioFacetNames.KNOWLEDGE, out var document, systemData)
+                    && (document = CreateDocument(documentNode, systemData, _zfSpecificLogic)) != null)
+                    ReleaseElement(document, systemData);
+                if (document != null)
                     documents.Add(PrepareElementForRelated(document));
             }
             if (documents.Count > 0)

@@ -2,11 +2,13 @@ using HtmlAgilityPack;
 using Refit;
 using Serilog;
 using SolManConnector.SapSolManService.HelperServices;
+using SolManConnector.SapSolManService.Constants;
 using SolManConnector.SapSolManService.Model;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
+using SolManConnector.ZFSpecificLogic;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
 using System;
@@ -679,6 +681,23 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
         protected Element PrepareElementForRelated(Element relatedElement)
         {
             return new Element { Id = relatedElement.Id, Type = relatedElement.Type, VersionId = relatedElement.VersionId, CreationId = relatedElement.CreationId };
+        }
+
+        /// <summary>
+        /// Creates the platform document of a SolMan document node and files it under "SAP
+        /// Documents"; null when it could not be made.
+        /// </summary>
+        protected Element CreateDocument(SectionNode documentNode, ExternalSystemDataSolMan systemData, IZFSpecificLogic zfSpecificLogic)
+        {
+            var document = CommonSymbioUtility.CreateDocumentElement(documentNode, systemData, _solManServiceWrapper, _symbioService, _configStore, zfSpecificLogic);
+            if (document == null)
+                return null;
+
+            var createdCollection = _symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element>() { document } }, systemData.SymbioApiUrl, systemData.SymbioToken, SymbioFacetNames.KNOWLEDGE, SymbioFacetViewNames.DETAIL, systemData.MandatoryLanguages, nameof(CreateDocument)).Result;
+            document = GetElementFromElementCollection(SymbioAttributeTypes.CUSTOM_DOC_SOLMANDOCID, CommonSymbioUtility.GetSolManDocumentId(documentNode), createdCollection);
+            if (document != null)
+                CommonSymbioUtility.AddDocumentToCategory(SymbioDocumentDefaultNames.SAPDOCUMENTS, document, systemData, _configStore, _symbioService);
+            return document;
         }
 
         protected void ReleaseElements(List<Element> elements, ExternalSystemDataSolMan systemData)
