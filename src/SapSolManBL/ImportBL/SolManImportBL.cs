@@ -580,8 +580,8 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 for (int i = 0; i < bpRootPath.Elements.Count - 1; i++)
                 {
 
-                    var element = _symbioService.GetElement(bpRootPath.Elements[i].Id.ToString(), systemData.SymbioApiUrl, systemData.SymbioToken, "bestPracticeTasks",
-                        "Detail");
+                    var element = _symbioService.GetElement(bpRootPath.Elements[i].Id.ToString(), "bestPracticeTasks", "Detail",
+                        systemData.SymbioApiUrl, systemData.SymbioToken);
 
                     var elementId = element.GetAttributeValue<string>("id", CultureInfo.InvariantCulture.LCID);
 
