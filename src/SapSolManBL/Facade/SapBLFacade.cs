@@ -83,8 +83,7 @@ namespace SolManConnector.SapSolManBL.Facade
 
         public Dictionary<string, string> GetSolManScopes(string tenantId)
         {
-            var scopes = _solManServiceWrapper.GetSolManScopes(GetSystemData(tenantId, false), _configStore);
-            return scopes?.Results?.ToDictionary(x => x.ScopeId, x => x.ScopeName) ?? new Dictionary<string, string>();
+            return GetSolManScopes(GetSystemData(tenantId, false));
         }
 
         public SolManSyncStateInfo GetSyncStatus(string key)
@@ -300,7 +299,7 @@ namespace SolManConnector.SapSolManBL.Facade
             try
             {
                 var systemData = GetSystemData(tenantId);
-                if (GetSolManScopes(tenantId).TryGetValue(scopeId, out var name) && !string.IsNullOrWhiteSpace(name))
+                if (GetSolManScopes(systemData).TryGetValue(scopeId, out var name) && !string.IsNullOrWhiteSpace(name))
                 {
                     scopeName = name;
                     _indexer.SolManSyncStateInfo[statusKey].ScopeName = scopeName;
@@ -369,6 +368,12 @@ namespace SolManConnector.SapSolManBL.Facade
                 SolManSolutionId = externalSystem.GetAttributeValue<string>("customSolmanSolution"),
                 SolManHttpHeaders = externalSystem.GetAttributeValue<string>("customSolmanHttpHeaders")
             };
+        }
+
+        private Dictionary<string, string> GetSolManScopes(ExternalSystemDataSolMan systemData)
+        {
+            var scopes = _solManServiceWrapper.GetSolManScopes(systemData, _configStore);
+            return scopes?.Results?.ToDictionary(x => x.ScopeId, x => x.ScopeName) ?? new Dictionary<string, string>();
         }
 
         private void FillLanguages(ExternalSystemDataSolMan systemData)
