@@ -20,12 +20,11 @@ namespace SolManConnector
             // Only types that implement T as an interface are picked up; a class that merely
             // derives from a base class T is never registered. Each match becomes its own
             // descriptor for T, so resolving IEnumerable<T> yields all of them, while a single T
-            // resolves to the last one added.
+            // resolves to the last one added. Abstract types and interfaces extending T can't be
+            // created, so they are left out.
             var typesFromAssemblies = assemblies.SelectMany(a =>
-                a.DefinedTypes.Where(x => x.GetInterfaces().Contains(typeof(T))));
+                a.DefinedTypes.Where(x => !x.IsAbstract && x.GetInterfaces().Contains(typeof(T))));
 
-            // Abstract types and interfaces extending T also appear in DefinedTypes and are
-            // registered here too.
             foreach (var type in typesFromAssemblies)
                 services.Add(new ServiceDescriptor(typeof(T), type.AsType(), lifetime));
         }
