@@ -1,11 +1,21 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
 using SapSolManConnector;
+using SapSolManConnector.EventHandlers;
+using Symbio.Service.Core.ConfigStore;
+using Symbio.Service.Core.ConfigStore.SqlServer;
+using Symbio.Service.Core.Connector;
+using Symbio.Service.Core.Events;
+using Symbio.Service.Core.Serialization;
 using Xunit;
 
 namespace SolManConnector.Tests
@@ -62,6 +72,25 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public void LinkUpdateAndToken_WhenTheConfigStoreRefusesWrites_AnswerError()
+        {
+            var tenant = Guid.NewGuid();
+            var file = Path.Combine(Path.GetTempPath(), $"solman-connector-{tenant:N}.db");
+            var headers = new Dictionary<string, StringValues>();
+            var linked = (ExternalSystemEvent)EventDeserializer.FromJson(_fixture.LinkedEvent(tenant));
+            var updated = (ExternalSystemUpdatedEvent)EventDeserializer.FromJson(_fixture.Event("externalSystemUpdated", tenant, _fixture.ExternalSystem("BR_PROD")));
+            var token = (TokenCreatedEvent)EventDeserializer.FromJson(_fixture.TokenCreatedEvent(tenant));
+            Assert.Equal(OperationResult.OperationResultType.Success, new LinkedEventHandler(Store("Data Source=" + file)).HandleEvent(linked, headers).Type);
+
+            var readOnly = Store($"Data Source={file};Mode=ReadOnly");
+
+            Assert.Equal(OperationResult.OperationResultType.Error, new LinkedEventHandler(readOnly).HandleEvent(linked, headers).Type);
+            Assert.Equal(OperationResult.OperationResultType.Error, new UpdatedEventHandler(readOnly).HandleEvent(updated, headers).Type);
+            Assert.Equal(OperationResult.OperationResultType.Error,
+                ActivatorUtilities.CreateInstance<TokenCreatedEventHandler>(_fixture.Services, readOnly).HandleEvent(token, headers).Type);
+        }
+
+        [Fact]
         public async Task SolutionsAndBranches_AnswerSolManSelectionValues()
         {
             var body = _fixture.Event("eventManual", Guid.NewGuid(), $"{{\"elements\":[{_fixture.ExternalSystem()}]}}");
@@ -79,6 +108,9 @@ namespace SolManConnector.Tests
         {
             Assert.Equal("[\"value1\",\"value2\"]", await _fixture.Service.GetStringAsync("/api/values"));
         }
+
+        private static IConfigStore Store(string connection) =>
+            new ConfigStoreOptions().UseSqlServerStorage(connection, "ConfigStore").StorageFactory();
 
         private async Task<string> Post(string path, string json)
         {

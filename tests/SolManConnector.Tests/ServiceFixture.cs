@@ -94,12 +94,16 @@ namespace SolManConnector.Tests
         public string Event(string type, Guid tenant, string data) =>
             $"{{\"type\":\"{type}\",\"source\":\"{PlatformUrl}\",\"sourceId\":\"{tenant}\",\"id\":\"{Guid.NewGuid()}\",\"data\":{data}}}";
 
-        public Task<HttpResponseMessage> LinkAsync(Guid tenant, string branch = "BR_DEV") =>
-            PostEventAsync(Event("externalSystemLinked", tenant, $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"externalSystem\":{ExternalSystem(branch)}}}"));
+        public string LinkedEvent(Guid tenant, string branch = "BR_DEV") =>
+            Event("externalSystemLinked", tenant, $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"externalSystem\":{ExternalSystem(branch)}}}");
 
-        public Task<HttpResponseMessage> TokenCreatedAsync(Guid tenant) =>
-            PostEventAsync(Event("tokenCreated", tenant,
-                $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"authorizationToken\":{{\"type\":\"tokenProxy\",\"attributes\":{{\"id\":{{\"127\":\"{PlatformToken}\"}}}}}}}}"));
+        public string TokenCreatedEvent(Guid tenant) =>
+            Event("tokenCreated", tenant,
+                $"{{\"storage\":{{\"id\":\"{tenant}\"}},\"authorizationToken\":{{\"type\":\"tokenProxy\",\"attributes\":{{\"id\":{{\"127\":\"{PlatformToken}\"}}}}}}}}");
+
+        public Task<HttpResponseMessage> LinkAsync(Guid tenant, string branch = "BR_DEV") => PostEventAsync(LinkedEvent(tenant, branch));
+
+        public Task<HttpResponseMessage> TokenCreatedAsync(Guid tenant) => PostEventAsync(TokenCreatedEvent(tenant));
 
         /// <summary>
         /// A tenant linked to the SolMan stand-in and given the token of a fresh platform stand-in,
@@ -114,7 +118,9 @@ namespace SolManConnector.Tests
             return tenant;
         }
 
-        public IConfigStore ConfigStore => _factory.Services.GetRequiredService<IConfigStore>();
+        public IServiceProvider Services => _factory.Services;
+
+        public IConfigStore ConfigStore => Services.GetRequiredService<IConfigStore>();
 
         /// <summary>Reads a JSON answer of the platform stand-in.</summary>
         public async Task<JObject> PlatformGetAsync(string path)

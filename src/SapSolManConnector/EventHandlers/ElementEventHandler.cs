@@ -169,7 +169,7 @@ namespace SapSolManConnector.EventHandlers
             }
             catch (Exception e)
             {
-                Serilog.Log.Verbose("UpdateGlobalElements: Update of the global elements failed. Error message: " + e.Message + ".");
+                Serilog.Log.Error("UpdateGlobalElements: Update of the global elements failed. Error message: " + e.Message + ".");
                 return new OperationResult() { Type = OperationResult.OperationResultType.Error };
             }
         }

@@ -67,25 +67,23 @@ namespace SapSolManConnector.EventHandlers
                     throw new ArgumentException("Mandatory fields are not maintained. Check your External System settings.");
                 }
 
-                // The store calls are not awaited, so the handler reports success before the
-                // writes complete, and a failing write does not reach the catch.
-                _configStore.AddOrUpdateAsync("solutionId_" + tenantId, solmanSolutionId);
-                _configStore.AddOrUpdateAsync("branchId_" + tenantId, solmanBranchId);
-                _configStore.AddOrUpdateAsync("userName_" + tenantId, solmanUser);
+                // Each store call is waited for, so a failing write reaches the catch.
+                _configStore.AddOrUpdateAsync("solutionId_" + tenantId, solmanSolutionId).Wait();
+                _configStore.AddOrUpdateAsync("branchId_" + tenantId, solmanBranchId).Wait();
+                _configStore.AddOrUpdateAsync("userName_" + tenantId, solmanUser).Wait();
                 // The password is kept only in encrypted form; readers must decrypt it with the
                 // same utility.
-                _configStore.AddOrUpdateAsync("password_" + tenantId, PasswordUtility.Encrypt(solmanPassword));
-                // A trailing slash is always appended, so a url that already ends in "/" is stored
-                // with two.
-                _configStore.AddOrUpdateAsync("solmanUrl_" + tenantId, solmanUrl + "/");
-                _configStore.AddOrUpdateAsync("serviceUrl_" + tenantId, solmanServiceUrl);
-                _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmancanSyncProcessReferences.ToString());
-                _configStore.AddOrUpdateAsync("legacyProcessSync_" + tenantId, solmanLegacySync.ToString());
-                _configStore.AddOrUpdateAsync("solmanHttpHeaders_" + tenantId, solmanHttpHeaders);
-                _configStore.AddOrUpdateAsync("externalSystemId_" + tenantId, byConfigExternalSystemId);
-                _configStore.AddOrUpdateAsync("generateDocLinks_" + tenantId, solmanGenerateDocLinks.ToString());
-                _configStore.AddOrUpdateAsync("symbioLinkDocType_" + tenantId, solmanLinkDocType);
-                _configStore.AddOrUpdateAsync("solmanLanguage_" + tenantId, solmanLanguage);
+                _configStore.AddOrUpdateAsync("password_" + tenantId, PasswordUtility.Encrypt(solmanPassword)).Wait();
+                // The url is stored with exactly one trailing slash.
+                _configStore.AddOrUpdateAsync("solmanUrl_" + tenantId, solmanUrl.TrimEnd('/') + "/").Wait();
+                _configStore.AddOrUpdateAsync("serviceUrl_" + tenantId, solmanServiceUrl).Wait();
+                _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmancanSyncProcessReferences.ToString()).Wait();
+                _configStore.AddOrUpdateAsync("legacyProcessSync_" + tenantId, solmanLegacySync.ToString()).Wait();
+                _configStore.AddOrUpdateAsync("solmanHttpHeaders_" + tenantId, solmanHttpHeaders).Wait();
+                _configStore.AddOrUpdateAsync("externalSystemId_" + tenantId, byConfigExternalSystemId).Wait();
+                _configStore.AddOrUpdateAsync("generateDocLinks_" + tenantId, solmanGenerateDocLinks.ToString()).Wait();
+                _configStore.AddOrUpdateAsync("symbioLinkDocType_" + tenantId, solmanLinkDocType).Wait();
+                _configStore.AddOrUpdateAsync("solmanLanguage_" + tenantId, solmanLanguage).Wait();
 
                 Log.Information("{method}: Linking event FINISHED.", "HandleEvent");
             }

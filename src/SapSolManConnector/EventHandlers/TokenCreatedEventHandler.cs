@@ -57,7 +57,7 @@ namespace SapSolManConnector.EventHandlers
                 systemData.SymbioTenantId = tenantId;
                 LogContext.PushProperty("TenantId", tenantId);
 
-                _configStore.AddOrUpdateAsync("token_" + tenantId, tokenId.ToString());
+                _configStore.AddOrUpdateAsync("token_" + tenantId, tokenId.ToString()).Wait();
 
                 // These reads assume the link event has already stored the settings; a missing
                 // solution or branch id makes Replace throw and the event ends as an Error result.
@@ -74,7 +74,7 @@ namespace SapSolManConnector.EventHandlers
                 systemData.ServiceUrl = _configStore.GetAsync("serviceUrl_" + tenantId).Result;
                 systemData.SymbioApiUrl = tokenCreatedEvent.Source;
 
-                _configStore.AddOrUpdateAsync("symbioUrl_" + tenantId, tokenCreatedEvent.Source);
+                _configStore.AddOrUpdateAsync("symbioUrl_" + tenantId, tokenCreatedEvent.Source).Wait();
 
                 // The root structure ids must be saved before the default elements and stereotypes
                 // are inserted, which run against this structure.
@@ -113,14 +113,14 @@ namespace SapSolManConnector.EventHandlers
             if (string.IsNullOrEmpty(defaultProcessStepOriginal))
             {
                 var defaultSapElementId = IdentityManager.GetSolManIds(Convert.ToString("91cd2622-5081-4795-88f5-a64e2a1cf496"), "GUID", 22);
-                _configStore.AddOrUpdateAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + systemData.SymbioTenantId, defaultSapElementId);
+                _configStore.AddOrUpdateAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + systemData.SymbioTenantId, defaultSapElementId).Wait();
             }
 
             // Create a dummy NON-SAP DEFAULT link transformation.
             if (string.IsNullOrEmpty(defaultNonSapStepOriginal))
             {
                 var defaultNonSapElementId = IdentityManager.GetSolManIds(Convert.ToString("a0391dc4-b88b-4f19-8bd7-9d4cbf157a35"), "GUID", 22);
-                _configStore.AddOrUpdateAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + systemData.SymbioTenantId, defaultNonSapElementId);
+                _configStore.AddOrUpdateAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + systemData.SymbioTenantId, defaultNonSapElementId).Wait();
             }
         }
 
@@ -162,8 +162,9 @@ namespace SapSolManConnector.EventHandlers
             }
 
             // Reached only when no round inserted both stereotypes and logical component groups;
-            // the event itself still reports success.
+            // the event then reports the error.
             Log.Error("{method}: There was an error inserting stereotypes from SolMan to Symbio.", "ExecuteActionsOnTokenCreated");
+            throw new InvalidOperationException("There was an error inserting stereotypes from SolMan to Symbio.");
         }
     }
 }

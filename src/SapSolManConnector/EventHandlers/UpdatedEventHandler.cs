@@ -44,7 +44,7 @@ namespace SapSolManConnector.EventHandlers
                 {
                     // Stripping the prefix recovers the tenant id from the key.
                     tenantId = item.Replace("externalSystemId_", "");
-                    LogContext.PushProperty("TenantId", tenantId);
+                    using var tenantProperty = LogContext.PushProperty("TenantId", tenantId);
 
                     // Update configs...
                     var solmanSolutionId = updatedEvent.Data.GetAttributeValue<string>("customSolmanSolution");
@@ -66,14 +66,14 @@ namespace SapSolManConnector.EventHandlers
 
                     // Service url, external system id, doc link, document type and language are
                     // not updated here; only a new link changes them.
-                    _configStore.AddOrUpdateAsync("solutionId_" + tenantId, solmanSolutionId);
-                    _configStore.AddOrUpdateAsync("branchId_" + tenantId, solmanBranchId);
-                    _configStore.AddOrUpdateAsync("userName_" + tenantId, solmanUser);
-                    _configStore.AddOrUpdateAsync("password_" + tenantId, PasswordUtility.Encrypt(solmanPassword));
-                    _configStore.AddOrUpdateAsync("solmanUrl_" + tenantId, solmanUrl + "/");
-                    _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmancanSyncProcessReferences.ToString());
-                    _configStore.AddOrUpdateAsync("legacyProcessSync_" + tenantId, solmanLegacySync.ToString());
-                    _configStore.AddOrUpdateAsync("solmanHttpHeaders_" + tenantId, solmanHttpHeaders);
+                    _configStore.AddOrUpdateAsync("solutionId_" + tenantId, solmanSolutionId).Wait();
+                    _configStore.AddOrUpdateAsync("branchId_" + tenantId, solmanBranchId).Wait();
+                    _configStore.AddOrUpdateAsync("userName_" + tenantId, solmanUser).Wait();
+                    _configStore.AddOrUpdateAsync("password_" + tenantId, PasswordUtility.Encrypt(solmanPassword)).Wait();
+                    _configStore.AddOrUpdateAsync("solmanUrl_" + tenantId, solmanUrl.TrimEnd('/') + "/").Wait();
+                    _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmancanSyncProcessReferences.ToString()).Wait();
+                    _configStore.AddOrUpdateAsync("legacyProcessSync_" + tenantId, solmanLegacySync.ToString()).Wait();
+                    _configStore.AddOrUpdateAsync("solmanHttpHeaders_" + tenantId, solmanHttpHeaders).Wait();
                 }
 
                 Log.Information("{method}: Update event FINISHED.", "HandleEvent");
