@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Symbio.Service.Core.ConfigStore;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Threading.Tasks;
 using Serilog.Context;
@@ -12,7 +12,7 @@ namespace SolManConnector.Controllers
 {
     public class LibraryController : Controller
     {
-        private static HashSet<string> _syncResults = new HashSet<string>();
+        private static ConcurrentDictionary<string, byte> _syncResults = new ConcurrentDictionary<string, byte>();
         private readonly IConfigStore _configStore;
         private readonly ISapBLFacade _facade;
 
@@ -33,7 +33,7 @@ namespace SolManConnector.Controllers
             // a scope sync in in progress, we need to inform the user and stop here
             if (scopeSyncInfo?.SyncState == SyncState.InProcess)
             {
-                _syncResults.Add(id);
+                _syncResults.TryAdd(id, 0);
                 ResponseMessage responseM = new ResponseMessage
                 {
                     Message = $"Synchronization of the scope {scopeSyncInfo.ScopeName} is still in progress! ({scopeSyncInfo.SyncTime.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture)})"
@@ -46,7 +46,7 @@ namespace SolManConnector.Controllers
             // a library sync in in progress, we need to inform the user and stop here
             if (librarySyncInfo?.SyncState == SyncState.InProcess)
             {
-                _syncResults.Add(id);
+                _syncResults.TryAdd(id, 0);
                 ResponseMessage responseM = new ResponseMessage
                 {
                     Message = $"Synchronization of the SAP Library elements is still in progress! ({librarySyncInfo.SyncTime.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture)})"
@@ -57,14 +57,12 @@ namespace SolManConnector.Controllers
             }
 
             // the post request finished and an response message is waiting to be presented to the user
-            if (_syncResults.Contains(id))
+            if (_syncResults.TryRemove(id, out _))
             {
                 ResponseMessage postResponseMessage = new ResponseMessage
                 {
                     Message = _facade.GetSyncStatusFromConfigStore($"lastSyncInfoLibrary_{id}")
                 };
-
-                _syncResults.Remove(id);
                 return View("../Response", postResponseMessage);
             }
 

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Symbio.Service.Core.ConfigStore;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
@@ -13,7 +14,7 @@ namespace SolManConnector.Controllers
 {
     public class NonBestPracticeScopeController : Controller
     {
-        private static HashSet<string> _syncResults = new HashSet<string>();
+        private static ConcurrentDictionary<string, byte> _syncResults = new ConcurrentDictionary<string, byte>();
         private readonly IConfigStore _configStore;
         private readonly ISapBLFacade _facade;
 
@@ -36,7 +37,7 @@ namespace SolManConnector.Controllers
                 // a scope sync in in progress, we need to inform the user and stop here
                 if (scopeSyncInfo?.SyncState == SyncState.InProcess)
                 {
-                    _syncResults.Add(tenantId);
+                    _syncResults.TryAdd(tenantId, 0);
 
                     ResponseMessage responseM = new ResponseMessage
                     {
@@ -50,7 +51,7 @@ namespace SolManConnector.Controllers
                 // a library sync in in progress, we need to inform the user and stop here
                 if (librarySyncInfo?.SyncState == SyncState.InProcess)
                 {
-                    _syncResults.Add(tenantId);
+                    _syncResults.TryAdd(tenantId, 0);
 
                     ResponseMessage responseM = new ResponseMessage
                     {
@@ -62,13 +63,12 @@ namespace SolManConnector.Controllers
                 }
 
                 // the post request finished and an response message is waiting to be presented to the user
-                if (_syncResults.Contains(tenantId))
+                if (_syncResults.TryRemove(tenantId, out _))
                 {
                     ResponseMessage postResponseMessage = new ResponseMessage
                     {
                         Message = _facade.GetSyncStatusFromConfigStore($"lastSyncInfoScope_{tenantId}")
                     };
-                    _syncResults.Remove(tenantId);
                     return View("../Response", postResponseMessage);
                 }
 
@@ -87,7 +87,7 @@ namespace SolManConnector.Controllers
             }
             catch (Exception ex)
             {
-                _syncResults?.Add(tenantId);
+                _syncResults?.TryAdd(tenantId, 0);
 
                 ResponseMessage responseM = new ResponseMessage
                 {

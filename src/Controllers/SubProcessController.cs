@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Symbio.Service.Core.ConfigStore;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Text;
@@ -14,7 +14,7 @@ namespace SolManConnector.Controllers
 {
     public class SubProcessController : Controller
     {
-        private static HashSet<string> _syncResults = new HashSet<string>();
+        private static ConcurrentDictionary<string, byte> _syncResults = new ConcurrentDictionary<string, byte>();
         private readonly IConfigStore _configStore;
         private readonly ISapBLFacade _facade;
 
@@ -43,7 +43,7 @@ namespace SolManConnector.Controllers
             bool alreadyInitiatedForSubProcess = _facade.IsSubProcessInProcessOfSynchronization(tenantId, subProcessId);
             if (alreadyInitiatedForSubProcess)
             {
-                _syncResults.Add($"{tenantId}_{subProcessId}");
+                _syncResults.TryAdd($"{tenantId}_{subProcessId}", 0);
 
                 StringBuilder sb = new StringBuilder();
                 sb.Append("This sub process in currently being synchronized to SAP Solution Manager.");
@@ -59,13 +59,12 @@ namespace SolManConnector.Controllers
             }
 
             // the post request finished and an response message is waiting to be presented to the user
-            if (_syncResults.Contains($"{tenantId}_{subProcessId}"))
+            if (_syncResults.TryRemove($"{tenantId}_{subProcessId}", out _))
             {
                 ResponseMessage postResponseMessage = new ResponseMessage
                 {
                     Message = _facade.GetSyncStatusFromConfigStore($"lastSyncInfoSubProcess_{subProcessId}")
                 };
-                _syncResults.Remove($"{tenantId}_{subProcessId}");
                 return View("../Response", postResponseMessage);
             }
 
@@ -92,6 +91,7 @@ namespace SolManConnector.Controllers
                 {
                     _configStore.AddOrUpdateAsync($"lastSyncInfoLibrary_{tenantId}", "Synchronization of library elements failed. Unable to update the Symbio stereotypes.");
                     _configStore.AddOrUpdateAsync($"lastSyncLibrary_{tenantId}", System.DateTime.UtcNow.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) ?? "");
+                    _configStore.AddOrUpdateAsync($"lastSyncInfoSubProcess_{subProcessId}", $"Synchronization of the sub process to SAP Solution Manager failed. Unable to update the Symbio stereotypes, {System.DateTime.UtcNow.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture)}");
                     _facade.DequeueSubProcessSynchronization(tenantId, subProcessId);
                     return;
                 }

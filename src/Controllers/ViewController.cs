@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -26,9 +26,10 @@ namespace SolManConnector.Controllers
 
         /// <summary>
         /// Static so it outlives each controller instance; it holds tenant ids whose page showed a
-        /// running sync, so the next GET after the sync ends shows its result once.
+        /// running sync, so the next GET after the sync ends shows its result once. Concurrent, since
+        /// requests of any tenants reach it from several threads at once.
         /// </summary>
-        private static HashSet<string> _syncResults = new HashSet<string>();
+        private static ConcurrentDictionary<string, byte> _syncResults = new ConcurrentDictionary<string, byte>();
 
         public ViewController(ISapBLFacade facade, IConfigStore configStore)
         {
@@ -51,7 +52,7 @@ namespace SolManConnector.Controllers
             {
                 // Remembers that this tenant saw a sync in progress, so the result page follows
                 // once the sync is no longer in process.
-                _syncResults.Add(id);
+                _syncResults.TryAdd(id, 0);
 
                 var model = new ResponseMessage()
                 {
@@ -67,7 +68,7 @@ namespace SolManConnector.Controllers
 
             if (libSyncState?.SyncState == SyncState.InProcess)
             {
-                _syncResults.Add(id);
+                _syncResults.TryAdd(id, 0);
 
                 var model = new ResponseMessage()
                 {
@@ -78,16 +79,15 @@ namespace SolManConnector.Controllers
                 return this.View(RESPONSE, model);
             }
 
-            // Shows the last sync info once, then removes the id so the next GET shows the scope
-            // selection again.
-            if (_syncResults.Contains(id))
+            // Shows the last sync info once: only the request that removes the id shows it, and the
+            // next GET shows the scope selection again.
+            if (_syncResults.TryRemove(id, out _))
             {
                 var model = new ResponseMessage()
                 {
                     Message = this._facade.GetSyncStatusFromConfigStore(
                         ConfigStorePrefix.LAST_SYNC_INFO_SCOPE + id)
                 };
-                _syncResults.Remove(id);
                 return this.View(RESPONSE, model);
             }
 
@@ -129,7 +129,7 @@ namespace SolManConnector.Controllers
             {
 
                 // Stereotypes must exist before the structure sync; on failure the library info
-                // and time are stored and the scope sync is skipped.
+                // and time and the scope info are stored and the scope sync is skipped.
                 if (!_facade.InsertStereotypesToSymbio(null, id))
                 {
                     this._configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SYNC_INFO_LIBRARY + id,
@@ -137,6 +137,7 @@ namespace SolManConnector.Controllers
                     // The time is written in the same invariant format the GET handler uses for
                     // running syncs.
                     this._configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SYNC_LIBRARY + id, DateTime.UtcNow.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) ?? "");
+                    this._configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SYNC_INFO_SCOPE + id, $"Synchronization of the scope {scope.SelectedScope} failed. Unable to update the Symbio stereotypes, {DateTime.UtcNow.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture)}");
                     return;
                 }
 

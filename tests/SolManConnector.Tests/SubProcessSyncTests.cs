@@ -67,6 +67,24 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task SubProcessAndScopePages_WhenTheStereotypesFail_ShowTheFailure()
+        {
+            // Linked, but without the token the platform's stereotypes can't be read.
+            var tenant = Guid.NewGuid();
+            (await _fixture.LinkAsync(tenant)).EnsureSuccessStatusCode();
+            var sub = Guid.NewGuid();
+
+            Assert.Equal(HttpStatusCode.Accepted, (await _fixture.Service.PostAsync($"/tenant/{tenant}/subProcess/{sub}", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Accepted, (await _fixture.Service.PostAsync($"/scope/{tenant}",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["SelectedScope"] = "SCOPE_SALES" }))).StatusCode);
+
+            await ServiceFixture.WaitForAsync(async () =>
+                (await _fixture.ConfigStore.GetAsync("lastSyncInfoSubProcess_" + sub))?.StartsWith("Synchronization of the sub process to SAP Solution Manager failed. Unable to update the Symbio stereotypes, ") == true, 30);
+            await ServiceFixture.WaitForAsync(async () =>
+                (await _fixture.Service.GetStringAsync($"/scope/{tenant}")).Contains("Synchronization of the scope SCOPE_SALES failed. Unable to update the Symbio stereotypes, "), 30);
+        }
+
+        [Fact]
         public async Task ManualEvent_SymbioToSolManSync_WritesTheSubProcess()
         {
             var tenant = await _fixture.LinkedTenantAsync();
