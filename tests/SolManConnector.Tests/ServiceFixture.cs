@@ -109,11 +109,11 @@ namespace SolManConnector.Tests
         /// A tenant linked to the SolMan stand-in and given the token of a fresh platform stand-in,
         /// so the test sees nothing that earlier tests left on the platform.
         /// </summary>
-        public async Task<Guid> LinkedTenantAsync()
+        public async Task<Guid> LinkedTenantAsync(string branch = "BR_DEV")
         {
             UseNewPlatform();
             var tenant = Guid.NewGuid();
-            (await LinkAsync(tenant)).EnsureSuccessStatusCode();
+            (await LinkAsync(tenant, branch)).EnsureSuccessStatusCode();
             (await TokenCreatedAsync(tenant)).EnsureSuccessStatusCode();
             return tenant;
         }

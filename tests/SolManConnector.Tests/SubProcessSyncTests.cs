@@ -67,6 +67,20 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task SubProcessPage_SyncsASubProcessImportedFromSolManTwice()
+        {
+            // A branch of its own: the first sync adds a document group beside the one SolMan holds.
+            var tenant = await _fixture.LinkedTenantAsync("BR_PROD");
+            Assert.Equal(HttpStatusCode.Accepted, (await _fixture.Service.PostAsync($"/scope/{tenant}",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["SelectedScope"] = "SCOPE_SALES" }))).StatusCode);
+            await ServiceFixture.WaitForAsync(async () => (await _fixture.ConfigStore.GetAsync("lastSyncInfoScope_" + tenant))?.Contains("finished with success") == true);
+            var sub = (await _fixture.PlatformGetAsync("/api/facets/Processes/Detail/elements"))["elements"].Single(x => (string)x["type"] == "subProcess")["id"];
+
+            await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+            await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+        }
+
+        [Fact]
         public async Task SubProcessAndScopePages_WhenTheStereotypesFail_ShowTheFailure()
         {
             // Linked, but without the token the platform's stereotypes can't be read.

@@ -384,8 +384,8 @@ namespace SolManConnector.SapSolManBL.ImportBL
             var processElementNode =
                 jsonStructure.SectionNodes.FirstOrDefault<SectionNode>(x => x.SectionNodeId == solmanProcessId);
 
-            // Maps each existing group's object type to its ID. A second group of the same type
-            // makes Add throw.
+            // Maps each existing group's object type to the ID of its first group of that type; a
+            // process can hold two, e.g. the document group a sync added beside SolMan's own.
             Dictionary<string, string> groupObjectTypes = new Dictionary<string, string>();
             // A process not yet in SolMan has no existing phase groups to carry over.
             if (processElementNode == null)
@@ -404,7 +404,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 if (groupElement == null)
                     continue;
 
-                groupObjectTypes.Add(groupElement.SectionNodeObjectType, groupElement.SectionNodeId);
+                groupObjectTypes.TryAdd(groupElement.SectionNodeObjectType, groupElement.SectionNodeId);
 
                 // The diagram group was already added above under a possibly new ID, so the
                 // existing one is not copied.
