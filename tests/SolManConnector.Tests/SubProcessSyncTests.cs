@@ -8,9 +8,12 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolManConnector.SapSolManBL;
+using SolManConnector.SapSolManBL.ConsolidationBL;
+using SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidationBL;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory;
+using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape;
 using SolManConnector.SapSolManBL.RemovalBL;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
@@ -111,6 +114,25 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public void ASaveThePlatformRefuses_FailsTheTaskShapeAndTheConsolidation()
+        {
+            var task = new GlobalTask(new SymbioRestBL(), new CoronaService(new ICoronaCreator[0]));
+            var shape = new Element<ElementContentProperties> { Id = Guid.NewGuid(), CreationId = Guid.NewGuid(), Type = "task", Properties = new ElementContentProperties { ShapeId = Guid.NewGuid() } };
+            var unknownToken = new ExternalSystemDataSolMan { SymbioApiUrl = _fixture.PlatformUrl, SymbioToken = "unknown-token" };
+            Assert.ThrowsAny<Exception>(() => task.CreateAndAddEntityToDiagram(new JsonStructure(), new Diagram(), shape, new Element { Id = Guid.NewGuid() }, unknownToken));
+
+            // The consolidation saves a sub process without the document SolMan no longer holds.
+            var sub = new Element { Id = Guid.NewGuid(), Type = "subProcess" };
+            sub.SetAttributeValue("customSolmanid", "SP1");
+            sub.Related["guidelines"] = new List<Element> { new Element { Id = Guid.NewGuid() } };
+            var platform = DispatchProxy.Create<ISymbioRestBL, NoPlatform>();
+            ((NoPlatform)(object)platform).Elements = new ElementCollection(new List<Element> { sub });
+            ((NoPlatform)(object)platform).Refuses = true;
+            var consolidation = new SolManConsolidateBL(platform, null, new IRelatedElementConsolidation[] { new RelatedElementConsolidation(platform, null), new ProcessStepOriginalConsolidation(platform, null) });
+            Assert.False(consolidation.ConsolidateProcessElements(new ExternalSystemDataSolMan(), new JsonStructure()));
+        }
+
+        [Fact]
         public void Shapes_BecomeEntitiesOfTheirSolManTypes_NamedByTextKeys()
         {
             var factory = new DiagramElementFactory(DispatchProxy.Create<ISymbioRestBL, NoPlatform>(), new CoronaService(new ICoronaCreator[0]));
@@ -154,11 +176,22 @@ namespace SolManConnector.Tests
         }
 
         /// <summary>
-        /// A platform client that answers nothing: the shapes only write back to it.
+        /// A platform client without a platform: GetElements answers Elements, a save of elements
+        /// succeeds unless Refuses is set, and the rest answers nothing.
         /// </summary>
         public class NoPlatform : DispatchProxy
         {
-            protected override object Invoke(MethodInfo targetMethod, object[] args) => null;
+            public ElementCollection Elements { get; set; }
+            public bool Refuses { get; set; }
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name switch
+            {
+                nameof(ISymbioRestBL.GetElements) => Elements,
+                nameof(ISymbioRestBL.CreateOrUpdateElementAsync) => Refuses && ((ElementCollection)args[0]).Elements.Count > 0
+                    ? Task.FromException<ElementCollection>(new HttpRequestException("The platform refused the save."))
+                    : Task.FromResult(new ElementCollection()),
+                _ => null
+            };
         }
 
         private static string Id(Guid element) => IdentityManager.GetSolManIds(element.ToString(), "ELEMENT");

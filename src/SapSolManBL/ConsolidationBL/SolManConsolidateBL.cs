@@ -175,7 +175,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
             });
 
             this._symbioService.CreateOrUpdateElementAsync(new ElementCollection { Elements = elements.ToList() }, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail",
-                                                            systemData.MandatoryLanguages, "ConsolidateStructure");
+                                                            systemData.MandatoryLanguages, "ConsolidateStructure").Wait();
         }
 
 

@@ -124,7 +124,7 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
                     "Processes",
                     "Detail",
                     systemData.MandatoryLanguages,
-                    $"{nameof(SaveProcessStepReferenceIdToSymbio)}");
+                    $"{nameof(SaveProcessStepReferenceIdToSymbio)}").Wait();
         }
     }
 }
