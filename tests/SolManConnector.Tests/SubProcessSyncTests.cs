@@ -114,6 +114,32 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task SubProcessPage_SavesTheDocumentNodesOfAStep_ADocumentWithTwoLinksStaysUnderItsStepAndLinked()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var (_, _, sub) = await CreateSubProcessAsync();
+            var tasks = await TasksAsync(sub);
+            var (enter, confirm) = (tasks["Enter order"], tasks["Confirm order"]);
+            var manual = Guid.NewGuid();
+            var links = new JObject { ["127"] = new JArray(new JObject { ["title"] = "Manual", ["address"] = "http://docs/manual", ["fullAddress"] = "http://docs/manual" }) };
+            using (var platform = _fixture.Platform())
+            {
+                var document = new JObject { ["id"] = manual, ["type"] = "knowledgeStructureDocument", ["attributes"] = new JObject { ["name"] = new JObject { ["1033"] = "Manual" }, ["viewerLinks"] = links, ["editorLinks"] = links } };
+                var related = new JObject { ["id"] = confirm["id"], ["related"] = new JObject { ["guidelines"] = new JArray(new JObject { ["id"] = manual }) } };
+                (await platform.PostAsync("/api/facets/knowledge/Detail/elements", new StringContent(new JObject { ["elements"] = new JArray(document) }.ToString(), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                (await platform.PostAsync("/api/facets/Processes/Detail/elements", new StringContent(new JObject { ["elements"] = new JArray(related) }.ToString(), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            }
+
+            await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+
+            Assert.True((await BranchAsync()).Under(DocumentNode(confirm, manual), Step(confirm)));
+            var after = await TasksAsync(sub);
+            Assert.Equal(manual.ToString(), (string)after["Confirm order"]["related"]["guidelines"].Single()["id"]);
+            var instruction = Guid.Parse((string)enter["related"]["guidelines"].Single()["id"]);
+            Assert.Contains(DocumentNode(enter, instruction) + ",", (string)after["Enter order"]["attributes"]["customSolmandocumentnodesids"]?["127"] ?? "");
+        }
+
+        [Fact]
         public void ASaveThePlatformRefuses_FailsTheTaskShapeAndTheConsolidation()
         {
             var task = new GlobalTask(new SymbioRestBL(), new CoronaService(new ICoronaCreator[0]));
@@ -195,6 +221,16 @@ namespace SolManConnector.Tests
         }
 
         private static string Id(Guid element) => IdentityManager.GetSolManIds(element.ToString(), "ELEMENT");
+
+        /// <summary>The process step reference of a task of the platform, and a document node under it.</summary>
+        private static string Step(JToken task) => IdentityManager.GetSolManIds((string)task["creationId"], "ELEMENT");
+
+        private static string DocumentNode(JToken task, Guid document) => Step(task).Substring(0, 11) + "_" + document.ToString().Substring(0, 10);
+
+        /// <summary>The tasks of the sub process's diagram on the platform, by name.</summary>
+        private async Task<Dictionary<string, JToken>> TasksAsync(Guid sub) =>
+            (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{sub}/content"))["elements"]
+                .Where(x => (string)x["type"] == "task").ToDictionary(x => (string)x["attributes"]["name"]["1033"]);
 
         /// <summary>
         /// E2E root, folder group, folder, process group, process, its diagram group with the

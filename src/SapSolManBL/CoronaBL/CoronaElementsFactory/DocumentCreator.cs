@@ -74,12 +74,16 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                 if (singleAttributeValues == null || singleAttributeValues.Count == 0)
                 {
                     //create document
-                    CreateDocument(jsonStructure, coronaParent, coronaElement, systemData, ref elementId, null, documentStereotype, documentName, coronaSolManDocumentId, documentDescription, documentSolManType);
+                    var complexCoronaElement = CreateDocument(jsonStructure, coronaParent, coronaElement, systemData, elementId, null, documentStereotype, documentName, coronaSolManDocumentId, documentDescription, documentSolManType);
+                    if (complexCoronaElement != null && complexCoronaElement.Type != "bestPracticeTask")
+                        SaveNewCoxmplexAttribute(complexCoronaElement, systemData, complexCoronaElement.GetAttributeValue<string>("customSolmandocumentnodesids", CultureInfo.InvariantCulture.LCID), "customSolmandocumentnodesids");
                 }
                 else
                 {
-                    // One document is created per link attribute, and each uses only the first
-                    // link of the first value of that attribute.
+                    // Each link attribute adds the document under the same node; only the first
+                    // link of the first value of that attribute is used. A document without a
+                    // SolMan id is created once, for the first link attribute, and the others
+                    // reuse that id.
                     foreach (var attr in singleAttributeValues)
                     {
                         // The cast assumes every viewer, editor or plain link attribute holds a
@@ -87,7 +91,8 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                         var attrValue = (Link[])attr.Value.Values.FirstOrDefault();
                         var linkForCreation = attrValue.FirstOrDefault();
                         //create document
-                        var complexCoronaElement = CreateDocument(jsonStructure, coronaParent, coronaElement, systemData, ref elementId, linkForCreation, documentStereotype, documentName, coronaSolManDocumentId, documentDescription, documentSolManType);
+                        var complexCoronaElement = CreateDocument(jsonStructure, coronaParent, coronaElement, systemData, elementId, linkForCreation, documentStereotype, documentName, coronaSolManDocumentId, documentDescription, documentSolManType);
+                        coronaSolManDocumentId = coronaElement.GetAttributeValue<string>("customSolmandocumentid", CultureInfo.InvariantCulture.LCID) ?? coronaSolManDocumentId;
                         // The updated node-id attribute is written back for every parent type
                         // except bestPracticeTask.
                         if (complexCoronaElement != null && complexCoronaElement?.Type != "bestPracticeTask")
@@ -179,7 +184,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
         /// Returns the process element so its node-id attribute can be saved, or null when no
         /// SolMan document id or type is available.
         /// </summary>
-        private Element CreateDocument(JsonStructure jsonStructure, Element element, Element coronaElement, ExternalSystemDataSolMan systemData, ref string elementId, Link linkForCreation, string documentTypeId, string documentName, string solmanDocumentId, string documentDescription, string documentSolManType)
+        private Element CreateDocument(JsonStructure jsonStructure, Element element, Element coronaElement, ExternalSystemDataSolMan systemData, string elementId, Link linkForCreation, string documentTypeId, string documentName, string solmanDocumentId, string documentDescription, string documentSolManType)
         {
             // .Result blocks on the config store, so this method must not run on a context that
             // cannot block.
@@ -212,8 +217,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
             var newComplexAttributeValue = _complexCustomAttributeService.SymbioToSolManAttachNewValue(element, coronaElement, "customSolmandocumentnodesids", documentSolManType);
 
             var elIdAttr = element.GetAttributeValue<string>("customSolmanid");
-            // A stored SolMan id takes priority; otherwise the id is derived from the element id,
-            // and the ref parameter passes it back to the caller's loop.
+            // A stored SolMan id takes priority; otherwise the id is derived from the element id.
             if (string.IsNullOrWhiteSpace(elIdAttr))
                 elementId = IdentityManager.GetSolManIds(elementId, "ELEMENT", 22);
             else
