@@ -187,13 +187,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
 
                 if (groupSolmanId != null)
                 {
-                    // When the process already exists in SolMan, the existing diagram ID under its
-                    // DIAGRAMGRP replaces the generated one.
+                    // When the process already exists in SolMan with a DIAGRAMGRP, the existing
+                    // diagram ID under it replaces the generated one.
                     newJsonStructure.SectionStructures.TryGetValue(groupSolmanId, out var children);
-                    newJsonStructure.SectionStructures.TryGetValue(newJsonStructure.SectionNodes
-                        .SingleOrDefault(x => children.Contains(x.SectionNodeId) && x.SectionNodeObjectType == "DIAGRAMGRP")
-                        ?.SectionNodeId, out var guids);
-                    solmanDiagramId = guids.First();
+                    var diagramGroupId = newJsonStructure.SectionNodes
+                        .SingleOrDefault(x => children?.Contains(x.SectionNodeId) == true && x.SectionNodeObjectType == "DIAGRAMGRP")
+                        ?.SectionNodeId;
+                    if (diagramGroupId != null && newJsonStructure.SectionStructures.TryGetValue(diagramGroupId, out var guids))
+                        solmanDiagramId = guids.First();
                 }
 
                 // Root path index 0 is nearest to the element. Iterating downward from the top
