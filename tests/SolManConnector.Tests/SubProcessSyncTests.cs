@@ -8,9 +8,12 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolManConnector.SapSolManBL;
+using SolManConnector.SapSolManBL.ConsolidationBL;
+using SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidationBL;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory;
+using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape;
 using SolManConnector.SapSolManBL.RemovalBL;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
@@ -143,6 +146,51 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task SubProcessPage_SavesTheDocumentNodesOfAStep_ADocumentWithTwoLinksStaysUnderItsStepAndLinked()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var (_, _, sub) = await CreateSubProcessAsync();
+            var tasks = await TasksAsync(sub);
+            var (enter, confirm) = (tasks["Enter order"], tasks["Confirm order"]);
+            var manual = Guid.NewGuid();
+            var links = new JObject { ["127"] = new JArray(new JObject { ["title"] = "Manual", ["address"] = "http://docs/manual", ["fullAddress"] = "http://docs/manual" }) };
+            using (var platform = _fixture.Platform())
+            {
+                var document = new JObject { ["id"] = manual, ["type"] = "knowledgeStructureDocument", ["attributes"] = new JObject { ["name"] = new JObject { ["1033"] = "Manual" }, ["viewerLinks"] = links, ["editorLinks"] = links } };
+                var related = new JObject { ["id"] = confirm["id"], ["related"] = new JObject { ["guidelines"] = new JArray(new JObject { ["id"] = manual }) } };
+                (await platform.PostAsync("/api/facets/knowledge/Detail/elements", new StringContent(new JObject { ["elements"] = new JArray(document) }.ToString(), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                (await platform.PostAsync("/api/facets/Processes/Detail/elements", new StringContent(new JObject { ["elements"] = new JArray(related) }.ToString(), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            }
+
+            await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+
+            Assert.True((await BranchAsync()).Under(DocumentNode(confirm, manual), Step(confirm)));
+            var after = await TasksAsync(sub);
+            Assert.Equal(manual.ToString(), (string)after["Confirm order"]["related"]["guidelines"].Single()["id"]);
+            var instruction = Guid.Parse((string)enter["related"]["guidelines"].Single()["id"]);
+            Assert.Contains(DocumentNode(enter, instruction) + ",", (string)after["Enter order"]["attributes"]["customSolmandocumentnodesids"]?["127"] ?? "");
+        }
+
+        [Fact]
+        public void ASaveThePlatformRefuses_FailsTheTaskShapeAndTheConsolidation()
+        {
+            var task = new GlobalTask(new SymbioRestBL(), new CoronaService(new ICoronaCreator[0]));
+            var shape = new Element<ElementContentProperties> { Id = Guid.NewGuid(), CreationId = Guid.NewGuid(), Type = "task", Properties = new ElementContentProperties { ShapeId = Guid.NewGuid() } };
+            var unknownToken = new ExternalSystemDataSolMan { SymbioApiUrl = _fixture.PlatformUrl, SymbioToken = "unknown-token" };
+            Assert.ThrowsAny<Exception>(() => task.CreateAndAddEntityToDiagram(new JsonStructure(), new Diagram(), shape, new Element { Id = Guid.NewGuid() }, unknownToken));
+
+            // The consolidation saves a sub process without the document SolMan no longer holds.
+            var sub = new Element { Id = Guid.NewGuid(), Type = "subProcess" };
+            sub.SetAttributeValue("customSolmanid", "SP1");
+            sub.Related["guidelines"] = new List<Element> { new Element { Id = Guid.NewGuid() } };
+            var platform = DispatchProxy.Create<ISymbioRestBL, NoPlatform>();
+            ((NoPlatform)(object)platform).Elements = new ElementCollection(new List<Element> { sub });
+            ((NoPlatform)(object)platform).Refuses = true;
+            var consolidation = new SolManConsolidateBL(platform, null, new IRelatedElementConsolidation[] { new RelatedElementConsolidation(platform, null), new ProcessStepOriginalConsolidation(platform, null) });
+            Assert.False(consolidation.ConsolidateProcessElements(new ExternalSystemDataSolMan(), new JsonStructure()));
+        }
+
+        [Fact]
         public void Shapes_BecomeEntitiesOfTheirSolManTypes_NamedByTextKeys()
         {
             var factory = new DiagramElementFactory(DispatchProxy.Create<ISymbioRestBL, NoPlatform>(), new CoronaService(new ICoronaCreator[0]));
@@ -186,14 +234,35 @@ namespace SolManConnector.Tests
         }
 
         /// <summary>
-        /// A platform client that answers nothing: the shapes only write back to it.
+        /// A platform client without a platform: GetElements answers Elements, a save of elements
+        /// succeeds unless Refuses is set, and the rest answers nothing.
         /// </summary>
         public class NoPlatform : DispatchProxy
         {
-            protected override object Invoke(MethodInfo targetMethod, object[] args) => null;
+            public ElementCollection Elements { get; set; }
+            public bool Refuses { get; set; }
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name switch
+            {
+                nameof(ISymbioRestBL.GetElements) => Elements,
+                nameof(ISymbioRestBL.CreateOrUpdateElementAsync) => Refuses && ((ElementCollection)args[0]).Elements.Count > 0
+                    ? Task.FromException<ElementCollection>(new HttpRequestException("The platform refused the save."))
+                    : Task.FromResult(new ElementCollection()),
+                _ => null
+            };
         }
 
         private static string Id(Guid element) => IdentityManager.GetSolManIds(element.ToString(), "ELEMENT");
+
+        /// <summary>The process step reference of a task of the platform, and a document node under it.</summary>
+        private static string Step(JToken task) => IdentityManager.GetSolManIds((string)task["creationId"], "ELEMENT");
+
+        private static string DocumentNode(JToken task, Guid document) => Step(task).Substring(0, 11) + "_" + document.ToString().Substring(0, 10);
+
+        /// <summary>The tasks of the sub process's diagram on the platform, by name.</summary>
+        private async Task<Dictionary<string, JToken>> TasksAsync(Guid sub) =>
+            (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{sub}/content"))["elements"]
+                .Where(x => (string)x["type"] == "task").ToDictionary(x => (string)x["attributes"]["name"]["1033"]);
 
         /// <summary>
         /// E2E root, folder group, folder, process group, process, its diagram group with the
