@@ -50,9 +50,9 @@ namespace SolManConnector.SapSolManService
             CancellationToken cancellationToken)
         {
             // The store is read on every send so that all handlers of one tenant share one token
-            // and one cookie set.
-            _csrfToken = await _configStore.GetAsync("X-CSRF-Token_" + _tenantId);
-            _cookies = await _configStore.GetAsync("Cookies_" + _tenantId);
+            // and one cookie set; each send keeps what it read in locals of its own.
+            var csrfToken = await _configStore.GetAsync("X-CSRF-Token_" + _tenantId);
+            var cookies = await _configStore.GetAsync("Cookies_" + _tenantId);
 
             // 999000 ms is about 16.6 minutes; this token replaces the caller's cancellation token
             // for the send.
@@ -66,30 +66,30 @@ namespace SolManConnector.SapSolManService
                     new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
                 // An empty token means no session yet: "Fetch" asks the server to issue one, and
                 // no Cookie header is sent.
-                if (string.IsNullOrEmpty(_csrfToken))
+                if (string.IsNullOrEmpty(csrfToken))
                 {
-                    _csrfToken = "Fetch";
+                    csrfToken = "Fetch";
                 }
                 else
                 {
-                    request.Headers.Add("Cookie", _cookies);
+                    request.Headers.Add("Cookie", cookies);
                 }
 
-                request.Headers.Add("X-CSRF-Token", _csrfToken);
+                request.Headers.Add("X-CSRF-Token", csrfToken);
                 request.Headers.Add("Accept", "application/json");
                 await AddConfiguredHeadersAsync(request);
                 // If a put is done without the CSRF token being present
-                if (request.Method == HttpMethod.Put && _csrfToken == "Fetch")
+                if (request.Method == HttpMethod.Put && csrfToken == "Fetch")
                 {
-                    _csrfToken = await _configStore.GetAsync("X-CSRF-Token_" + _tenantId);
-                    _cookies = await _configStore.GetAsync("Cookies_" + _tenantId);
+                    csrfToken = await _configStore.GetAsync("X-CSRF-Token_" + _tenantId);
+                    cookies = await _configStore.GetAsync("Cookies_" + _tenantId);
                 }
 
                 var response = await base.SendAsync(request, token).ConfigureAwait(false);
 
                 // The token and cookies are stored only after a successful reply to a "Fetch"
                 // request; with no tenant id nothing is stored.
-                if (response.IsSuccessStatusCode && string.Equals(_csrfToken, "Fetch"))
+                if (response.IsSuccessStatusCode && string.Equals(csrfToken, "Fetch"))
                 {
                     var headers = response.Headers;
                     if (headers.TryGetValues("X-CSRF-Token", out var values) &&

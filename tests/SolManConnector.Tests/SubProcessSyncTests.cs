@@ -7,15 +7,20 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Refit;
 using SolManConnector.SapSolManBL;
 using SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory;
 using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory;
 using SolManConnector.SapSolManBL.RemovalBL;
+using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure.Graphic;
+using SolManConnector.SapSolManService.SapSerialization;
+using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.SymbioServiceBL;
+using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
 using Xunit;
 
@@ -111,6 +116,40 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public void SolManRefusingTheRetry_TheErrorCarriesSolMansReason()
+        {
+            var wrapper = new SapSolManServiceWrapper(new SapSerializer(), new SapSolManApiService());
+            var system = SolManSystem("NO_BRANCH");
+
+            var read = Assert.Throws<ApiException>(() => wrapper.GetAllStructure(system, null, null, _fixture.ConfigStore));
+            Assert.Equal("404; Unknown branch or scope.", read.Data["UserMessage"]);
+            var update = Assert.Throws<ApiException>(() => wrapper.UpdateSolManStructure(system, new JsonStructure(), null, null, _fixture.ConfigStore));
+            Assert.Equal("404; Unknown branch.", update.Data["UserMessage"]);
+        }
+
+        [Fact]
+        public async Task OneSolManClient_ARequestStartedWhileAnotherWaits_LeavesTheWaitingOneItsSession()
+        {
+            var store = DispatchProxy.Create<IConfigStore, HeldStore>();
+            var held = (HeldStore)(object)store;
+            held.Store = _fixture.ConfigStore;
+            var system = SolManSystem("BR_DEV");
+            var api = new SapSolManApiService().GetSapSolManApi(system, store);
+            await api.GetAllSolutionsAsync();
+
+            var release = held.Release = new TaskCompletionSource();
+            var update = api.UpdateSolManStructureAsync("BR_DEV", "{\"sections\":[]}");
+            await held.Reached.Task;
+            // The session is dropped, as after a refused request, and the next request asks for a new one.
+            await _fixture.ConfigStore.AddOrUpdateAsync("X-CSRF-Token_" + system.SymbioTenantId, null);
+            await _fixture.ConfigStore.AddOrUpdateAsync("Cookies_" + system.SymbioTenantId, null);
+            await api.GetAllSolutionsAsync();
+            release.SetResult();
+
+            await update;
+        }
+
+        [Fact]
         public void Shapes_BecomeEntitiesOfTheirSolManTypes_NamedByTextKeys()
         {
             var factory = new DiagramElementFactory(DispatchProxy.Create<ISymbioRestBL, NoPlatform>(), new CoronaService(new ICoronaCreator[0]));
@@ -152,6 +191,42 @@ namespace SolManConnector.Tests
             Assert.Equal("FG", removal.MarkElementsForDeletion(deleted, alone).SectionNodes.Single().SectionNodeId);
             Assert.Equal("E2E", alone.SectionNodes.Single(x => x.SectionNodeDeleted != "X").SectionNodeId);
         }
+
+        /// <summary>
+        /// The service's config store, which holds the next read of the cookies (after the read)
+        /// until released.
+        /// </summary>
+        public class HeldStore : DispatchProxy
+        {
+            public IConfigStore Store;
+            public TaskCompletionSource Release;
+            public TaskCompletionSource Reached = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                var result = targetMethod.Invoke(Store, args);
+                if (Release == null || targetMethod.Name != nameof(IConfigStore.GetAsync) || !((string)args[0]).StartsWith("Cookies_"))
+                    return result;
+                var release = Release.Task;
+                Release = null;
+                return HoldAsync((Task<string>)result, release);
+            }
+
+            private async Task<string> HoldAsync(Task<string> read, Task release)
+            {
+                var value = await read;
+                Reached.SetResult();
+                await release;
+                return value;
+            }
+        }
+
+        /// <summary>The SolMan stand-in's system with the given branch, for a tenant of its own.</summary>
+        private ExternalSystemDataSolMan SolManSystem(string branch) => new ExternalSystemDataSolMan
+        {
+            SolManApiUrl = _fixture.SolManUrl.TrimEnd('/'), SolManUsername = "SMUSER", SolManPassword = "Welcome1",
+            SolManSolutionId = "SOL1", SolManBranchId = branch, SymbioTenantId = Guid.NewGuid().ToString()
+        };
 
         /// <summary>
         /// A platform client that answers nothing: the shapes only write back to it.

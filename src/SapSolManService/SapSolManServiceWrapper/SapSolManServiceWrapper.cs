@@ -70,7 +70,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                     _solmanApiService
                         .GetSapSolManApi(externalSystem, token, cookies, configStore).GetAllSolutionsAsync().Wait();
                     solManStructureRepresentation = _solmanApiService.GetSapSolManApi(externalSystem, token, cookies,
-                        configStore).GetAllStructureAsync(externalSystem.SolManBranchId, scopeId).Result;
+                        configStore).GetAllStructureAsync(externalSystem.SolManBranchId, scopeId).GetAwaiter().GetResult();
                 }
                 catch (ApiException exception)
                 {
@@ -141,7 +141,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                 try
                 {
                    _solmanApiService
-                        .GetSapSolManApi(externalSystem, token, cookies, configStore).GetAllSolutionsAsync();
+                        .GetSapSolManApi(externalSystem, token, cookies, configStore).GetAllSolutionsAsync().Wait();
                     solManExecutablesStructureRepresentation = _solmanApiService.GetSapSolManApi(externalSystem, token, cookies,
                         configStore).GetExecutablesAsync(externalSystem.SolManBranchId, scopeId).Result;
                 }
@@ -257,7 +257,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                     DocumentRoot response =
                         _solmanApiService.GetSapSolManApi(externalSystem, csrfToken, cookies,
                             configStore).CreateDocumentAsync(externalSystem.SolManBranchId, documentTypeId, linkTitle,
-                            linkUrl, language).Result;
+                            linkUrl, language).GetAwaiter().GetResult();
                     string documentId = response?.Document?.DocumentId;
                     Log.Verbose("{method}: Finished creating document.", nameof(CreateDocument));
                     return documentId;
@@ -314,7 +314,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                                 "'";
 
                 Branches solutionBranches =
-                    _solmanApiService.GetSapSolManApi(externalSystem, configStore).GetAllBranchesForSolutionAsync(filter).Result;
+                    _solmanApiService.GetSapSolManApi(externalSystem, configStore).GetAllBranchesForSolutionAsync(filter).GetAwaiter().GetResult();
 
                 Log.Verbose("{method}: Finished.", nameof(GetAllBranchesForSolution));
                 return solutionBranches;
@@ -449,7 +449,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                     _solmanApiService
                         .GetSapSolManApi(externalSystem, token, cookies, configStore).GetAllSolutionsAsync().Wait();
                     object response = _solmanApiService.GetSapSolManApi(externalSystem, token, cookies,
-                        configStore).UpdateSolManStructureAsync(externalSystem.SolManBranchId, serializedJson).Result;
+                        configStore).UpdateSolManStructureAsync(externalSystem.SolManBranchId, serializedJson).GetAwaiter().GetResult();
                     Log.Information("{method}: Finished.", nameof(UpdateSolManStructure));
                     return response;
                 }
