@@ -34,8 +34,9 @@ namespace SolManConnector.Utility
 
                 // Key is the first 11 characters of the generated id, an underscore, then the
                 // first 10 characters of the related element id, e.g. 11 + 1 + 10 = 22 characters.
-                // Substring throws if either source is shorter.
-                var solManIds = IdentityManager.GetSolManIds(Convert.ToString(symbioElement.CreationId),
+                // Substring throws if either source is shorter. Tasks are keyed by CreationId,
+                // other elements by Id, as in SolManToSymbioHandleLibraryElement.
+                var solManIds = IdentityManager.GetSolManIds(Convert.ToString(symbioElement.Type == "task" ? symbioElement.CreationId : symbioElement.Id),
                     "ELEMENT", 22).Substring(0, 11) + "_" +
                     relatedElement.Id.ToString().Substring(0, 10);
 
@@ -168,16 +169,17 @@ namespace SolManConnector.Utility
                 // directions.
                 var solManIds = IdentityManager.GetSolManIds(Convert.ToString(creationIdNToCreateId), "ELEMENT", 22);
                 var solManId = solManIds.Substring(0, 11) + "_" + coronaElement.Id.ToString().Substring(0, 10);
+                var mixedId = solManId;
                 var symbioElementComplexValue = baseElement?.GetAttributeValue<string>(attributeType, 127);
                 var documentId = coronaElement.GetAttributeValue<string>("customSolmandocumentid");
 
                 // For best-practice documents an existing SolMan document id replaces the
-                // generated key.
+                // generated SolMan node id; the generated key stays the key of the entry.
                 if (coronaSolManType == "BESTPRACTICEDOCU" && !string.IsNullOrWhiteSpace(documentId))
                     solManId = documentId;
 
                 if (string.IsNullOrWhiteSpace(symbioElementComplexValue))
-                    AddNewValueToComplexAttribute(baseElement, attributeType, solManId, solManId, coronaSolManType,
+                    AddNewValueToComplexAttribute(baseElement, attributeType, mixedId, solManId, coronaSolManType,
                         string.Empty);
                 else
                 {
@@ -189,13 +191,13 @@ namespace SolManConnector.Utility
 
                     // When already linked, the stored SolMan node id is returned and baseElement
                     // is nulled only to keep it out of the log below.
-                    if (dictionary.TryGetValue(solManId, out var solManNodeInfo))
+                    if (dictionary.TryGetValue(mixedId, out var solManNodeInfo))
                     {
                         solManId = solManNodeInfo.SolmanNodeId;
                         baseElement = null;
                     }
                     else
-                        AddNewValueToComplexAttribute(baseElement, attributeType, solManId, solManId,
+                        AddNewValueToComplexAttribute(baseElement, attributeType, mixedId, solManId,
                             coronaSolManType, symbioElementComplexValue);
                 }
 

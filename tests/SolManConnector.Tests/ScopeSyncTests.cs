@@ -8,6 +8,8 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolManConnector.SapSolManBL.ExportBL;
+using SolManConnector.Utility;
+using Symbio.Service.Core.Data;
 using Xunit;
 
 namespace SolManConnector.Tests
@@ -106,6 +108,19 @@ namespace SolManConnector.Tests
             foreach (var child in sapRoot["children"])
                 names.Add(Attribute(await ElementAsync(child["id"]), "name"));
             Assert.Equal(new[] { 1, 2 }.Select(x => $"Sales {x} {DateTime.UtcNow:yyyy.MM.dd}"), names);
+        }
+
+        [Fact]
+        public void DiagramDocumentOfASubProcessShape_LinkedBeforeByTheShapesId_IsNotLinkedTwice()
+        {
+            var service = new ComplexCustomAttributeService();
+            var shape = new Element { Id = Guid.NewGuid(), Type = "subProcess" };
+            var document = new Element { Id = Guid.NewGuid(), Type = "knowledgeStructureDocument" };
+            service.SymbioToSolManAttachNewValue(shape, document, "customSolmandocumentnodesids", "KWOBJ");
+            document.SetAttributeValue("docNodeId", 127, "DOC1;KWOBJ");
+
+            Assert.True(service.SolManToSymbioHandleDiagramElement(shape, document));
+            Assert.Single(shape.GetAttributeValue<string>("customSolmandocumentnodesids", 127).Split(';', StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Theory]

@@ -116,6 +116,27 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task BestPracticeDocumentWithItsSolManId_StaysLinkedOnTheTaskAndInTheBranch()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var link = new JObject { ["title"] = "Guide", ["address"] = "https://example.com/guide", ["fullAddress"] = "https://example.com/guide" };
+            var (_, _, sub) = await CreateSubProcessAsync(new JObject
+            {
+                ["customSolmandocumenttype"] = new JObject { ["127"] = "BESTPRACTICEDOCU" },
+                ["customSolmandocumentid"] = new JObject { ["127"] = "DOCBP1" },
+                ["links"] = new JObject { ["127"] = new JArray(link) }
+            });
+
+            await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+
+            Assert.Equal("BESTPRACTICEDOCU", (await BranchAsync()).Nodes.GetValueOrDefault("DOCBP1"));
+            var version = (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{sub}"))["elements"].Single()["versionId"];
+            var task = (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{version}/content"))["elements"]
+                .Single(x => (string)x["attributes"]["name"]["1033"] == "Enter order");
+            Assert.EndsWith(",DOCBP1,BESTPRACTICEDOCU;", (string)task["attributes"]["customSolmandocumentnodesids"]?["127"]);
+        }
+
+        [Fact]
         public void SolManRefusingTheRetry_TheErrorCarriesSolMansReason()
         {
             var wrapper = new SapSolManServiceWrapper(new SapSerializer(), new SapSolManApiService());
@@ -273,9 +294,9 @@ namespace SolManConnector.Tests
         /// <summary>
         /// Makes in the platform stand-in a folder, a main process and a sub process whose diagram
         /// runs start event, task, gateway, task, end event; the first task has a role, an
-        /// executable and a document, the second the role.
+        /// executable and a document (with the given attributes too), the second the role.
         /// </summary>
-        private async Task<(Guid Folder, Guid Main, Guid Sub)> CreateSubProcessAsync()
+        private async Task<(Guid Folder, Guid Main, Guid Sub)> CreateSubProcessAsync(JObject documentAttributes = null)
         {
             using var platform = _fixture.Platform();
             async Task<JObject> Send(HttpMethod method, string path, JObject body)
@@ -296,7 +317,9 @@ namespace SolManConnector.Tests
             exe["attributes"]["id"] = new JObject { ["127"] = "EXEC1" };
             exe["attributes"]["customExecutabletype"] = new JObject { ["127"] = "Transaction" };
             await Send(HttpMethod.Post, "/api/facets/it/Detail/elements", Elements(exe));
-            await Send(HttpMethod.Post, "/api/facets/knowledge/Detail/elements", Elements(Element(document, "knowledgeStructureDocument", "Work instruction")));
+            var doc = Element(document, "knowledgeStructureDocument", "Work instruction");
+            ((JObject)doc["attributes"]).Merge(documentAttributes);
+            await Send(HttpMethod.Post, "/api/facets/knowledge/Detail/elements", Elements(doc));
 
             var house = (string)(await _fixture.PlatformGetAsync("/api/facets/Processes/tree/elements"))["elements"].First(x => (string)x["type"] == "processHouse")["id"];
             var tree = Element(folder, "subCategory", "Folder");
