@@ -72,8 +72,8 @@ namespace SolManConnector.SymbioServiceBL
                 }
                 else
                 {
-                    //get transitions for specific element
-                    var transitions = await api.GetTransitionsAsync(symbioElement.VersionId.ToString());
+                    //get transitions for specific element, by its version id when it has one, else by its id
+                    var transitions = await api.GetTransitionsAsync(!symbioElement.VersionId.HasValue ? symbioElement.Id.ToString() : symbioElement.VersionId.ToString());
 
                     // try to find suitable transition id
                     var transition = transitions.Values.Find(t => elementTargetState.Equals(t.TargetState, StringComparison.OrdinalIgnoreCase) && t.TransitionId.Contains("external", StringComparison.InvariantCultureIgnoreCase));
@@ -494,7 +494,7 @@ namespace SolManConnector.SymbioServiceBL
                 var api = SymbioApiService.GetSymbioApi(apiUrl, apiToken);
                 // defaultCulture is set only on success. Any failure is logged and rethrown, so
                 // the out value is never used then.
-                var inf = Task.Run(() => api.GetInfoAsync()).Result;
+                var inf = Task.Run(() => api.GetInfoAsync()).GetAwaiter().GetResult();
                 Log.Verbose("{method}: Finished getting mandatory languages.", nameof(GetMandatoryLanguagesId));
                 defaultCulture = inf.DefaultDataCulture;
                 return inf.MandatoryCultures.ToList();
@@ -657,8 +657,7 @@ namespace SolManConnector.SymbioServiceBL
 
         /// <summary>
         /// Writes in batches of PAGESIZE. With more than PAGESIZE elements, a failed batch is
-        /// logged and skipped, not rethrown. The returned collection can then hold fewer elements
-        /// than were sent.
+        /// logged and rethrown, so the batches after it are not written.
         /// </summary>
         private async Task<ElementCollection> CreateOrUpdateElementsSafeAsync(ElementCollection elementCollection, string facet, string view, ElementCollection result, ISymbioApi api, List<int> mandatoryLanguageIds)
         {
@@ -673,10 +672,10 @@ namespace SolManConnector.SymbioServiceBL
                         try
                         {
                             // A batch that holds any element with more than PAGESIZE children goes
-                            // through the child-splitting path.
+                            // through the child-splitting path, with a result of its own.
                             if (item.Any(x => x.Children.Count > PAGESIZE))
                             {
-                                var res = await CreateOrUpdateElementWithManyChildrenAsync(elementCollection, facet, view, api, result, mandatoryLanguageIds);
+                                var res = await CreateOrUpdateElementWithManyChildrenAsync(new ElementCollection(item), facet, view, api, new ElementCollection(), mandatoryLanguageIds);
                                 result.Elements.AddRange(res.Elements);
                             }
                             else
@@ -685,7 +684,7 @@ namespace SolManConnector.SymbioServiceBL
                                     new ElementCollection()
                                     {
                                         Elements = item
-                                    })).Result;
+                                    })).GetAwaiter().GetResult();
                                 result.Elements.AddRange(temp.Elements);
                             }
                         }
@@ -698,6 +697,7 @@ namespace SolManConnector.SymbioServiceBL
                             {
                                 Log.Error("{method}: Error creating elements in Symbio. Error content: {content}", nameof(CreateOrUpdateElementsSafeAsync), apiExpection?.Content);
                             }
+                            throw;
                         }
                     }
                     Log.Verbose("{method}: Finished creating elements with SPLITTING. Created {count} elements.", nameof(CreateOrUpdateElementsSafeAsync), result.Count);

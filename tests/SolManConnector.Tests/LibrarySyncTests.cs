@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using SolManConnector.SapSolManBL;
+using SolManConnector.SymbioServiceBL;
+using Symbio.Service.Core.Data;
 using Xunit;
 
 namespace SolManConnector.Tests
@@ -86,6 +90,23 @@ namespace SolManConnector.Tests
             var stereotypes = await _fixture.PlatformGetAsync("/api/v1/stereotypes");
             var roleStereotype = stereotypes["values"].Single(x => (string)x["externalId"] == "sapRole");
             Assert.Equal("SAP Role", (string)roleStereotype["names"]["1033"]);
+        }
+
+        [Fact]
+        public async Task ReleaseOfANewVersion_OfAnElementGivenByItsIdOnly_FindsTheElementsTransition()
+        {
+            var system = new ExternalSystemDataSolMan { SymbioApiUrl = _fixture.PlatformUrl, SymbioToken = ServiceFixture.PlatformToken };
+            var bl = new SymbioRestBL();
+            var role = (await bl.CreateOrUpdateElementAsync(new ElementCollection(new List<Element> { new Element { Type = "role" } }),
+                system.SymbioApiUrl, system.SymbioToken, "Roles", "Detail", new List<int>())).Elements.Single();
+            Assert.True(await bl.ChangeElementStateAsync("released", role, system));
+            await bl.CreateNewVersionAsync(role.VersionId.ToString(), system.SymbioApiUrl, system.SymbioToken);
+
+            // The element as read before its new version: released, and without a version id.
+            var element = new Element { Id = role.Id, Type = "role" };
+            element.SetAttributeValue("state1", 127, "released");
+            Assert.True(await bl.ChangeElementStateAsync("released", element, system));
+            Assert.Equal("released", (string)(await _fixture.PlatformGetAsync($"/api/facets/Roles/Detail/elements/{role.Id}"))["elements"].Single()["state"]);
         }
 
         [Fact]

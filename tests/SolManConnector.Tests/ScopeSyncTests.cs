@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolManConnector.SapSolManBL.ExportBL;
+using SolManConnector.SymbioServiceBL;
 using SolManConnector.Utility;
 using Symbio.Service.Core.Data;
 using Xunit;
@@ -108,6 +109,21 @@ namespace SolManConnector.Tests
             foreach (var child in sapRoot["children"])
                 names.Add(Attribute(await ElementAsync(child["id"]), "name"));
             Assert.Equal(new[] { 1, 2 }.Select(x => $"Sales {x} {DateTime.UtcNow:yyyy.MM.dd}"), names);
+        }
+
+        [Fact]
+        public async Task WriteOfMoreThanABatch_WithAnElementOfManyChildren_WritesAndAnswersEachElementOnce()
+        {
+            var parent = new Element { Id = Guid.NewGuid(), Type = "subCategory" };
+            parent.Children.AddRange(Enumerable.Range(0, 21).Select(x => new Element { Id = Guid.NewGuid(), Type = "mainProcess" }));
+            var elements = new List<Element> { parent };
+            elements.AddRange(Enumerable.Range(0, 20).Select(x => new Element { Id = Guid.NewGuid(), Type = "subCategory" }));
+
+            var result = await new SymbioRestBL().CreateOrUpdateElementAsync(new ElementCollection(elements),
+                _fixture.PlatformUrl, ServiceFixture.PlatformToken, "Processes", "tree", new List<int>());
+
+            Assert.Equal(elements.Select(x => x.Id).OrderBy(x => x), result.Elements.Select(x => x.Id).OrderBy(x => x));
+            Assert.Equal(21, (await ElementAsync(parent.Id))["children"].Count());
         }
 
         [Fact]
