@@ -33,10 +33,9 @@ namespace SolManConnector.SapSolManService.HelperServices
         public static bool AddDocumentToCategory(string categoryName, Element documentDetails, ExternalSystemDataSolMan systemData, IConfigStore configStore, ISymbioRestBL symbioService)
         {
             // A null root category is passed on as the parent, so the connect step returns false,
-            // but this method still reports true either way.
+            // and so does this method.
             Element rootElement = GetOrCreateRootCategoryElement(categoryName, "knowledgeStructureCategory", "knowledge", "documentCategory", systemData, configStore, symbioService);
-            ConnectElementsWithParentInSymbio(new List<Element>() { documentDetails }, rootElement, "knowledge", systemData, symbioService);
-            return true;
+            return ConnectElementsWithParentInSymbio(new List<Element>() { documentDetails }, rootElement, "knowledge", systemData, symbioService);
         }
 
         /// <summary>
