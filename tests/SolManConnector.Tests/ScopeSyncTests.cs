@@ -8,6 +8,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolManConnector.SapSolManBL.ExportBL;
+using SolManConnector.SymbioServiceBL;
+using SolManConnector.Utility;
+using Symbio.Service.Core.Data;
 using Xunit;
 
 namespace SolManConnector.Tests
@@ -106,6 +109,34 @@ namespace SolManConnector.Tests
             foreach (var child in sapRoot["children"])
                 names.Add(Attribute(await ElementAsync(child["id"]), "name"));
             Assert.Equal(new[] { 1, 2 }.Select(x => $"Sales {x} {DateTime.UtcNow:yyyy.MM.dd}"), names);
+        }
+
+        [Fact]
+        public async Task WriteOfMoreThanABatch_WithAnElementOfManyChildren_WritesAndAnswersEachElementOnce()
+        {
+            var parent = new Element { Id = Guid.NewGuid(), Type = "subCategory" };
+            parent.Children.AddRange(Enumerable.Range(0, 21).Select(x => new Element { Id = Guid.NewGuid(), Type = "mainProcess" }));
+            var elements = new List<Element> { parent };
+            elements.AddRange(Enumerable.Range(0, 20).Select(x => new Element { Id = Guid.NewGuid(), Type = "subCategory" }));
+
+            var result = await new SymbioRestBL().CreateOrUpdateElementAsync(new ElementCollection(elements),
+                _fixture.PlatformUrl, ServiceFixture.PlatformToken, "Processes", "tree", new List<int>());
+
+            Assert.Equal(elements.Select(x => x.Id).OrderBy(x => x), result.Elements.Select(x => x.Id).OrderBy(x => x));
+            Assert.Equal(21, (await ElementAsync(parent.Id))["children"].Count());
+        }
+
+        [Fact]
+        public void DiagramDocumentOfASubProcessShape_LinkedBeforeByTheShapesId_IsNotLinkedTwice()
+        {
+            var service = new ComplexCustomAttributeService();
+            var shape = new Element { Id = Guid.NewGuid(), Type = "subProcess" };
+            var document = new Element { Id = Guid.NewGuid(), Type = "knowledgeStructureDocument" };
+            service.SymbioToSolManAttachNewValue(shape, document, "customSolmandocumentnodesids", "KWOBJ");
+            document.SetAttributeValue("docNodeId", 127, "DOC1;KWOBJ");
+
+            Assert.True(service.SolManToSymbioHandleDiagramElement(shape, document));
+            Assert.Single(shape.GetAttributeValue<string>("customSolmandocumentnodesids", 127).Split(';', StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Theory]

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Refit;
 using SolManConnector.SapSolManBL;
 using SolManConnector.SapSolManBL.ConsolidationBL;
 using SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidationBL;
@@ -15,10 +16,14 @@ using SolManConnector.SapSolManBL.Exceptions;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory;
 using SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape;
 using SolManConnector.SapSolManBL.RemovalBL;
+using SolManConnector.SapSolManService;
 using SolManConnector.SapSolManService.HelperServices;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure;
 using SolManConnector.SapSolManService.Model.SymbioExportStructure.Graphic;
+using SolManConnector.SapSolManService.SapSerialization;
+using SolManConnector.SapSolManService.SapSolManServiceWrapper;
 using SolManConnector.SymbioServiceBL;
+using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
 using Xunit;
 
@@ -191,6 +196,61 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task BestPracticeDocumentWithItsSolManId_StaysLinkedOnTheTaskAndInTheBranch()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var link = new JObject { ["title"] = "Guide", ["address"] = "https://example.com/guide", ["fullAddress"] = "https://example.com/guide" };
+            var (_, _, sub) = await CreateSubProcessAsync(new JObject
+            {
+                ["customSolmandocumenttype"] = new JObject { ["127"] = "BESTPRACTICEDOCU" },
+                ["customSolmandocumentid"] = new JObject { ["127"] = "DOCBP1" },
+                ["links"] = new JObject { ["127"] = new JArray(link) }
+            });
+
+            await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+
+            Assert.Equal("BESTPRACTICEDOCU", (await BranchAsync()).Nodes.GetValueOrDefault("DOCBP1"));
+            var version = (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{sub}"))["elements"].Single()["versionId"];
+            var task = (await _fixture.PlatformGetAsync($"/api/facets/Processes/Detail/elements/{version}/content"))["elements"]
+                .Single(x => (string)x["attributes"]["name"]["1033"] == "Enter order");
+            Assert.EndsWith(",DOCBP1,BESTPRACTICEDOCU;", (string)task["attributes"]["customSolmandocumentnodesids"]?["127"]);
+        }
+
+        [Fact]
+        public void SolManRefusingTheRetry_TheErrorCarriesSolMansReason()
+        {
+            var wrapper = new SapSolManServiceWrapper(new SapSerializer(), new SapSolManApiService());
+            var system = SolManSystem("NO_BRANCH");
+
+            var read = Assert.Throws<ApiException>(() => wrapper.GetAllStructure(system, null, null, _fixture.ConfigStore));
+            Assert.Equal("404; Unknown branch or scope.", read.Data["UserMessage"]);
+            var update = Assert.Throws<ApiException>(() => wrapper.UpdateSolManStructure(system, new JsonStructure(), null, null, _fixture.ConfigStore));
+            Assert.Equal("404; Unknown branch.", update.Data["UserMessage"]);
+        }
+
+        [Fact]
+        public async Task OneSolManClient_ARequestStartedWhileAnotherWaits_LeavesTheWaitingOneItsSession()
+        {
+            var store = DispatchProxy.Create<IConfigStore, HeldStore>();
+            var held = (HeldStore)(object)store;
+            held.Store = _fixture.ConfigStore;
+            var system = SolManSystem("BR_DEV");
+            var api = new SapSolManApiService().GetSapSolManApi(system, store);
+            await api.GetAllSolutionsAsync();
+
+            var release = held.Release = new TaskCompletionSource();
+            var update = api.UpdateSolManStructureAsync("BR_DEV", "{\"sections\":[]}");
+            await held.Reached.Task;
+            // The session is dropped, as after a refused request, and the next request asks for a new one.
+            await _fixture.ConfigStore.AddOrUpdateAsync("X-CSRF-Token_" + system.SymbioTenantId, null);
+            await _fixture.ConfigStore.AddOrUpdateAsync("Cookies_" + system.SymbioTenantId, null);
+            await api.GetAllSolutionsAsync();
+            release.SetResult();
+
+            await update;
+        }
+
+        [Fact]
         public void Shapes_BecomeEntitiesOfTheirSolManTypes_NamedByTextKeys()
         {
             var factory = new DiagramElementFactory(DispatchProxy.Create<ISymbioRestBL, NoPlatform>(), new CoronaService(new ICoronaCreator[0]));
@@ -232,6 +292,42 @@ namespace SolManConnector.Tests
             Assert.Equal("FG", removal.MarkElementsForDeletion(deleted, alone).SectionNodes.Single().SectionNodeId);
             Assert.Equal("E2E", alone.SectionNodes.Single(x => x.SectionNodeDeleted != "X").SectionNodeId);
         }
+
+        /// <summary>
+        /// The service's config store, which holds the next read of the cookies (after the read)
+        /// until released.
+        /// </summary>
+        public class HeldStore : DispatchProxy
+        {
+            public IConfigStore Store;
+            public TaskCompletionSource Release;
+            public TaskCompletionSource Reached = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                var result = targetMethod.Invoke(Store, args);
+                if (Release == null || targetMethod.Name != nameof(IConfigStore.GetAsync) || !((string)args[0]).StartsWith("Cookies_"))
+                    return result;
+                var release = Release.Task;
+                Release = null;
+                return HoldAsync((Task<string>)result, release);
+            }
+
+            private async Task<string> HoldAsync(Task<string> read, Task release)
+            {
+                var value = await read;
+                Reached.SetResult();
+                await release;
+                return value;
+            }
+        }
+
+        /// <summary>The SolMan stand-in's system with the given branch, for a tenant of its own.</summary>
+        private ExternalSystemDataSolMan SolManSystem(string branch) => new ExternalSystemDataSolMan
+        {
+            SolManApiUrl = _fixture.SolManUrl.TrimEnd('/'), SolManUsername = "SMUSER", SolManPassword = "Welcome1",
+            SolManSolutionId = "SOL1", SolManBranchId = branch, SymbioTenantId = Guid.NewGuid().ToString()
+        };
 
         /// <summary>
         /// A platform client without a platform: GetElements answers Elements, a save of elements
@@ -299,9 +395,9 @@ namespace SolManConnector.Tests
         /// <summary>
         /// Makes in the platform stand-in a folder, a main process and a sub process whose diagram
         /// runs start event, task, gateway, task, end event; the first task has a role, an
-        /// executable and a document, the second the role.
+        /// executable and a document (with the given attributes too), the second the role.
         /// </summary>
-        private async Task<(Guid Folder, Guid Main, Guid Sub)> CreateSubProcessAsync()
+        private async Task<(Guid Folder, Guid Main, Guid Sub)> CreateSubProcessAsync(JObject documentAttributes = null)
         {
             using var platform = _fixture.Platform();
             async Task<JObject> Send(HttpMethod method, string path, JObject body)
@@ -322,7 +418,9 @@ namespace SolManConnector.Tests
             exe["attributes"]["id"] = new JObject { ["127"] = "EXEC1" };
             exe["attributes"]["customExecutabletype"] = new JObject { ["127"] = "Transaction" };
             await Send(HttpMethod.Post, "/api/facets/it/Detail/elements", Elements(exe));
-            await Send(HttpMethod.Post, "/api/facets/knowledge/Detail/elements", Elements(Element(document, "knowledgeStructureDocument", "Work instruction")));
+            var doc = Element(document, "knowledgeStructureDocument", "Work instruction");
+            ((JObject)doc["attributes"]).Merge(documentAttributes);
+            await Send(HttpMethod.Post, "/api/facets/knowledge/Detail/elements", Elements(doc));
 
             var house = (string)(await _fixture.PlatformGetAsync("/api/facets/Processes/tree/elements"))["elements"].First(x => (string)x["type"] == "processHouse")["id"];
             var tree = Element(folder, "subCategory", "Folder");
