@@ -73,6 +73,30 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task Executables_WithLongNameOrObjectOrWithoutObject_AreSyncedAndDoNotStopTheirGroup()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var key = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            var (folder, group, url, fiori, noObject, added) = ("EXF" + key, "EXG" + key, "EXU" + key, "EXI" + key, "EXN" + key, "EXA" + key);
+            await ImportToSolManAsync(new JArray(
+                    Node(folder, "LIBEXECACH", ("DESCRIPTION", "Reports")), Node(group, "LIBEXECGRP", ("DESCRIPTION", "Executables")),
+                    Node(url, "WEBLINKLOGCOMP", ("DESCRIPTION", "Intranet"), ("WEBLINKKEY", "https://intranet.example/" + new string('p', 90))),
+                    Node(fiori, "EXECFIORILOGCOMP", ("DESCRIPTION", "[Sales] " + new string('d', 90)), ("FIORI_SEMANTIC_OBJECT", "SalesOrder")),
+                    Node(noObject, "EXECTRANLOGCOMP", ("_DESCRIPTION", "Sales report"))),
+                new JArray(Children("LIBEXECROOTGRP", folder), Children(folder, group), Children(group, url, fiori, noObject)), null);
+            await SyncAsync(tenant);
+
+            await ImportToSolManAsync(new JArray(Node(added, "EXECTRANLOGCOMP", ("TRANID", "VA05"))), new JArray(Children(group, added)), null);
+            await SyncAsync(tenant);
+
+            foreach (var id in new[] { url, fiori, noObject, added })
+            {
+                var executable = Assert.Single(await ElementsAsync("it", id), x => (string)x["state"] == "released");
+                Assert.InRange(((string)executable["attributes"]["name"]["1033"]).Length, 1, 81);
+            }
+        }
+
+        [Fact]
         public async Task ManualEvent_GlobalElementsSync_SyncsTheLibraryAndKeepsStereotypeNamesInTheDataCulture()
         {
             var tenant = await _fixture.LinkedTenantAsync();
@@ -118,6 +142,16 @@ namespace SolManConnector.Tests
             return (JArray)answer["elements"];
         }
 
+        private static JObject Node(string id, string type, params (string Type, string Value)[] attributes) => new JObject
+        {
+            ["occ_id"] = id,
+            ["obj_type"] = type,
+            ["attributes"] = new JArray(attributes.Select(x => new JObject { ["attr_type"] = x.Type, ["lang"] = "", ["values"] = new JArray(x.Value) }))
+        };
+
+        private static JObject Children(string parent, params string[] children) =>
+            new JObject { ["parent_occ"] = parent, ["children"] = new JArray(children) };
+
         private static JObject ProcessStep(string id, string name) => new JObject
         {
             ["occ_id"] = id,
@@ -129,7 +163,7 @@ namespace SolManConnector.Tests
         /// Changes the SolMan stand-in's branch content as the connector does: a CSRF token fetched
         /// with the session cookie, then the sectioned document put to BranchContentImporterSet.
         /// </summary>
-        private async Task ImportToSolManAsync(JObject node, JObject relation, JObject graphic)
+        private async Task ImportToSolManAsync(JToken nodes, JToken relations, JObject graphic)
         {
             using var solMan = _fixture.SolMan();
             var fetch = new HttpRequestMessage(HttpMethod.Get, SolManService + "/SolutionSet");
@@ -137,8 +171,8 @@ namespace SolManConnector.Tests
             var session = await solMan.SendAsync(fetch);
 
             var sections = new JArray();
-            if (node != null) sections.Add(new JObject { ["id"] = "NODES", ["content"] = new JArray(node).ToString() });
-            if (relation != null) sections.Add(new JObject { ["id"] = "NODES-STRUCTURE", ["content"] = new JArray(relation).ToString() });
+            if (nodes != null) sections.Add(new JObject { ["id"] = "NODES", ["content"] = (nodes as JArray ?? new JArray(nodes)).ToString() });
+            if (relations != null) sections.Add(new JObject { ["id"] = "NODES-STRUCTURE", ["content"] = (relations as JArray ?? new JArray(relations)).ToString() });
             if (graphic != null) sections.Add(new JObject { ["id"] = "Graphic", ["content"] = graphic.ToString() });
             var put = new HttpRequestMessage(HttpMethod.Put, SolManService + "/BranchContentImporterSet(BranchId='BR_DEV',ChangeDocumentId='')/$value")
             {

@@ -285,7 +285,9 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             // CreateExecutableElement.
             if (!updatedElement.GetAttributeValue<string>("id", CultureInfo.InvariantCulture.LCID).Equals(existingElement.GetAttributeValue<string>("id", CultureInfo.InvariantCulture.LCID))) return false;
             if (!updatedElement.GetAttributeValue<string>("customExecutabletype", CultureInfo.InvariantCulture.LCID).Equals(existingElement.GetAttributeValue<string>("customExecutabletype", CultureInfo.InvariantCulture.LCID))) return false;
-            if (!updatedElement.GetAttributeValue<string>("customExecutableobject", CultureInfo.InvariantCulture.LCID).Equals(existingElement.GetAttributeValue<string>("customExecutableobject", CultureInfo.InvariantCulture.LCID))) return false;
+            // A node without an object gives a null object, so the values are compared with the
+            // static string.Equals, which takes null on either side.
+            if (!string.Equals(updatedElement.GetAttributeValue<string>("customExecutableobject", CultureInfo.InvariantCulture.LCID), existingElement.GetAttributeValue<string>("customExecutableobject", CultureInfo.InvariantCulture.LCID))) return false;
             if (!CompareMandatoryLanguageNameAttribute(existingElement, updatedElement, systemData)) return false;
             if (!CompareMandatoryLanguageDescriptionAttribute(existingElement, updatedElement, systemData)) return false;
             if (updatedElement.Attributes.ContainsKey("customExecutableaction")
@@ -578,12 +580,13 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             switch (execType)
             {
                 // Fiori names come from DESCRIPTION and get no object suffix here. When
-                // shortening, any trailing "[...]" part of the name is kept intact.
+                // shortening, a trailing "[...]" part of the name is kept intact if it leaves room
+                // for the separating space; a longer one is cut with the name.
                 case "Fiori Application":
                     if (nameLength > EXECUTABLES_NAME_LENGTH_LIMIT)
                     {
                         int bracketIndex = execName.LastIndexOf('[');
-                        if (bracketIndex > -1)
+                        if (bracketIndex > -1 && nameLength - bracketIndex < EXECUTABLES_NAME_LENGTH_LIMIT)
                         {
                             var objectSuffix = execName.Substring(bracketIndex);
                             // Keeps the limit minus the suffix length minus one for the separating
@@ -594,15 +597,16 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                         }
                         else
                         {
-                            // Without a bracket, the name is cut to exactly the limit.
+                            // Without a bracket, or with a suffix too long to keep, the name is
+                            // cut to exactly the limit.
                             execName = execName.Substring(0, EXECUTABLES_NAME_LENGTH_LIMIT);
                         }
                     }
                     break;
                 default:
-                    // With no object, only the name itself is shortened, to its first 80
-                    // characters.
-                    if (objectLength == 0)
+                    // With no object, or an object too long to fit in the limit beside the
+                    // brackets, only the name itself is shortened, to its first 80 characters.
+                    if (objectLength == 0 || objectLength + 3 > EXECUTABLES_NAME_LENGTH_LIMIT)
                     {
                         if (nameLength > EXECUTABLES_NAME_LENGTH_LIMIT)
                             execName = execName.Substring(0, 80);
