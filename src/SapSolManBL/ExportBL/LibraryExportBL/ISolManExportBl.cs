@@ -21,7 +21,11 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
 
         bool CreateNewVersionAndUpdateElement(Symbio.Service.Core.Data.Element element, string facetName, ExternalSystemDataSolMan systemData);
 
-        (Symbio.Service.Core.Data.Element element, bool createdNew) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure);
+        /// <summary>
+        /// The element for the id, with existed true when it was already in the repository and
+        /// false when it was created now or could not be had (element null).
+        /// </summary>
+        (Symbio.Service.Core.Data.Element element, bool existed) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure);
 
         List<string> GetRelatedIdsFromSolmanStructure(string baseStructureNodeId, JsonStructure jsonStructure, string type);
 

@@ -111,7 +111,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             }
         }
 
-        public override (Element element, bool createdNew) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
+        public override (Element element, bool existed) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
         {
             Log.Verbose("GetOrCreate: Started creating or getting logical component group.");
             try

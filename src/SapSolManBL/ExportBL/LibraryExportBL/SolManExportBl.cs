@@ -55,7 +55,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             throw new NotSupportedException("AddRelated: Use the implementation suited for the concrete SolMan library object type.");
         }
 
-        public virtual (Element element, bool createdNew) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
+        public virtual (Element element, bool existed) GetOrCreate(string elementId, ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
         {
             throw new NotSupportedException("GetOrCreate: Use the implementation suited for the concrete SolMan library object type.");
         }

@@ -40,10 +40,10 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 var documentExportService = GetService<DocumentExport>();
                 var result = documentExportService.GetOrCreate(elementId, systemData, jsonStructure);
                 var document = result.element;
-                var createdNew = result.createdNew;
-                // A newly created element is returned as is. Only an element that already existed
-                // gets its IDs updated, is set read-only and is released here.
-                if (document is null || createdNew)
+                var existed = result.existed;
+                // An element that already existed is returned as is. Only a newly created one gets
+                // its IDs updated, is set read-only and is released here.
+                if (document is null || existed)
                     return document;
 
                 // The last argument is a category key passed unchanged to the service. Each
@@ -67,9 +67,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 var executableExportService = GetService<ExecutableExport>();
                 var result = executableExportService.GetOrCreate(elementId, systemData, jsonStructure);
                 var executable = result.element;
-                var createdNew = result.createdNew;
-                // This branch checks only createdNew, unlike the other GetOrCreate methods.
-                if (createdNew)
+                var existed = result.existed;
+                if (executable is null || existed)
                     return executable;
 
                 // Related logical component groups are linked before the IDs are updated and the
@@ -94,8 +93,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 var logicalComponentGroupExportService = GetService<LogicalComponentGroupExport>();
                 var result = logicalComponentGroupExportService.GetOrCreate(elementId, systemData, jsonStructure);
                 var lcg = result.element;
-                var createdNew = result.createdNew;
-                if (lcg is null || createdNew)
+                var existed = result.existed;
+                if (lcg is null || existed)
                     return lcg;
 
                 logicalComponentGroupExportService.UpdateElementIDsAndSetReadOnly(lcg, systemData, "it");
@@ -119,8 +118,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 var processStepOriginalExportservice = GetService<ProcessStepOriginalExport>();
                 var result = processStepOriginalExportservice.GetOrCreate(elementId, systemData, jsonStructure);
                 var processStepOriginal = result.element;
-                var createdNew = result.createdNew;
-                if (processStepOriginal is null || createdNew)
+                var existed = result.existed;
+                if (processStepOriginal is null || existed)
                     return processStepOriginal;
 
                 // Related groups, executables and documents are all linked before the step is made
@@ -153,8 +152,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 var roleExportService = GetService<RoleExport>();
                 var result = roleExportService.GetOrCreate(elementId, systemData, jsonStructure);
                 var role = result.element;
-                var createdNew = result.createdNew;
-                if (role is null || createdNew)
+                var existed = result.existed;
+                if (role is null || existed)
                     return role;
 
                 // Roles use "Roles" with a capital letter. The other calls use lower-case keys.
