@@ -552,8 +552,9 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
         {
             Element element = null;
 
-            // With zero or one element in the collection, the id and state filters are skipped.
-            // That single element is returned even if its id differs or it is not released.
+            // Only an element with the id that is released or in effect counts. With one element
+            // in the collection, that element is returned if it passes this filter, so an element
+            // that is only in process is never taken for the released version.
             if (elementColl?.Count > 1)
             {
                 List<Element> relevantElements = elementColl?.Elements?.Where(x => x.GetAttributeValue<string>(idAttribute, 127) == id && (x.State == "released" || x.State == "inEffect")).ToList();
@@ -572,7 +573,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             }
             else
             {
-                element = elementColl?.Elements?.FirstOrDefault();
+                element = elementColl?.Elements?.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, 127) == id && (x.State == "released" || x.State == "inEffect"));
             }
 
             return element;
