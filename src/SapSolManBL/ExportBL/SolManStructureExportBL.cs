@@ -81,12 +81,12 @@ namespace SolManConnector.SapSolManBL.ExportBL
             var categoryElement = _symbioService.GetElement(categoryId, "Processes", "tree", systemData.SymbioApiUrl, systemData.SymbioToken);
             categoryElement.SetAttributeValue("customSolmangroupid", CultureInfo.InvariantCulture.LCID, e2EStructureRootId);
             categoryElement.SetAttributeValue("customSolmanid", CultureInfo.InvariantCulture.LCID, rootSectionNode.SectionNodeId);
-            // The returned task is neither awaited nor read, so the child sync below can start
-            // before this update has finished.
+            // The update is waited for, so the child sync below starts on the updated category and
+            // a failed update fails the import.
             _symbioService.CreateOrUpdateElementAsync(new ElementCollection()
             {
                 Elements = new List<Element>{ categoryElement }
-            }, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(ImportNonBestPracticeProcessStructureToSymbio));
+            }, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(ImportNonBestPracticeProcessStructureToSymbio)).Wait();
             var diagramElements = new Dictionary<string, string>();
             var elementsToRelease = new List<(Element element, string solManId)>();
             var syncResult = SynchronizeChildrenNodes(jsonStructure, e2EStructureRootId, categoryElement, systemData, elementsToRelease, diagramElements, false);
@@ -291,14 +291,15 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     elementsToRelease.Add((symbioElement, solManElementId));
                 }
 
-                if (symbioElement.Type.Equals("subProcess") && isLegacyProcessSync)
+                if (symbioElement.Type.Equals("subProcess") && isLegacyProcessSync && subGroupId != null)
                 {
                     jsonStructure.SectionStructures.TryGetValue(subGroupId, out var children);
                     // In legacy mode a sub-process stands in for its first diagram: the diagram
                     // node under the subgroup is taken as the element to queue, and the subgroup
-                    // is cleared so no deeper levels are walked. First() throws if the subgroup
-                    // exists but is empty.
-                    solManElementId = children?.First();
+                    // is cleared so no deeper levels are walked. A sub-process without a diagram
+                    // group, or with an empty one, keeps its own id, which has no graphic, so no
+                    // diagram is queued.
+                    solManElementId = children?.FirstOrDefault() ?? solManElementId;
                     subGroupId = null;
                 }
                 var solManElementType = jsonStructure.SectionNodes?.FirstOrDefault(x => x.SectionNodeId.Equals(solManElementId))?.SectionNodeObjectType;
@@ -368,7 +369,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
         {
             var symbioElement = element.element;
             if ((symbioElement?.Type == "mainProcess") || (symbioElement?.Type == "subProcess"))
-                _symbioService.ChangeElementStateAsync("released", symbioElement, systemData);
+                _symbioService.ChangeElementStateAsync("released", symbioElement, systemData).Wait();
         }
 
         private ElementCollection CreateBestPracticePackageCategory(ExternalSystemDataSolMan systemData, string e2eRootGroupId, string scopeName)
@@ -629,13 +630,13 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     }
                     // The subgroup id returned for this child becomes the parent key for the next
                     // level; a null subgroup ends the recursion at the early return below.
-                    result = SynchronizeChildrenNodes(jsonStructure, subGroupId, symbioElement, systemData, elementsToRelease, diagramElements, isBestPracticeSync);
+                    result &= SynchronizeChildrenNodes(jsonStructure, subGroupId, symbioElement, systemData, elementsToRelease, diagramElements, isBestPracticeSync);
                 }
                 catch (Exception ex)
                 {
-                    // Failures are logged per child and never change the result, so one broken
-                    // branch does not stop its siblings; only the last child's recursive result is
-                    // returned, so an earlier false can be overwritten by a later true.
+                    // Failures are logged per child and make the result false, but one broken
+                    // branch does not stop its siblings; a false from any level is kept.
+                    result = false;
                     Log.Error("{method}: Sync of element with id: {symbioParent.Id} failed.Error message {ex.Message}. inner exception: {inner}", new object[] { nameof(SynchronizeChildrenNodes), symbioParent.Id, ex.Message, ex.InnerException?.Data });
                 }
             }
