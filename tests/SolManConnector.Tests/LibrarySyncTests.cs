@@ -16,7 +16,6 @@ namespace SolManConnector.Tests
     public class LibrarySyncTests
     {
         private const string Success = "Synchronization of library elements finished with success.";
-        private const string SolManService = "/sap/opu/odata/sap/ProcessManagement";
 
         /// <summary>The library elements of the SolMan stand-in's data, by facet.</summary>
         private static readonly (string Facet, string Id)[] LibraryElements =
@@ -54,10 +53,10 @@ namespace SolManConnector.Tests
         {
             var tenant = await _fixture.LinkedTenantAsync();
             var step = "PSX" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-            await ImportToSolManAsync(ProcessStep(step, "Post Goods Issue " + step), new JObject { ["parent_occ"] = "LIBPSFOLDERGRP", ["children"] = new JArray(step) }, null);
+            await _fixture.ImportToSolManAsync(ProcessStep(step, "Post Goods Issue " + step), new JObject { ["parent_occ"] = "LIBPSFOLDERGRP", ["children"] = new JArray(step) }, null);
             await SyncAsync(tenant);
 
-            await ImportToSolManAsync(ProcessStep(step, "Post Goods Issue (changed) " + step), null, null);
+            await _fixture.ImportToSolManAsync(ProcessStep(step, "Post Goods Issue (changed) " + step), null, null);
             await SyncAsync(tenant);
 
             var versions = await ElementsAsync("bestPracticeTasks", step);
@@ -78,15 +77,15 @@ namespace SolManConnector.Tests
             var tenant = await _fixture.LinkedTenantAsync();
             var key = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
             var (folder, group, url, fiori, noObject, added) = ("EXF" + key, "EXG" + key, "EXU" + key, "EXI" + key, "EXN" + key, "EXA" + key);
-            await ImportToSolManAsync(new JArray(
-                    Node(folder, "LIBEXECACH", ("DESCRIPTION", "Reports")), Node(group, "LIBEXECGRP", ("DESCRIPTION", "Executables")),
-                    Node(url, "WEBLINKLOGCOMP", ("DESCRIPTION", "Intranet"), ("WEBLINKKEY", "https://intranet.example/" + new string('p', 90))),
-                    Node(fiori, "EXECFIORILOGCOMP", ("DESCRIPTION", "[Sales] " + new string('d', 90)), ("FIORI_SEMANTIC_OBJECT", "SalesOrder")),
-                    Node(noObject, "EXECTRANLOGCOMP", ("_DESCRIPTION", "Sales report"))),
-                new JArray(Children("LIBEXECROOTGRP", folder), Children(folder, group), Children(group, url, fiori, noObject)), null);
+            await _fixture.ImportToSolManAsync(new JArray(
+                    ServiceFixture.Node(folder, "LIBEXECACH", ("DESCRIPTION", "Reports")), ServiceFixture.Node(group, "LIBEXECGRP", ("DESCRIPTION", "Executables")),
+                    ServiceFixture.Node(url, "WEBLINKLOGCOMP", ("DESCRIPTION", "Intranet"), ("WEBLINKKEY", "https://intranet.example/" + new string('p', 90))),
+                    ServiceFixture.Node(fiori, "EXECFIORILOGCOMP", ("DESCRIPTION", "[Sales] " + new string('d', 90)), ("FIORI_SEMANTIC_OBJECT", "SalesOrder")),
+                    ServiceFixture.Node(noObject, "EXECTRANLOGCOMP", ("_DESCRIPTION", "Sales report"))),
+                new JArray(ServiceFixture.Children("LIBEXECROOTGRP", folder), ServiceFixture.Children(folder, group), ServiceFixture.Children(group, url, fiori, noObject)), null);
             await SyncAsync(tenant);
 
-            await ImportToSolManAsync(new JArray(Node(added, "EXECTRANLOGCOMP", ("TRANID", "VA05"))), new JArray(Children(group, added)), null);
+            await _fixture.ImportToSolManAsync(new JArray(ServiceFixture.Node(added, "EXECTRANLOGCOMP", ("TRANID", "VA05"))), new JArray(ServiceFixture.Children(group, added)), null);
             await SyncAsync(tenant);
 
             foreach (var id in new[] { url, fiori, noObject, added })
@@ -101,7 +100,7 @@ namespace SolManConnector.Tests
         {
             var tenant = await _fixture.LinkedTenantAsync();
             var role = "ROLEX" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-            await ImportToSolManAsync(null, null, new JObject { ["graphic"] = new JObject { ["roles"] = new JArray(new JObject { ["id"] = role, ["name"] = "Role " + role }) } });
+            await _fixture.ImportToSolManAsync(null, null, new JObject { ["graphic"] = new JObject { ["roles"] = new JArray(new JObject { ["id"] = role, ["name"] = "Role " + role }) } });
 
             var response = await _fixture.PostEventAsync(_fixture.Event("eventManual", tenant, "{\"elements\":[]}"), "SolManAction", "SolManToSymbioGlobalElementsSync");
 
@@ -142,44 +141,11 @@ namespace SolManConnector.Tests
             return (JArray)answer["elements"];
         }
 
-        private static JObject Node(string id, string type, params (string Type, string Value)[] attributes) => new JObject
-        {
-            ["occ_id"] = id,
-            ["obj_type"] = type,
-            ["attributes"] = new JArray(attributes.Select(x => new JObject { ["attr_type"] = x.Type, ["lang"] = "", ["values"] = new JArray(x.Value) }))
-        };
-
-        private static JObject Children(string parent, params string[] children) =>
-            new JObject { ["parent_occ"] = parent, ["children"] = new JArray(children) };
-
         private static JObject ProcessStep(string id, string name) => new JObject
         {
             ["occ_id"] = id,
             ["obj_type"] = "PROCSTEP",
             ["attributes"] = new JArray(new JObject { ["attr_type"] = "DESCRIPTION", ["lang"] = "E", ["values"] = new JArray(name) })
         };
-
-        /// <summary>
-        /// Changes the SolMan stand-in's branch content as the connector does: a CSRF token fetched
-        /// with the session cookie, then the sectioned document put to BranchContentImporterSet.
-        /// </summary>
-        private async Task ImportToSolManAsync(JToken nodes, JToken relations, JObject graphic)
-        {
-            using var solMan = _fixture.SolMan();
-            var fetch = new HttpRequestMessage(HttpMethod.Get, SolManService + "/SolutionSet");
-            fetch.Headers.Add("X-CSRF-Token", "Fetch");
-            var session = await solMan.SendAsync(fetch);
-
-            var sections = new JArray();
-            if (nodes != null) sections.Add(new JObject { ["id"] = "NODES", ["content"] = (nodes as JArray ?? new JArray(nodes)).ToString() });
-            if (relations != null) sections.Add(new JObject { ["id"] = "NODES-STRUCTURE", ["content"] = (relations as JArray ?? new JArray(relations)).ToString() });
-            if (graphic != null) sections.Add(new JObject { ["id"] = "Graphic", ["content"] = graphic.ToString() });
-            var put = new HttpRequestMessage(HttpMethod.Put, SolManService + "/BranchContentImporterSet(BranchId='BR_DEV',ChangeDocumentId='')/$value")
-            {
-                Content = new StringContent(new JObject { ["sections"] = sections }.ToString(), Encoding.UTF8, "application/json")
-            };
-            put.Headers.Add("X-CSRF-Token", session.Headers.GetValues("X-CSRF-Token").Single());
-            (await solMan.SendAsync(put)).EnsureSuccessStatusCode();
-        }
     }
 }

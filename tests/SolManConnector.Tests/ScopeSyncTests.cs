@@ -57,6 +57,26 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task ScopePage_SubProcessShapeKeepsEveryRelationItCollected()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            await _fixture.ImportToSolManAsync(
+                new JArray(ServiceFixture.Node("PROC2DIAGRP", "DIAGRAMGRP", ("DESCRIPTION", "Diagrams")), ServiceFixture.Node("DIA2", "PROCDIA", ("DESCRIPTION", "Billing"))),
+                new JArray(ServiceFixture.Children("PROC2", "PROC2DIAGRP"), ServiceFixture.Children("PROC2DIAGRP", "DIA2")),
+                JObject.Parse(BillingGraphic));
+
+            await SyncAsync(tenant, "/scope/" + tenant, "SCOPE_SALES", "Sales");
+
+            var sapRoot = await ElementAsync(await _fixture.ConfigStore.GetAsync("sapProcessesRoot_" + tenant));
+            var scenario = await ChildAsync(await ChildAsync(await ElementAsync(sapRoot["children"].Single()["id"]), "FOLDER1"), "SCN1");
+            var diagram = await ChildAsync(await ChildAsync(scenario, "PROC2"), "DIA2");
+            var shape = (await ContentAsync(diagram)).Single(x => (string)x["type"] == "subProcess");
+            var related = (await ElementAsync(shape["properties"]["shapeId"]))["related"];
+            Assert.Equal("ROLE1", Attribute(related["executiveRole"].Single(), "id"));
+            Assert.Equal("PS1", Attribute(related["nonLocalBestPracticeTasks"].Single(), "id"));
+        }
+
+        [Fact]
         public async Task CategoryPage_ImportsTheScopeProcessesUnderTheGivenCategory()
         {
             var tenant = await _fixture.LinkedTenantAsync();
@@ -124,6 +144,22 @@ namespace SolManConnector.Tests
 
             Assert.Equal((elementType, groupType), ((string, string))method.Invoke(bl, new object[] { nodeType, legacy, lastFolder }));
         }
+
+        /// <summary>
+        /// A diagram of PROC2 whose one step is a sub process in the lane of ROLE1 that refers to
+        /// the best practice task PS1 and, by default, to the diagram DIA1.
+        /// </summary>
+        private const string BillingGraphic = @"{'graphic':{'diagrams':[{'attributes':{'id':'DIA2','gid':'G-DIA2','name':'Billing','type':'PROC','subtype':'ROLE','orientation':'HORZ'},
+            'entities':[{'id':'PROC2','gid':'G-PROC2','type':'POOL','parent_id':'G-DIA2','layout':{'concept':'Pool','category':0}},
+              {'id':'LANE2','gid':'G-LANE2','type':'LANE','parent_id':'PROC2','layout':{'concept':'Lane','category':0},'name':'T-LANE2','ref_id':'ROLE1'},
+              {'id':'EV21','gid':'G-EV21','type':'EVENT','parent_id':'LANE2','layout':{'concept':'StartEvent','category':0},'name':'T-EV21'},
+              {'id':'SP21','gid':'G-SP21','type':'SUBPROCESS','parent_id':'LANE2','ref_id':'PS1','layout':{'concept':'Task','category':0,'is_collection':'X'},'name':'T-SP21'},
+              {'id':'REF21','gid':'REF21','type':'REFERENCE','layout':{'concept':'Reference','category':0},
+               'data':""<?xml version='1.0'encoding='utf-16'?><asx:abap xmlns:asx='http://www.sap.com/abapxml' version='1.0'><asx:values><CONTEXT><DIAGRAM_UID>DIA1</DIAGRAM_UID><IS_DEFAULT>X</IS_DEFAULT></CONTEXT></asx:values></asx:abap>""},
+              {'id':'EV22','gid':'G-EV22','type':'EVENT','parent_id':'LANE2','layout':{'concept':'EndEvent','category':0},'name':'T-EV22'}],
+            'links':[{'id':'L21','source_id':'G-EV21','target_id':'G-SP21','type':'S'},{'id':'L22','source_id':'G-SP21','target_id':'G-EV22','type':'S'}],
+            'texts':[{'id':'T-LANE2','text':'Billing Clerk'},{'id':'T-EV21','text':'Order delivered'},{'id':'T-SP21','text':'Sales Order Processing'},{'id':'T-EV22','text':'Invoice sent'}],
+            'collections':[{'id':'G-SP21','coll_id':'REF21'}]}]}}";
 
         private Task<HttpResponseMessage> PostScopeAsync(string page, string scope) =>
             _fixture.Service.PostAsync(page, new FormUrlEncodedContent(new Dictionary<string, string> { ["SelectedScope"] = scope }));

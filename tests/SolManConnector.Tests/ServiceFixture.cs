@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -113,6 +114,41 @@ namespace SolManConnector.Tests
             (await TokenCreatedAsync(tenant)).EnsureSuccessStatusCode();
             return tenant;
         }
+
+        /// <summary>
+        /// Changes the SolMan stand-in's branch content as the connector does: a CSRF token fetched
+        /// with the session cookie, then the sectioned document put to BranchContentImporterSet.
+        /// </summary>
+        public async Task ImportToSolManAsync(JToken nodes, JToken relations, JObject graphic)
+        {
+            using var solMan = SolMan();
+            var fetch = new HttpRequestMessage(HttpMethod.Get, "/sap/opu/odata/sap/ProcessManagement/SolutionSet");
+            fetch.Headers.Add("X-CSRF-Token", "Fetch");
+            var session = await solMan.SendAsync(fetch);
+
+            var sections = new JArray();
+            if (nodes != null) sections.Add(new JObject { ["id"] = "NODES", ["content"] = (nodes as JArray ?? new JArray(nodes)).ToString() });
+            if (relations != null) sections.Add(new JObject { ["id"] = "NODES-STRUCTURE", ["content"] = (relations as JArray ?? new JArray(relations)).ToString() });
+            if (graphic != null) sections.Add(new JObject { ["id"] = "Graphic", ["content"] = graphic.ToString() });
+            var put = new HttpRequestMessage(HttpMethod.Put, "/sap/opu/odata/sap/ProcessManagement/BranchContentImporterSet(BranchId='BR_DEV',ChangeDocumentId='')/$value")
+            {
+                Content = new StringContent(new JObject { ["sections"] = sections }.ToString(), Encoding.UTF8, "application/json")
+            };
+            put.Headers.Add("X-CSRF-Token", session.Headers.GetValues("X-CSRF-Token").Single());
+            (await solMan.SendAsync(put)).EnsureSuccessStatusCode();
+        }
+
+        /// <summary>A SolMan node for ImportToSolManAsync, its attributes in no language.</summary>
+        public static JObject Node(string id, string type, params (string Type, string Value)[] attributes) => new JObject
+        {
+            ["occ_id"] = id,
+            ["obj_type"] = type,
+            ["attributes"] = new JArray(attributes.Select(x => new JObject { ["attr_type"] = x.Type, ["lang"] = "", ["values"] = new JArray(x.Value) }))
+        };
+
+        /// <summary>A structure entry for ImportToSolManAsync: children added to the parent.</summary>
+        public static JObject Children(string parent, params string[] children) =>
+            new JObject { ["parent_occ"] = parent, ["children"] = new JArray(children) };
 
         public IConfigStore ConfigStore => _factory.Services.GetRequiredService<IConfigStore>();
 

@@ -366,10 +366,9 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     {
                         // A sub-process shape is replaced by a bare element carrying only its
                         // shape id and type. The relation is then stored on the shape rather than
-                        // on the referenced process. This runs on every iteration and replaces the
-                        // element each time, so relations added to it in earlier iterations are
-                        // not kept on the element that is sent.
-                        if (element.Type.Equals("subProcess"))
+                        // on the referenced process. The bare element has no VersionId, so it is
+                        // made once and keeps the relations of every iteration.
+                        if (element.Type.Equals("subProcess") && element.VersionId.HasValue)
                         {
                             string shapeId = GetSymbioShapeId(symbioDiagramId, responseShape.Id, systemData);
                             element = new Element
