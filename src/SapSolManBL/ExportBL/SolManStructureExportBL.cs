@@ -237,9 +237,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
 
             sapRootCreatedElement.RemoveUnnecessaryAttributes();
             ConnectSymbioElementToParent(systemData, processHouse, sapRootCreatedElement);
-            // This write is not awaited, so a later read can still see the old value until it
-            // completes.
-            _configStore.AddOrUpdateAsync($"sapProcessesRoot_{systemData.SymbioTenantId}", Convert.ToString(sapRootCreatedElement?.Id));
+            _configStore.AddOrUpdateAsync($"sapProcessesRoot_{systemData.SymbioTenantId}", Convert.ToString(sapRootCreatedElement?.Id)).Wait();
             return sapRootCreatedElement;
         }
 
@@ -410,7 +408,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
             var currentCounterValue = _configStore.GetAsync("bestPracticeCategoryNumber_" + systemData.SymbioTenantId + "_" + scopeName).Result;
             if (!string.IsNullOrWhiteSpace(currentCounterValue))
                 bestPracticeCategoryCounter = Convert.ToInt32(currentCounterValue) + 1;
-            _configStore.AddOrUpdateAsync("bestPracticeCategoryNumber_" + systemData.SymbioTenantId + "_" + scopeName, bestPracticeCategoryCounter.ToString());
+            _configStore.AddOrUpdateAsync("bestPracticeCategoryNumber_" + systemData.SymbioTenantId + "_" + scopeName, bestPracticeCategoryCounter.ToString()).Wait();
             return bestPracticeCategoryCounter;
         }
 
