@@ -20,7 +20,6 @@ namespace SolManConnector.Tests
     public class LibrarySyncTests
     {
         private const string Success = "Synchronization of library elements finished with success.";
-        private const string SolManService = "/sap/opu/odata/sap/ProcessManagement";
 
         /// <summary>The library elements of the SolMan stand-in's data, by facet.</summary>
         private static readonly (string Facet, string Id)[] LibraryElements =
@@ -58,10 +57,10 @@ namespace SolManConnector.Tests
         {
             var tenant = await _fixture.LinkedTenantAsync();
             var step = "PSX" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-            await ImportToSolManAsync(ProcessStep(step, "Post Goods Issue " + step), new JObject { ["parent_occ"] = "LIBPSFOLDERGRP", ["children"] = new JArray(step) }, null);
+            await _fixture.ImportToSolManAsync(ProcessStep(step, "Post Goods Issue " + step), new JObject { ["parent_occ"] = "LIBPSFOLDERGRP", ["children"] = new JArray(step) }, null);
             await SyncAsync(tenant);
 
-            await ImportToSolManAsync(ProcessStep(step, "Post Goods Issue (changed) " + step), null, null);
+            await _fixture.ImportToSolManAsync(ProcessStep(step, "Post Goods Issue (changed) " + step), null, null);
             await SyncAsync(tenant);
 
             var versions = await ElementsAsync("bestPracticeTasks", step);
@@ -77,11 +76,35 @@ namespace SolManConnector.Tests
         }
 
         [Fact]
+        public async Task Executables_WithLongNameOrObjectOrWithoutObject_AreSyncedAndDoNotStopTheirGroup()
+        {
+            var tenant = await _fixture.LinkedTenantAsync();
+            var key = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            var (folder, group, url, fiori, noObject, added) = ("EXF" + key, "EXG" + key, "EXU" + key, "EXI" + key, "EXN" + key, "EXA" + key);
+            await _fixture.ImportToSolManAsync(new JArray(
+                    ServiceFixture.Node(folder, "LIBEXECACH", ("DESCRIPTION", "Reports")), ServiceFixture.Node(group, "LIBEXECGRP", ("DESCRIPTION", "Executables")),
+                    ServiceFixture.Node(url, "WEBLINKLOGCOMP", ("DESCRIPTION", "Intranet"), ("WEBLINKKEY", "https://intranet.example/" + new string('p', 90))),
+                    ServiceFixture.Node(fiori, "EXECFIORILOGCOMP", ("DESCRIPTION", "[Sales] " + new string('d', 90)), ("FIORI_SEMANTIC_OBJECT", "SalesOrder")),
+                    ServiceFixture.Node(noObject, "EXECTRANLOGCOMP", ("_DESCRIPTION", "Sales report"))),
+                new JArray(ServiceFixture.Children("LIBEXECROOTGRP", folder), ServiceFixture.Children(folder, group), ServiceFixture.Children(group, url, fiori, noObject)), null);
+            await SyncAsync(tenant);
+
+            await _fixture.ImportToSolManAsync(new JArray(ServiceFixture.Node(added, "EXECTRANLOGCOMP", ("TRANID", "VA05"))), new JArray(ServiceFixture.Children(group, added)), null);
+            await SyncAsync(tenant);
+
+            foreach (var id in new[] { url, fiori, noObject, added })
+            {
+                var executable = Assert.Single(await ElementsAsync("it", id), x => (string)x["state"] == "released");
+                Assert.InRange(((string)executable["attributes"]["name"]["1033"]).Length, 1, 81);
+            }
+        }
+
+        [Fact]
         public async Task ManualEvent_GlobalElementsSync_SyncsTheLibraryAndKeepsStereotypeNamesInTheDataCulture()
         {
             var tenant = await _fixture.LinkedTenantAsync();
             var role = "ROLEX" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-            await ImportToSolManAsync(null, null, new JObject { ["graphic"] = new JObject { ["roles"] = new JArray(new JObject { ["id"] = role, ["name"] = "Role " + role }) } });
+            await _fixture.ImportToSolManAsync(null, null, new JObject { ["graphic"] = new JObject { ["roles"] = new JArray(new JObject { ["id"] = role, ["name"] = "Role " + role }) } });
 
             var response = await _fixture.PostEventAsync(_fixture.Event("eventManual", tenant, "{\"elements\":[]}"), "SolManAction", "SolManToSymbioGlobalElementsSync");
 
@@ -145,28 +168,5 @@ namespace SolManConnector.Tests
             ["obj_type"] = "PROCSTEP",
             ["attributes"] = new JArray(new JObject { ["attr_type"] = "DESCRIPTION", ["lang"] = "E", ["values"] = new JArray(name) })
         };
-
-        /// <summary>
-        /// Changes the SolMan stand-in's branch content as the connector does: a CSRF token fetched
-        /// with the session cookie, then the sectioned document put to BranchContentImporterSet.
-        /// </summary>
-        private async Task ImportToSolManAsync(JObject node, JObject relation, JObject graphic)
-        {
-            using var solMan = _fixture.SolMan();
-            var fetch = new HttpRequestMessage(HttpMethod.Get, SolManService + "/SolutionSet");
-            fetch.Headers.Add("X-CSRF-Token", "Fetch");
-            var session = await solMan.SendAsync(fetch);
-
-            var sections = new JArray();
-            if (node != null) sections.Add(new JObject { ["id"] = "NODES", ["content"] = new JArray(node).ToString() });
-            if (relation != null) sections.Add(new JObject { ["id"] = "NODES-STRUCTURE", ["content"] = new JArray(relation).ToString() });
-            if (graphic != null) sections.Add(new JObject { ["id"] = "Graphic", ["content"] = graphic.ToString() });
-            var put = new HttpRequestMessage(HttpMethod.Put, SolManService + "/BranchContentImporterSet(BranchId='BR_DEV',ChangeDocumentId='')/$value")
-            {
-                Content = new StringContent(new JObject { ["sections"] = sections }.ToString(), Encoding.UTF8, "application/json")
-            };
-            put.Headers.Add("X-CSRF-Token", session.Headers.GetValues("X-CSRF-Token").Single());
-            (await solMan.SendAsync(put)).EnsureSuccessStatusCode();
-        }
     }
 }
