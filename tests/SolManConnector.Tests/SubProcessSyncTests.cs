@@ -86,6 +86,11 @@ namespace SolManConnector.Tests
 
             await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
             await SyncAndWaitAsync($"/tenant/{tenant}/subProcess/{sub}");
+
+            // The root path ends at the scope's package category, which stands for SolMan's root:
+            // the categories above the scope's folders don't become SolMan folders.
+            var branch = await BranchAsync("BR_PROD");
+            Assert.Equal(new[] { "FOLDER1", "FOLDER2" }, branch.Nodes.Where(x => x.Value == "FOLDER").Select(x => x.Key).OrderBy(x => x));
         }
 
         [Fact]
@@ -436,10 +441,10 @@ namespace SolManConnector.Tests
             return (folder, main, sub);
         }
 
-        private async Task<BranchView> BranchAsync()
+        private async Task<BranchView> BranchAsync(string branchId = "BR_DEV")
         {
             using var solMan = _fixture.SolMan();
-            var document = JObject.Parse(await solMan.GetStringAsync("sap/opu/odata/sap/ProcessManagement/BranchContentSet(BranchId='BR_DEV',ScopeId='',SiteId='',SystemRole='P')/$value"));
+            var document = JObject.Parse(await solMan.GetStringAsync($"sap/opu/odata/sap/ProcessManagement/BranchContentSet(BranchId='{branchId}',ScopeId='',SiteId='',SystemRole='P')/$value"));
             var sections = document["sections"].ToDictionary(x => (string)x["id"], x => JToken.Parse((string)x["content"]));
             var branch = new BranchView
             {

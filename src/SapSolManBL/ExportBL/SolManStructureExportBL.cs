@@ -49,7 +49,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
             var e2EStructureRootId = GetSolManGroupId(jsonStructure, rootSectionNode.SectionNodeId, "FOLDERGRP");
             if (e2EStructureRootId == null)
                 return false;
-            if (!AddBestPracticePackageCategory(systemData, e2EStructureRootId, scopeName, out var bestPracticeFolder))
+            if (!AddBestPracticePackageCategory(systemData, rootSectionNode.SectionNodeId, e2EStructureRootId, scopeName, out var bestPracticeFolder))
                 return false;
             var diagramElements = new Dictionary<string, string>();
             var elementsToRelease = new List<(Element element, string solManId)>();
@@ -129,7 +129,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                 });
         }
 
-        private bool AddBestPracticePackageCategory(ExternalSystemDataSolMan systemData, string e2eRootGroupId, string scopeName, out Element createdCategory)
+        private bool AddBestPracticePackageCategory(ExternalSystemDataSolMan systemData, string e2eRootId, string e2eRootGroupId, string scopeName, out Element createdCategory)
         {
             createdCategory = null;
             Log.Verbose("{method}: Adding best practice package to Process house child started.", nameof(AddBestPracticePackageCategory));
@@ -146,7 +146,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
 
                 var processHouse = elements.Elements.Find(x => x.Type.Equals("processHouse"));
                 var rootSapElement = GetOrCreateSapRootElement(systemData, processHouse);
-                var elementsToAdd = CreateBestPracticePackageCategory(systemData, e2eRootGroupId, scopeName);
+                var elementsToAdd = CreateBestPracticePackageCategory(systemData, e2eRootId, e2eRootGroupId, scopeName);
                 if (elementsToAdd.Count == 0 || !elementsToAdd.Elements.Any(x => x.Type.Equals("subCategory")))
                     return false;
                 createdCategory = elementsToAdd.Elements.FirstOrDefault();
@@ -370,7 +370,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                 _symbioService.ChangeElementStateAsync("released", symbioElement, systemData).Wait();
         }
 
-        private ElementCollection CreateBestPracticePackageCategory(ExternalSystemDataSolMan systemData, string e2eRootGroupId, string scopeName)
+        private ElementCollection CreateBestPracticePackageCategory(ExternalSystemDataSolMan systemData, string e2eRootId, string e2eRootGroupId, string scopeName)
         {
             var elementsToAdd = new ElementCollection();
             var e2EStructureRootElements = new List<Element>();
@@ -387,7 +387,10 @@ namespace SolManConnector.SapSolManBL.ExportBL
             var nameOfCategory = $"{baseName} {bestPracticePackageCounter} {DateTime.UtcNow:yyyy.MM.dd}";
             CommonSymbioUtility.SetNameForEveryMandatoryLanguage(nameOfCategory, systemData, e2EStructureRoot);
 
+            // The category stands for SolMan's E2E root, as the category of a non best practice
+            // import does, so a sync of a process under it stops its root path there.
             e2EStructureRoot.SetAttributeValue("customSolmangroupid", CultureInfo.InvariantCulture.LCID, e2eRootGroupId);
+            e2EStructureRoot.SetAttributeValue("customSolmanid", CultureInfo.InvariantCulture.LCID, e2eRootId);
             e2EStructureRootElements.Add(e2EStructureRoot);
             elementsToAdd.Elements = e2EStructureRootElements;
             elementsToAdd.Count = 1;
