@@ -56,6 +56,9 @@ namespace SolManConnector.SymbioServiceBL
                 if (symbioElement == null || systemData == null || string.IsNullOrWhiteSpace(elementTargetState)) return false;
                 var api = _symbioApi ?? SymbioApiService.GetSymbioApi(systemData.SymbioApiUrl, systemData.SymbioToken);
                 var transitionId = string.Empty;
+                // The transitions are looked up and run on the version id when there is one,
+                // otherwise on the element id.
+                var id = !symbioElement.VersionId.HasValue ? symbioElement.Id.ToString() : symbioElement.VersionId.ToString();
                 // A target of "released" uses a fixed transition id without asking the server, but
                 // only when state1 is missing or is "inProcess". For any other current state,
                 // "released" falls through to the transition lookup below.
@@ -72,8 +75,8 @@ namespace SolManConnector.SymbioServiceBL
                 }
                 else
                 {
-                    //get transitions for specific element, by its version id when it has one, else by its id
-                    var transitions = await api.GetTransitionsAsync(!symbioElement.VersionId.HasValue ? symbioElement.Id.ToString() : symbioElement.VersionId.ToString());
+                    //get transitions for specific element
+                    var transitions = await api.GetTransitionsAsync(id);
 
                     // try to find suitable transition id
                     var transition = transitions.Values.Find(t => elementTargetState.Equals(t.TargetState, StringComparison.OrdinalIgnoreCase) && t.TransitionId.Contains("external", StringComparison.InvariantCultureIgnoreCase));
@@ -90,9 +93,6 @@ namespace SolManConnector.SymbioServiceBL
                     transitionId = transition.TransitionId;
                 }
 
-                // The transition runs on the version id when there is one, otherwise on the
-                // element id.
-                var id = !symbioElement.VersionId.HasValue ? symbioElement.Id.ToString() : symbioElement.VersionId.ToString();
                 ElementCollection elementResult;
 
                 // Only sub-processes send the ignore-warnings flag with the transition.
