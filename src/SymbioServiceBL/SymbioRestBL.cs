@@ -591,8 +591,7 @@ namespace SolManConnector.SymbioServiceBL
                 var elements = Task.Run(() => GetElementWithRetryAsync(api, facet, view, elementId, args)).Result;
                 var element = elements?.Elements?.FirstOrDefault();
                 Log.Verbose("{method} Ended. ElementID: {elementId}. {@element}", nameof(GetSingleElementAttribute), elementId, element);
-                var retVal = element?.GetAttributeValue<string>(attributeName, lcid);
-                return Convert.ToString(retVal);
+                return element?.GetAttributeValue<string>(attributeName, lcid);
             }
             catch (Exception e)
             {
@@ -639,8 +638,7 @@ namespace SolManConnector.SymbioServiceBL
             {
                 try
                 {
-                    var result = await api.CreateOrUpdateContentAsync(facet, diagramId, content);
-                    return result;
+                    return await api.CreateOrUpdateContentAsync(facet, diagramId, content);
                 }
                 catch (Exception)
                 {
@@ -690,9 +688,8 @@ namespace SolManConnector.SymbioServiceBL
                         }
                         catch (Exception e)
                         {
-                            var ex = e;
-                            Log.Error("{method}: Error creating elements in Symbio. Error Message: {msg}", nameof(CreateOrUpdateElementsSafeAsync), ex.Message);
-                            var apiExpection = ex as ApiException;
+                            Log.Error("{method}: Error creating elements in Symbio. Error Message: {msg}", nameof(CreateOrUpdateElementsSafeAsync), e.Message);
+                            var apiExpection = e as ApiException;
                             if (apiExpection != null)
                             {
                                 Log.Error("{method}: Error creating elements in Symbio. Error content: {content}", nameof(CreateOrUpdateElementsSafeAsync), apiExpection?.Content);
@@ -725,9 +722,8 @@ namespace SolManConnector.SymbioServiceBL
             }
             catch (Exception e)
             {
-                var ex = e;
-                Log.Error("{method}: Error creating elements with SPLITTING. Error: {msg}.", nameof(CreateOrUpdateElementsSafeAsync), ex.Message);
-                Log.Error("{method}: Error creating elements with SPLITTING. ErrorInnerExceptio: {msg}.", nameof(CreateOrUpdateElementsSafeAsync), ex.InnerException?.Message);
+                Log.Error("{method}: Error creating elements with SPLITTING. Error: {msg}.", nameof(CreateOrUpdateElementsSafeAsync), e.Message);
+                Log.Error("{method}: Error creating elements with SPLITTING. ErrorInnerExceptio: {msg}.", nameof(CreateOrUpdateElementsSafeAsync), e.InnerException?.Message);
                 throw;
             }
         }
@@ -810,8 +806,7 @@ namespace SolManConnector.SymbioServiceBL
             {
                 try
                 {
-                    var result = await api.CreateOrUpdateAsync(facet, view, elements);
-                    return result;
+                    return await api.CreateOrUpdateAsync(facet, view, elements);
                 }
                 catch (Exception)
                 {
@@ -891,9 +886,7 @@ namespace SolManConnector.SymbioServiceBL
             {
                 try
                 {
-                    var result = await api.GetContentAsync(facet, view, id);
-
-                    return result;
+                    return await api.GetContentAsync(facet, view, id);
                 }
                 catch (Exception)
                 {
@@ -918,8 +911,7 @@ namespace SolManConnector.SymbioServiceBL
             {
                 try
                 {
-                    var result = await api.GetElementsAsync(facet, view, args);
-                    return result;
+                    return await api.GetElementsAsync(facet, view, args);
                 }
                 catch (Exception)
                 {
@@ -986,8 +978,7 @@ namespace SolManConnector.SymbioServiceBL
             {
                 try
                 {
-                    var result = await api.GetElementAsync(facet, view, id, args);
-                    return result;
+                    return await api.GetElementAsync(facet, view, id, args);
                 }
                 catch (Exception)
                 {
@@ -1012,8 +1003,7 @@ namespace SolManConnector.SymbioServiceBL
             {
                 try
                 {
-                    var result = await api.GetElementAsync(facet, view, id);
-                    return result;
+                    return await api.GetElementAsync(facet, view, id);
                 }
                 catch (Exception)
                 {
