@@ -494,10 +494,10 @@ namespace SolManConnector.SymbioServiceBL
                 var api = SymbioApiService.GetSymbioApi(apiUrl, apiToken);
                 // defaultCulture is set only on success. Any failure is logged and rethrown, so
                 // the out value is never used then.
-                var inf = Task.Run(() => api.GetInfoAsync()).GetAwaiter().GetResult();
+                var info = Task.Run(() => api.GetInfoAsync()).GetAwaiter().GetResult();
                 Log.Verbose("{method}: Finished getting mandatory languages.", nameof(GetMandatoryLanguagesId));
-                defaultCulture = inf.DefaultDataCulture;
-                return inf.MandatoryCultures.ToList();
+                defaultCulture = info.DefaultDataCulture;
+                return info.MandatoryCultures.ToList();
             }
             catch (ApiException e)
             {
@@ -673,26 +673,26 @@ namespace SolManConnector.SymbioServiceBL
                             // through the child-splitting path, with a result of its own.
                             if (item.Any(x => x.Children.Count > PAGESIZE))
                             {
-                                var res = await CreateOrUpdateElementWithManyChildrenAsync(new ElementCollection(item), facet, view, api, new ElementCollection(), mandatoryLanguageIds);
-                                result.Elements.AddRange(res.Elements);
+                                var batchResult = await CreateOrUpdateElementWithManyChildrenAsync(new ElementCollection(item), facet, view, api, new ElementCollection(), mandatoryLanguageIds);
+                                result.Elements.AddRange(batchResult.Elements);
                             }
                             else
                             {
-                                var temp = Task.Run(() => CreateOrUpdateWithRetryAsync(api, facet, view,
+                                var batchResult = Task.Run(() => CreateOrUpdateWithRetryAsync(api, facet, view,
                                     new ElementCollection()
                                     {
                                         Elements = item
                                     })).GetAwaiter().GetResult();
-                                result.Elements.AddRange(temp.Elements);
+                                result.Elements.AddRange(batchResult.Elements);
                             }
                         }
                         catch (Exception e)
                         {
                             Log.Error("{method}: Error creating elements in Symbio. Error Message: {msg}", nameof(CreateOrUpdateElementsSafeAsync), e.Message);
-                            var apiExpection = e as ApiException;
-                            if (apiExpection != null)
+                            var apiException = e as ApiException;
+                            if (apiException != null)
                             {
-                                Log.Error("{method}: Error creating elements in Symbio. Error content: {content}", nameof(CreateOrUpdateElementsSafeAsync), apiExpection?.Content);
+                                Log.Error("{method}: Error creating elements in Symbio. Error content: {content}", nameof(CreateOrUpdateElementsSafeAsync), apiException?.Content);
                             }
                             throw;
                         }
@@ -702,9 +702,9 @@ namespace SolManConnector.SymbioServiceBL
                 }
                 else if (elementCollection.Elements.Any(x => x.Children.Count > PAGESIZE))
                 {
-                    var res = await CreateOrUpdateElementWithManyChildrenAsync(elementCollection, facet, view, api, result, mandatoryLanguageIds);
+                    var manyChildrenResult = await CreateOrUpdateElementWithManyChildrenAsync(elementCollection, facet, view, api, result, mandatoryLanguageIds);
                     Log.Verbose("{method}: Finished creating elements with SPLITTING.", nameof(CreateOrUpdateElementsSafeAsync));
-                    return res;
+                    return manyChildrenResult;
                 }
 
                 var createResult = await Task.Run(() => CreateOrUpdateWithRetryAsync(api, facet, view, elementCollection));
@@ -748,12 +748,12 @@ namespace SolManConnector.SymbioServiceBL
             {
                 if (item.Children.Count > PAGESIZE)
                 {
-                    var listOfLists = SplitList(item.Children, PAGESIZE);
-                    ElementCollection resList = null;
+                    var childrenPages = SplitList(item.Children, PAGESIZE);
+                    ElementCollection lastPageResult = null;
 
                     Log.Verbose("{method}: Started synchronizing element with many children. Children count: {count}.", nameof(CreateOrUpdateElementWithManyChildrenAsync), item.Children.Count);
 
-                    foreach (var itm in listOfLists)
+                    foreach (var childrenPage in childrenPages)
                     {
                         // A stub with only id, type and facet, so each write adds one page of
                         // children to the existing element, not a full copy.
@@ -766,8 +766,8 @@ namespace SolManConnector.SymbioServiceBL
                         // Outside the tree view the write evidently needs a name in every
                         // mandatory language, so the stub gets one.
                         if (view != "tree") CommonSymbioUtility.SetNameForEveryMandatoryLanguage(mandatoryLanguageIds, newRoot);
-                        newRoot.Children.AddRange(itm);
-                        var res = await Task.Run(() => CreateOrUpdateWithRetryAsync(api, facet, view, new ElementCollection()
+                        newRoot.Children.AddRange(childrenPage);
+                        var pageResult = await Task.Run(() => CreateOrUpdateWithRetryAsync(api, facet, view, new ElementCollection()
                         {
                             Elements = new List<Element>() { newRoot }
                         }));
@@ -775,9 +775,9 @@ namespace SolManConnector.SymbioServiceBL
                         // Only the last page's response is kept and added to the result. Example:
                         // 45 children give three writes (20, 20, 5), and the response to the
                         // 5-child write is returned.
-                        resList = res;
+                        lastPageResult = pageResult;
                     }
-                    if (resList?.Elements?.FirstOrDefault() != null) result.Elements.Add(resList.Elements.FirstOrDefault());
+                    if (lastPageResult?.Elements?.FirstOrDefault() != null) result.Elements.Add(lastPageResult.Elements.FirstOrDefault());
                     Log.Verbose("{method}: Finished synchronizing element with many children. Children count: {count}.", nameof(CreateOrUpdateElementWithManyChildrenAsync), item.Children.Count);
                 }
             }
@@ -1023,11 +1023,11 @@ namespace SolManConnector.SymbioServiceBL
         /// nothing. Example: 45 items with size 20 give ranges 0–19, 20–39 and 40–44. nSize must be
         /// positive, or the loop never advances.
         /// </summary>
-        private IEnumerable<List<T>> SplitList<T>(List<T> locations, int nSize = 20)
+        private IEnumerable<List<T>> SplitList<T>(List<T> items, int nSize = PAGESIZE)
         {
-            for (var i = 0; i < locations.Count; i += nSize)
+            for (var i = 0; i < items.Count; i += nSize)
             {
-                yield return locations.GetRange(i, Math.Min(nSize, locations.Count - i));
+                yield return items.GetRange(i, Math.Min(nSize, items.Count - i));
             }
         }
 
