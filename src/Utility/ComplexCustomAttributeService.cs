@@ -28,9 +28,7 @@ namespace SolManConnector.Utility
         {
             try
             {
-                // The tuple names swap: the first item is the complex type ("docNodeId" etc.),
-                // bound here as dummyAttributeType.
-                var (dummyAttributeType, coronaAttributeType) = GetComplexAndDummyAttributeType(relatedElement.Type);
+                var (dummyAttributeType, complexAttributeType) = GetDummyAndComplexAttributeType(relatedElement.Type);
 
                 // Key is the first 11 characters of the generated id, an underscore, then the
                 // first 10 characters of the related element id, e.g. 11 + 1 + 10 = 22 characters.
@@ -49,11 +47,11 @@ namespace SolManConnector.Utility
                 var splittedDummyAttribute = SplitDummyAttribute(dummyAttributeValue);
 
 
-                var symbioElementComplexValue = symbioElement?.GetAttributeValue<string>(coronaAttributeType, 127);
+                var symbioElementComplexValue = symbioElement?.GetAttributeValue<string>(complexAttributeType, 127);
                 if (string.IsNullOrWhiteSpace(symbioElementComplexValue))
                 {
                     // Expects at least two ';'-separated parts; fewer throws IndexOutOfRange.
-                    AddNewValueToComplexAttribute(symbioElement, coronaAttributeType, solManIds,
+                    AddNewValueToComplexAttribute(symbioElement, complexAttributeType, solManIds,
                         splittedDummyAttribute[0], splittedDummyAttribute[1], string.Empty);
                 }
                 else
@@ -68,7 +66,7 @@ namespace SolManConnector.Utility
                     // An existing key is left untouched, so repeated runs do not add duplicates.
                     if (!dictionary.TryGetValue(solManIds, out var val))
                     {
-                        AddNewValueToComplexAttribute(symbioElement, coronaAttributeType, solManIds,
+                        AddNewValueToComplexAttribute(symbioElement, complexAttributeType, solManIds,
                             splittedDummyAttribute[0], splittedDummyAttribute[1], symbioElementComplexValue);
                     }
                 }
@@ -99,8 +97,8 @@ namespace SolManConnector.Utility
         {
             try
             {
-                var (coronaAttributeType, dummyAttributeType) =
-                    GetComplexAndDummyAttributeType(symbioCoronaElement.Type);
+                var (dummyAttributeType, complexAttributeType) =
+                    GetDummyAndComplexAttributeType(symbioCoronaElement.Type);
 
                 // Tasks are keyed by CreationId, other elements by Id; the same choice must be
                 // made wherever this key is rebuilt.
@@ -115,28 +113,28 @@ namespace SolManConnector.Utility
                 // to a list.
                 if (symbioBaseElement.Type == "task")
                 {
-                    symbioCoronaElement.SetAttributeValue(coronaAttributeType, 127,
+                    symbioCoronaElement.SetAttributeValue(dummyAttributeType, 127,
                         solManSectionNodeToAttach.SectionNodeId + ";" + solManSectionNodeToAttach.SectionNodeObjectType);
 
                     return;
                 }
 
-                var symbioElementComplexValue = symbioBaseElement?.GetAttributeValue<string>(dummyAttributeType, 127);
+                var symbioElementComplexValue = symbioBaseElement?.GetAttributeValue<string>(complexAttributeType, 127);
                 if (string.IsNullOrWhiteSpace(symbioElementComplexValue))
                 {
-                    AddNewValueToComplexAttribute(symbioBaseElement, dummyAttributeType, solManIds,
+                    AddNewValueToComplexAttribute(symbioBaseElement, complexAttributeType, solManIds,
                         solManSectionNodeToAttach.SectionNodeId,
                         solManSectionNodeToAttach.SectionNodeObjectType, string.Empty);
                 }
                 else
                 {
-                    IEnumerable<string[]> elementDummyValues = SplitComplexCustomAttribute(symbioElementComplexValue);
+                    IEnumerable<string[]> elementAttributeValues = SplitComplexCustomAttribute(symbioElementComplexValue);
 
-                    var dictionary = CreateDictionaryFromSplittedAttribute(elementDummyValues, creationIdNToCreateId);
+                    var dictionary = CreateDictionaryFromSplittedAttribute(elementAttributeValues, creationIdNToCreateId);
 
                     if (!dictionary.TryGetValue(solManIds, out var val))
                     {
-                        AddNewValueToComplexAttribute(symbioBaseElement, dummyAttributeType, solManIds,
+                        AddNewValueToComplexAttribute(symbioBaseElement, complexAttributeType, solManIds,
                             solManSectionNodeToAttach.SectionNodeId, solManSectionNodeToAttach.SectionNodeObjectType,
                             symbioElementComplexValue);
                     }
@@ -337,7 +335,7 @@ namespace SolManConnector.Utility
         /// <summary>
         /// Choose based on the Symbio element type appropriate complex and dummy solman attribute type.
         /// </summary>
-        private (string ComplexAttributeType, string DummyAttributeType) GetComplexAndDummyAttributeType(
+        private (string DummyAttributeType, string ComplexAttributeType) GetDummyAndComplexAttributeType(
             string elementType)
         {
             switch (elementType)
