@@ -64,7 +64,7 @@ namespace SolManConnector.Utility
                     if (solManIds == null)
                         return false;
                     // An existing key is left untouched, so repeated runs do not add duplicates.
-                    if (!dictionary.TryGetValue(solManIds, out var val))
+                    if (!dictionary.TryGetValue(solManIds, out _))
                     {
                         AddNewValueToComplexAttribute(symbioElement, complexAttributeType, solManIds,
                             splittedDummyAttribute[0], splittedDummyAttribute[1], symbioElementComplexValue);
@@ -102,11 +102,11 @@ namespace SolManConnector.Utility
 
                 // Tasks are keyed by CreationId, other elements by Id; the same choice must be
                 // made wherever this key is rebuilt.
-                var creationIdNToCreateId = symbioBaseElement.Type == "task"
+                var creationIdOrId = symbioBaseElement.Type == "task"
                     ? Convert.ToString(symbioBaseElement.CreationId)
                     : Convert.ToString(symbioBaseElement.Id);
 
-                var solManIds = IdentityManager.GetSolManIds(creationIdNToCreateId, "ELEMENT", 22)
+                var solManIds = IdentityManager.GetSolManIds(creationIdOrId, "ELEMENT", 22)
                         .Substring(0, 11) + "_" + symbioCoronaElement.Id.ToString().Substring(0, 10);
 
                 // Tasks store the single node directly on the corona element instead of appending
@@ -130,9 +130,9 @@ namespace SolManConnector.Utility
                 {
                     IEnumerable<string[]> elementAttributeValues = SplitComplexCustomAttribute(symbioElementComplexValue);
 
-                    var dictionary = CreateDictionaryFromSplittedAttribute(elementAttributeValues, creationIdNToCreateId);
+                    var dictionary = CreateDictionaryFromSplittedAttribute(elementAttributeValues, creationIdOrId);
 
-                    if (!dictionary.TryGetValue(solManIds, out var val))
+                    if (!dictionary.TryGetValue(solManIds, out _))
                     {
                         AddNewValueToComplexAttribute(symbioBaseElement, complexAttributeType, solManIds,
                             solManSectionNodeToAttach.SectionNodeId, solManSectionNodeToAttach.SectionNodeObjectType,
@@ -159,13 +159,13 @@ namespace SolManConnector.Utility
         {
             try
             {
-                var creationIdNToCreateId = baseElement.Type == "task"
+                var creationIdOrId = baseElement.Type == "task"
                     ? baseElement.CreationId
                     : baseElement.Id;
 
                 // Same 11 + "_" + 10 key as on the SolMan to Symbio side, so keys match in both
                 // directions.
-                var solManIds = IdentityManager.GetSolManIds(Convert.ToString(creationIdNToCreateId), "ELEMENT", 22);
+                var solManIds = IdentityManager.GetSolManIds(Convert.ToString(creationIdOrId), "ELEMENT", 22);
                 var solManId = solManIds.Substring(0, 11) + "_" + coronaElement.Id.ToString().Substring(0, 10);
                 var mixedId = solManId;
                 var symbioElementComplexValue = baseElement?.GetAttributeValue<string>(attributeType, 127);
@@ -316,11 +316,11 @@ namespace SolManConnector.Utility
         {
             foreach (var element in relatedElements)
             {
-                var creationIdNToCreateId = baseElement.Type == "task"
+                var creationIdOrId = baseElement.Type == "task"
                     ? Convert.ToString(baseElement.CreationId)
                     : Convert.ToString(baseElement.Id);
                 var solManNodeId = IdentityManager.GetSolManIds(
-                        creationIdNToCreateId,
+                        creationIdOrId,
                         "ELEMENT", 22).Substring(0, 11) + "_" +
                     element.Id.ToString().Substring(0, 10);
 
