@@ -51,7 +51,7 @@ namespace SapSolManConnector.EventHandlers
                 var solmanUser = linkedEvent.Data.ExternalSystem.GetAttributeValue<string>("customSolmanUsername");
                 var solmanPassword = linkedEvent.Data.ExternalSystem.GetAttributeValue<string>("customSolmanPassword");
                 var solmanUrl = linkedEvent.Data.ExternalSystem.GetAttributeValue<string>("customSolmanUrl");
-                var solmancanSyncProcessReferences = linkedEvent.Data.ExternalSystem.GetAttributeValue<bool>("customSolmanSyncProcessReferences");
+                var solmanSyncProcessReferences = linkedEvent.Data.ExternalSystem.GetAttributeValue<bool>("customSolmanSyncProcessReferences");
                 var solmanLegacySync = linkedEvent.Data.ExternalSystem.GetAttributeValue<bool>("customSolmanLegacySync");
                 var solmanHttpHeaders = linkedEvent.Data.ExternalSystem.GetAttributeValue<string>("customSolmanHttpHeaders");
                 var byConfigExternalSystemId = linkedEvent.Data.ExternalSystem.Id.ToString();
@@ -77,7 +77,7 @@ namespace SapSolManConnector.EventHandlers
                 // The url is stored with exactly one trailing slash.
                 _configStore.AddOrUpdateAsync("solmanUrl_" + tenantId, solmanUrl.TrimEnd('/') + "/").Wait();
                 _configStore.AddOrUpdateAsync("serviceUrl_" + tenantId, solmanServiceUrl).Wait();
-                _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmancanSyncProcessReferences.ToString()).Wait();
+                _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmanSyncProcessReferences.ToString()).Wait();
                 _configStore.AddOrUpdateAsync("legacyProcessSync_" + tenantId, solmanLegacySync.ToString()).Wait();
                 _configStore.AddOrUpdateAsync("solmanHttpHeaders_" + tenantId, solmanHttpHeaders).Wait();
                 _configStore.AddOrUpdateAsync("externalSystemId_" + tenantId, byConfigExternalSystemId).Wait();

@@ -35,15 +35,15 @@ namespace SapSolManConnector.EventHandlers
             // Tenants are found by value: every key whose stored value equals the system id,
             // expected to be an "externalSystemId_" key; an unlinked system yields no keys and the
             // event succeeds with nothing done.
-            var tokens = _configStore.FindByValueAsync(updatedEvent.Data.Id.ToString()).Result.ToList();
+            var keys = _configStore.FindByValueAsync(updatedEvent.Data.Id.ToString()).Result.ToList();
 
             var tenantId = string.Empty;
             try
             {
-                foreach (var item in tokens)
+                foreach (var key in keys)
                 {
                     // Stripping the prefix recovers the tenant id from the key.
-                    tenantId = item.Replace("externalSystemId_", "");
+                    tenantId = key.Replace("externalSystemId_", "");
                     using var tenantProperty = LogContext.PushProperty("TenantId", tenantId);
 
                     // Update configs...
@@ -52,7 +52,7 @@ namespace SapSolManConnector.EventHandlers
                     var solmanUser = updatedEvent.Data.GetAttributeValue<string>("customSolmanUsername");
                     var solmanPassword = updatedEvent.Data.GetAttributeValue<string>("customSolmanPassword");
                     var solmanUrl = updatedEvent.Data.GetAttributeValue<string>("customSolmanUrl");
-                    var solmancanSyncProcessReferences = updatedEvent.Data.GetAttributeValue<bool>("customSolmanSyncProcessReferences");
+                    var solmanSyncProcessReferences = updatedEvent.Data.GetAttributeValue<bool>("customSolmanSyncProcessReferences");
                     var solmanLegacySync = updatedEvent.Data.GetAttributeValue<bool>("customSolmanLegacySync");
                     var solmanHttpHeaders = updatedEvent.Data.GetAttributeValue<string>("customSolmanHttpHeaders");
 
@@ -71,7 +71,7 @@ namespace SapSolManConnector.EventHandlers
                     _configStore.AddOrUpdateAsync("userName_" + tenantId, solmanUser).Wait();
                     _configStore.AddOrUpdateAsync("password_" + tenantId, PasswordUtility.Encrypt(solmanPassword)).Wait();
                     _configStore.AddOrUpdateAsync("solmanUrl_" + tenantId, solmanUrl.TrimEnd('/') + "/").Wait();
-                    _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmancanSyncProcessReferences.ToString()).Wait();
+                    _configStore.AddOrUpdateAsync("syncReferences_" + tenantId, solmanSyncProcessReferences.ToString()).Wait();
                     _configStore.AddOrUpdateAsync("legacyProcessSync_" + tenantId, solmanLegacySync.ToString()).Wait();
                     _configStore.AddOrUpdateAsync("solmanHttpHeaders_" + tenantId, solmanHttpHeaders).Wait();
                 }
