@@ -28,11 +28,11 @@ namespace SapSolManConnector.EventHandlers
         private readonly ISapBLFacade _facade;
         private readonly ISymbioRestBL _symbioRestBl;
 
-        public TokenCreatedEventHandler(IConfigStore configStore, ISapBLFacade facade, ISymbioRestBL symbioApi)
+        public TokenCreatedEventHandler(IConfigStore configStore, ISapBLFacade facade, ISymbioRestBL symbioRestBl)
         {
             _configStore = configStore ?? throw new ArgumentNullException(nameof(configStore));
             _facade = facade ?? throw new ArgumentNullException(nameof(facade));
-            _symbioRestBl = symbioApi ?? throw new ArgumentNullException(nameof(symbioApi));
+            _symbioRestBl = symbioRestBl ?? throw new ArgumentNullException(nameof(symbioRestBl));
         }
 
         public OperationResult HandleEvent(TokenCreatedEvent tokenCreatedEvent, IDictionary<string, StringValues> headers)
@@ -112,14 +112,14 @@ namespace SapSolManConnector.EventHandlers
             // Create a dummy SAP DEFAULT link transformation.
             if (string.IsNullOrEmpty(defaultProcessStepOriginal))
             {
-                var defaultSapElementId = IdentityManager.GetSolManIds(Convert.ToString("91cd2622-5081-4795-88f5-a64e2a1cf496"), "GUID", 22);
+                var defaultSapElementId = IdentityManager.GetSolManIds("91cd2622-5081-4795-88f5-a64e2a1cf496", "GUID", 22);
                 _configStore.AddOrUpdateAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + systemData.SymbioTenantId, defaultSapElementId).Wait();
             }
 
             // Create a dummy NON-SAP DEFAULT link transformation.
             if (string.IsNullOrEmpty(defaultNonSapStepOriginal))
             {
-                var defaultNonSapElementId = IdentityManager.GetSolManIds(Convert.ToString("a0391dc4-b88b-4f19-8bd7-9d4cbf157a35"), "GUID", 22);
+                var defaultNonSapElementId = IdentityManager.GetSolManIds("a0391dc4-b88b-4f19-8bd7-9d4cbf157a35", "GUID", 22);
                 _configStore.AddOrUpdateAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + systemData.SymbioTenantId, defaultNonSapElementId).Wait();
             }
         }
