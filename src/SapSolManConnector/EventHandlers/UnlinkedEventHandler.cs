@@ -53,170 +53,170 @@ namespace SapSolManConnector.EventHandlers
                 return false;
 
             //remove all configStores
-            var isRemoved = await configStore.ExistsAsync("solutionId_" + tenantId);
+            var keyRemains = await configStore.ExistsAsync("solutionId_" + tenantId);
             // Here the flag means "removal failed": true only when the key exists and RemoveAsync
             // reports false.
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("solutionId_" + tenantId);
-            if (isRemoved)
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("solutionId_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("branchId_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("branchId_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("branchId_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("branchId_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("userName_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("userName_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("userName_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("userName_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("password_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("password_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("password_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("password_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("serviceUrl_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("serviceUrl_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("serviceUrl_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("serviceUrl_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("token_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("token_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("token_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("token_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("externalSystemId_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("externalSystemId_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("externalSystemId_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("externalSystemId_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("solmanHttpHeaders_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("solmanHttpHeaders_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("solmanHttpHeaders_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("solmanHttpHeaders_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("generateDocLinks_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("generateDocLinks_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("generateDocLinks_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("generateDocLinks_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("symbioLinkDocType_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("symbioLinkDocType_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("symbioLinkDocType_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("symbioLinkDocType_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("solmanLanguage_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("solmanLanguage_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("solmanLanguage_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("solmanLanguage_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("solmanUrl_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("solmanUrl_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("solmanUrl_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("solmanUrl_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("symbioUrl_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("symbioUrl_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("symbioUrl_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("symbioUrl_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("syncReferences_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("syncReferences_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("syncReferences_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("syncReferences_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("legacyProcessSync_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("legacyProcessSync_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("legacyProcessSync_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("legacyProcessSync_" + tenantId);
+            if (keyRemains)
                 return false;
 
             // Session cookies, CSRF token and root ids are written outside these handlers but must
             // go too, or a relinked tenant would reuse stale session and structure data.
-            isRemoved = await configStore.ExistsAsync("Cookies_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("Cookies_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("Cookies_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("Cookies_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("X-CSRF-Token_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("X-CSRF-Token_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("X-CSRF-Token_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("X-CSRF-Token_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("systemsRoot_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("systemsRoot_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("systemsRoot_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("systemsRoot_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("DEFAULT_PROCESS_STEP_ORIGINAL_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("ROOT_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("ROOT_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("ROOT_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("ROOT_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("ROOTGRP_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("ROOTGRP_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("ROOTGRP_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("ROOTGRP_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("E2EROOT_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("E2EROOT_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("E2EROOT_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("E2EROOT_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("LIBROOT_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("LIBROOT_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("LIBROOT_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("LIBROOT_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("LIBROOTGRP_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("LIBROOTGRP_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("LIBROOTGRP_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("LIBROOTGRP_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("LIBPROCSTEPROOT_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("LIBPROCSTEPROOT_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("LIBPROCSTEPROOT_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("LIBPROCSTEPROOT_" + tenantId);
+            if (keyRemains)
                 return false;
 
-            isRemoved = await configStore.ExistsAsync("LIBPROCSTEPACHFOLDERGRP_" + tenantId);
-            if (isRemoved)
-                isRemoved = !await configStore.RemoveAsync("LIBPROCSTEPACHFOLDERGRP_" + tenantId);
-            if (isRemoved)
+            keyRemains = await configStore.ExistsAsync("LIBPROCSTEPACHFOLDERGRP_" + tenantId);
+            if (keyRemains)
+                keyRemains = !await configStore.RemoveAsync("LIBPROCSTEPACHFOLDERGRP_" + tenantId);
+            if (keyRemains)
                 return false;
 
             return true;
