@@ -45,35 +45,35 @@ namespace SolManConnector.SapSolManBL.ExportBL
             var successorShapeInfo = contentModelsList.Find(x => x.ContentShapeInfo.Index.Equals(insertedIndex))?.ContentShapeInfo;
             if (successorShapeInfo != null)
             {
-                SetPredescessor(solManSymbioRelationDictionary, solManParentId, successorShapeInfo);
+                SetPredecessor(solManSymbioRelationDictionary, solManParentId, successorShapeInfo);
             }
         }
 
-        private static void SetPredescessor(Dictionary<string, int> solManSymbioRelationDictionary, string solManParentId, ContentShapeInfo shapeinfo)
+        private static void SetPredecessor(Dictionary<string, int> solManSymbioRelationDictionary, string solManParentId, ContentShapeInfo shapeInfo)
         {
             Log.Information(
-                            $"{nameof(SetPredescessor)}: Setting predecessor started. Predecessor id {solManParentId}. Successor shapeInfo {shapeinfo.Index}");
+                            $"{nameof(SetPredecessor)}: Setting predecessor started. Predecessor id {solManParentId}. Successor shapeInfo {shapeInfo.Index}");
 
             try
             {
                 // Nothing is set when there is no parent id or the parent has no shape yet.
                 if (solManParentId != null &&
-                                    solManSymbioRelationDictionary.TryGetValue(solManParentId, out var predescessor))
+                                    solManSymbioRelationDictionary.TryGetValue(solManParentId, out var predecessor))
                 {
                     // Predecessors is created lazily, and an index already present is not added
                     // again. Several links from the same parent therefore give one edge.
-                    shapeinfo.Predecessors ??= new List<int>();
+                    shapeInfo.Predecessors ??= new List<int>();
 
-                    if (!shapeinfo.Predecessors.Contains(predescessor))
+                    if (!shapeInfo.Predecessors.Contains(predecessor))
                     {
-                        shapeinfo.Predecessors.Add(predescessor);
+                        shapeInfo.Predecessors.Add(predecessor);
                     }
                 }
             }
             catch (Exception e)
             {
                 Log.Error(
-                                $"{nameof(SetPredescessor)}: Error:  Setting predecessor failed. Predecessor id {solManParentId}. Successor shapeInfo {shapeinfo.Index}. Error message {e.Message}");
+                                $"{nameof(SetPredecessor)}: Error:  Setting predecessor failed. Predecessor id {solManParentId}. Successor shapeInfo {shapeInfo.Index}. Error message {e.Message}");
                 throw;
             }
         }
@@ -552,7 +552,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                 // The parent was added to the relation dictionary before its successors were
                 // walked, so its index is already known here. For start elements the parent id is
                 // null and no predecessor is set.
-                SetPredescessor(solManSymbioRelationDictionary, solManParentId, newContentShape);
+                SetPredecessor(solManSymbioRelationDictionary, solManParentId, newContentShape);
 
                 string type = GetSymbioShapeType(solManEntity, diagram);
                 string symbioName = GetTextValue(solManEntity.Name, diagram);
@@ -631,7 +631,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
         }
 
         private void CreateSuccessors(
-                                        Entity predescessorEntity,
+                                        Entity predecessorEntity,
                                         Diagram diagram,
                                         List<ContentModel> contentModelsList,
                                         ref int indexCounter,
@@ -645,10 +645,10 @@ namespace SolManConnector.SapSolManBL.ExportBL
             // A labelled sequence flow is itself turned into a "condition" shape. For such an
             // entity the relevant link is the one whose Id is the entity's GId, and that link's
             // target becomes its successor.
-            bool isSequenceFlow = predescessorEntity.Layout.Concept == "SequenceFlow";
-            var relevantLinks = diagram.Links.Where(x => x.SourceId.Equals(predescessorEntity.GId));
+            bool isSequenceFlow = predecessorEntity.Layout.Concept == "SequenceFlow";
+            var relevantLinks = diagram.Links.Where(x => x.SourceId.Equals(predecessorEntity.GId));
             if (isSequenceFlow)
-                relevantLinks = diagram.Links.Where(x => x.Id.Equals(predescessorEntity.GId));
+                relevantLinks = diagram.Links.Where(x => x.Id.Equals(predecessorEntity.GId));
 
             // The HashSet holds each target only once, so several links to the same target do not
             // create repeated work for it.
@@ -668,7 +668,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                         // The counter advances before each recursive call, so the next shape gets
                         // a fresh index.
                         indexCounter++;
-                        CreateOrConnectShapeForSymbio(successorElement, contentModelsList, diagram, ref indexCounter, solManSymbioRelationDictionary, predescessorEntity.GId,
+                        CreateOrConnectShapeForSymbio(successorElement, contentModelsList, diagram, ref indexCounter, solManSymbioRelationDictionary, predecessorEntity.GId,
                                                       symbioIndexToRelatedDictionary, createdDiagrams, systemData, jsonStructure);
                     }
                 }
@@ -681,7 +681,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                 indexCounter++;
                 var element = diagram.Entities.Find(x => x.GId.Equals(successorGId));
                 if (element != null)
-                    CreateOrConnectShapeForSymbio(element, contentModelsList, diagram, ref indexCounter, solManSymbioRelationDictionary, predescessorEntity.GId,
+                    CreateOrConnectShapeForSymbio(element, contentModelsList, diagram, ref indexCounter, solManSymbioRelationDictionary, predecessorEntity.GId,
                                                   symbioIndexToRelatedDictionary, createdDiagrams, systemData, jsonStructure);
             }
         }
