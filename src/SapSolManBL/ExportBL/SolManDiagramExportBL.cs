@@ -193,7 +193,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                                                          facet: "Processes",
                                                          view: "Detail",
                                                          systemData.MandatoryLanguages,
-                                                         callerName: $"{nameof(AddCustomSolmanIDsForDiagramElements)}").Wait();
+                                                         callerName: nameof(AddCustomSolmanIDsForDiagramElements)).Wait();
         }
 
         private void AddRelatedBestPracticeTask(
@@ -417,7 +417,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                                                               facet: "Processes",
                                                               view: "Detail",
                                                               systemData.MandatoryLanguages,
-                                                              callerName: $"{nameof(AddRelatedForContentElement)}").Wait();
+                                                              callerName: nameof(AddRelatedForContentElement)).Wait();
                 }
             }
             catch (Exception e)
@@ -846,8 +846,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
 
             var shapeCollectionFirst = shapeCollection?.FirstOrDefault();
 
-            var shapeId = shapeCollectionFirst?.Properties.ShapeId.ToString();
-            return shapeId;
+            return shapeCollectionFirst?.Properties.ShapeId.ToString();
         }
 
         private string GetSymbioShapeType(Entity solManEntity, Diagram diagram)
