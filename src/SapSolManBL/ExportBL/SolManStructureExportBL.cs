@@ -117,7 +117,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     Log.Information("{method}: Sync of diagram started. Id={id}", nameof(SynchronizeAllDiagrams), diagramElement.Key);
                     try
                     {
-                        SyncronizeDiagram(systemData, diagramElement.Value, diagramElement.Key, jsonStructure, diagramElements);
+                        SynchronizeDiagram(systemData, diagramElement.Value, diagramElement.Key, jsonStructure, diagramElements);
 
                         Log.Information("{method}: Sync of diagram finished. Id={id}", nameof(SynchronizeAllDiagrams), diagramElement.Key);
                     }
@@ -354,7 +354,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
             }
         }
 
-        private void SyncronizeDiagram(ExternalSystemDataSolMan systemData, string createdElementVersionId, string solManElementId, JsonStructure jsonStructure, Dictionary<string, string> diagramElements)
+        private void SynchronizeDiagram(ExternalSystemDataSolMan systemData, string createdElementVersionId, string solManElementId, JsonStructure jsonStructure, Dictionary<string, string> diagramElements)
         {
             var solManElementType = jsonStructure.SectionNodes?.FirstOrDefault(x => x.SectionNodeId.Equals(solManElementId))?.SectionNodeObjectType;
             if (string.IsNullOrWhiteSpace(solManElementType))
