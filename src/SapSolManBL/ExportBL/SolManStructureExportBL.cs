@@ -219,15 +219,15 @@ namespace SolManConnector.SapSolManBL.ExportBL
                     return sapRoot;
             }
             var elementsToAdd = new ElementCollection();
-            var SapRootElementList = new List<Element>();
+            var sapRootElementList = new List<Element>();
             var sapRootElement = new Element
             {
                 Type = "subCategory",
                 SetReadOnly = true
             };
             CommonSymbioUtility.SetNameForEveryMandatoryLanguage("SAP Best practice package", systemData, sapRootElement);
-            SapRootElementList.Add(sapRootElement);
-            elementsToAdd.Elements = SapRootElementList;
+            sapRootElementList.Add(sapRootElement);
+            elementsToAdd.Elements = sapRootElementList;
             elementsToAdd.Count = 1;
             var addResult = _symbioService.CreateOrUpdateElementAsync(elementsToAdd, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(GetOrCreateSapRootElement)).Result;
             var sapRootCreatedElement = addResult?.Elements?.FirstOrDefault();
@@ -340,11 +340,11 @@ namespace SolManConnector.SapSolManBL.ExportBL
                 diagramElements.Add(solManElementId, Convert.ToString(createdElement.VersionId));
             else if (solManElementType.Equals("COLLABDIA") && !diagramElements.ContainsKey(solManElementId))
             {
-                var poolEntity = diagram.Entities.Where(x => x.Type.Equals("POOL")).ToList();
+                var poolEntities = diagram.Entities.Where(x => x.Type.Equals("POOL")).ToList();
                 // A collaboration diagram is accepted only when it has exactly one POOL and that
                 // pool's id equals the owning main process id; anything else is logged and
                 // skipped.
-                if (poolEntity.Count == 1 && poolEntity.FirstOrDefault().Id.Equals(parentMainProcessId))
+                if (poolEntities.Count == 1 && poolEntities.FirstOrDefault().Id.Equals(parentMainProcessId))
                 {
                     diagramElements.Add(solManElementId, Convert.ToString(createdElement.VersionId));
                 } else
@@ -415,7 +415,7 @@ namespace SolManConnector.SapSolManBL.ExportBL
             return bestPracticeCategoryCounter;
         }
 
-        private (ElementCollection symbioElement, string subGroupId) CreateSymbioElement(JsonStructure jsonStructure, string solManElementId, ExternalSystemDataSolMan systemData, bool isBestPracticeSync, bool isLegacy)
+        private (ElementCollection symbioElementResult, string subGroupId) CreateSymbioElement(JsonStructure jsonStructure, string solManElementId, ExternalSystemDataSolMan systemData, bool isBestPracticeSync, bool isLegacy)
         {
             Log.Verbose("CreateSymbioElement:  Creating of Symbio element started. Element id:" + solManElementId + ".");
             try
@@ -522,12 +522,12 @@ namespace SolManConnector.SapSolManBL.ExportBL
             symbioElement.SetAttributeValue("customSolmanid", CultureInfo.InvariantCulture.LCID, solManElementId);
             
             
-            var descriptionNode = solManElement.SectionNodeAttributes.Find(x => x.AttributeType.Equals("MEMO"))
+            var description = solManElement.SectionNodeAttributes.Find(x => x.AttributeType.Equals("MEMO"))
                 ?.Values?.FirstOrDefault();
             foreach (var languageCode in systemData.MandatoryLanguages)
             {
-                if (!string.IsNullOrWhiteSpace(descriptionNode))
-                    symbioElement.SetAttributeValue("description", languageCode, CommonUtility.ToHtmlDecoded(descriptionNode));
+                if (!string.IsNullOrWhiteSpace(description))
+                    symbioElement.SetAttributeValue("description", languageCode, CommonUtility.ToHtmlDecoded(description));
             }
 
             // A configured role is attached to processes; if attaching fails, or for other element
