@@ -115,8 +115,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             Log.Verbose("GetOrCreateProcessStepOriginal: Started getting or creating process step original.  id:" + elementId);
             try
             {
-                var processStepOriginalExportservice = GetService<ProcessStepOriginalExport>();
-                var result = processStepOriginalExportservice.GetOrCreate(elementId, systemData, jsonStructure);
+                var processStepOriginalExportService = GetService<ProcessStepOriginalExport>();
+                var result = processStepOriginalExportService.GetOrCreate(elementId, systemData, jsonStructure);
                 var processStepOriginal = result.element;
                 var existed = result.existed;
                 if (processStepOriginal is null || existed)
@@ -125,15 +125,15 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 // Related groups, executables and documents are all linked before the step is made
                 // read-only and released. Each ManageRelated call catches its own errors, so a
                 // failure in one still lets the others and the release run.
-                ManageRelatedLogicalComponents(elementId, processStepOriginalExportservice, processStepOriginal, "systems", jsonStructure, systemData);
+                ManageRelatedLogicalComponents(elementId, processStepOriginalExportService, processStepOriginal, "systems", jsonStructure, systemData);
                 // Each related executable goes through GetOrCreateExecutable, which links its own
                 // logical component groups, so a step can create or update elements two levels
                 // deep.
                 ManageRelatedExecutables<ProcessStepOriginalExport>(elementId, processStepOriginal, "transactions", jsonStructure, systemData);
                 ManageRelatedDocuments<ProcessStepOriginalExport>(elementId, processStepOriginal, "nonLocalGuidelines", jsonStructure, systemData);
 
-                processStepOriginalExportservice.UpdateElementIDsAndSetReadOnly(processStepOriginal, systemData, "bestPracticeTasks");
-                processStepOriginalExportservice.ReleaseElement(processStepOriginal, systemData);
+                processStepOriginalExportService.UpdateElementIDsAndSetReadOnly(processStepOriginal, systemData, "bestPracticeTasks");
+                processStepOriginalExportService.ReleaseElement(processStepOriginal, systemData);
                 Log.Verbose("GetOrCreateProcessStepOriginal: Finished getting or creating process step original.  id:" + elementId);
                 return processStepOriginal;
             }
@@ -214,8 +214,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 var baseElementService = GetService<T>();
                 var relatedSolManIds = baseElementService.GetRelatedIdsFromSolmanStructure(elementId, jsonStructure, "applicationService");
                 Func<string, ExternalSystemDataSolMan, JsonStructure, Element> createExecutableDelegate = GetOrCreateExecutable;
-                var symbioDocuments = GetRelatedElements(relatedSolManIds, createExecutableDelegate, systemData, jsonStructure);
-                return AddRelated<ExecutableExport>(baseSymbioElement, elementId, symbioDocuments, relatedKey, systemData, jsonStructure);
+                var symbioExecutables = GetRelatedElements(relatedSolManIds, createExecutableDelegate, systemData, jsonStructure);
+                return AddRelated<ExecutableExport>(baseSymbioElement, elementId, symbioExecutables, relatedKey, systemData, jsonStructure);
             }
             catch (Exception)
             {
@@ -233,8 +233,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             try
             {
                 var relatedSolManIds = baseElementService.GetRelatedIdsFromSolmanStructure(elementId, jsonStructure, "system");
-                Func<string, ExternalSystemDataSolMan, JsonStructure, Element> GetLogicalComponentGroupDelegate = GetOrCreateLogicalComponentGroup;
-                var symbioLogicalGroups = GetRelatedElements(relatedSolManIds, GetLogicalComponentGroupDelegate, systemData, jsonStructure);
+                Func<string, ExternalSystemDataSolMan, JsonStructure, Element> createLogicalComponentGroupDelegate = GetOrCreateLogicalComponentGroup;
+                var symbioLogicalGroups = GetRelatedElements(relatedSolManIds, createLogicalComponentGroupDelegate, systemData, jsonStructure);
                 return AddRelated<LogicalComponentGroupExport>(baseSymbioElement, elementId, symbioLogicalGroups, relatedKey, systemData, jsonStructure);
             }
             catch (Exception)
