@@ -319,11 +319,11 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             ManageExecutableName(name, objectName, type, systemData, executable);
 
             // 127 is the invariant culture LCID, so these values do not depend on language.
-            executable.SetAttributeValue("id", 127, executableNode.SectionNodeId);
-            executable.SetAttributeValue("customExecutabletype", 127, type);
-            executable.SetAttributeValue("customExecutableobject", 127, objectName);
+            executable.SetAttributeValue("id", CultureInfo.InvariantCulture.LCID, executableNode.SectionNodeId);
+            executable.SetAttributeValue("customExecutabletype", CultureInfo.InvariantCulture.LCID, type);
+            executable.SetAttributeValue("customExecutableobject", CultureInfo.InvariantCulture.LCID, objectName);
             if (!string.IsNullOrWhiteSpace(action))
-                executable.SetAttributeValue("customExecutableaction", 127, action);
+                executable.SetAttributeValue("customExecutableaction", CultureInfo.InvariantCulture.LCID, action);
 
             // The author is the proxy user of the configured token.
             executable.Related.Add("author", new List<Element>() { _symbioService.GetSymbioTokenProxy(systemData) });
@@ -437,7 +437,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             SectionNode executableRefNode = null;
             try
             {
-                var executableId = related.GetAttributeValue<string>("id", 127);
+                var executableId = related.GetAttributeValue<string>("id", CultureInfo.InvariantCulture.LCID);
                 if (string.IsNullOrWhiteSpace(executableId))
                     return executableRefNode;
 

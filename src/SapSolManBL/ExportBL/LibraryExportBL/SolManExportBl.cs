@@ -454,7 +454,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 CommonSymbioUtility.SetNameForEveryMandatoryLanguage(name, systemData, element);
                 // The SolMan node id is stored in the given id attribute under language 127, which
                 // is the same language the lookups in this class use.
-                if (!string.IsNullOrWhiteSpace(idAttribute)) element.SetAttributeValue(idAttribute, 127, sectionNodeId);
+                if (!string.IsNullOrWhiteSpace(idAttribute)) element.SetAttributeValue(idAttribute, CultureInfo.InvariantCulture.LCID, sectionNodeId);
 
                 return element;
             }
@@ -513,7 +513,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             {
                 if (getLastVersion)
                 {
-                    List<Element> relevantElements = elementColl?.Elements?.Where(x => x.GetAttributeValue<string>(idAttribute, 127) == id).ToList();
+                    List<Element> relevantElements = elementColl?.Elements?.Where(x => x.GetAttributeValue<string>(idAttribute, CultureInfo.InvariantCulture.LCID) == id).ToList();
                     if (relevantElements?.Count > 0)
                     {
                         // More than one element can carry the same id. With getLastVersion, the
@@ -524,7 +524,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 }
                 else
                 {
-                    element = elementColl.Elements.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, 127) == id);
+                    element = elementColl.Elements.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, CultureInfo.InvariantCulture.LCID) == id);
                 }
             }
             else
@@ -557,7 +557,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             // that is only in process is never taken for the released version.
             if (elementColl?.Count > 1)
             {
-                List<Element> relevantElements = elementColl?.Elements?.Where(x => x.GetAttributeValue<string>(idAttribute, 127) == id && (x.State == "released" || x.State == "inEffect")).ToList();
+                List<Element> relevantElements = elementColl?.Elements?.Where(x => x.GetAttributeValue<string>(idAttribute, CultureInfo.InvariantCulture.LCID) == id && (x.State == "released" || x.State == "inEffect")).ToList();
                 if (relevantElements?.Count > 0)
                 {
                     // Reads the highest stored version, drops the fractional part and then looks
@@ -573,7 +573,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             }
             else
             {
-                element = elementColl?.Elements?.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, 127) == id && (x.State == "released" || x.State == "inEffect"));
+                element = elementColl?.Elements?.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, CultureInfo.InvariantCulture.LCID) == id && (x.State == "released" || x.State == "inEffect"));
             }
 
             return element;
