@@ -129,8 +129,8 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             if (isWriteable)
             {
                 UpdateElement(element, systemData, facetName);
-                var isDocumentReadOnly = SetElementReadOnlyValue(systemData, element, true);
-                if (isDocumentReadOnly)
+                var isReadOnly = SetElementReadOnlyValue(systemData, element, true);
+                if (isReadOnly)
                 {
                     if (ReleaseElement(element, systemData))
                         if (expireElement != null)
@@ -167,20 +167,20 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
             // update still goes ahead.
             try
             {
-                var s = Newtonsoft.Json.JsonConvert.SerializeObject(element);
-                Log.Verbose("{method}: Updated element: {json}", nameof(UpdateElement), s);
+                var json = Newtonsoft.Json.JsonConvert.SerializeObject(element);
+                Log.Verbose("{method}: Updated element: {json}", nameof(UpdateElement), json);
             }
             catch (Exception)
             {
                 Log.Verbose("{method}: Error serializing updated element.", nameof(UpdateElement));
             }
 
-            var updatedElement = _symbioService.CreateOrUpdateElementAsync(
+            var updatedCollection = _symbioService.CreateOrUpdateElementAsync(
                 elementCollUpdate, systemData.SymbioApiUrl, systemData.SymbioToken, facetName, "Detail", systemData.MandatoryLanguages, nameof(UpdateElement)).Result;
 
             // The updated element is picked from the response by its "id" attribute in language
             // 127. A single-element response is returned as is.
-            return GetElementFromElementCollection("id", element.VersionId.ToString(), updatedElement);
+            return GetElementFromElementCollection("id", element.VersionId.ToString(), updatedCollection);
         }
 
         public void UpdateElementIDsAndSetReadOnly(Element element, ExternalSystemDataSolMan systemData, string facetName)
@@ -377,21 +377,21 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
         {
 
             bool hasUpdatedElementRelations = updatedElement.Related.TryGetValue(relatedType, out List<Element> updatedElementRelated);
-            bool hasExecutableElementRelations = existingElement.Related.TryGetValue(relatedType, out List<Element> executableElementRelated);
+            bool hasExistingElementRelations = existingElement.Related.TryGetValue(relatedType, out List<Element> existingElementRelated);
 
             // A relation type that is missing on either side, even on both sides, counts as
             // different, so an update is triggered.
-            if (!hasUpdatedElementRelations || !hasExecutableElementRelations)
+            if (!hasUpdatedElementRelations || !hasExistingElementRelations)
             {
-                Log.Verbose("{method}: Element related ({type}) are different. Existing has related: {executableElementRelated} ** Updated has related: {updatedElementRelated}", nameof(CompareRelated), relatedType, hasExecutableElementRelations, hasUpdatedElementRelations);
+                Log.Verbose("{method}: Element related ({type}) are different. Existing has related: {executableElementRelated} ** Updated has related: {updatedElementRelated}", nameof(CompareRelated), relatedType, hasExistingElementRelations, hasUpdatedElementRelations);
                 return false;
             }
 
             // Equal counts are needed. After that, each updated Id has to occur on the existing
             // side, so duplicate Ids can hide a difference.
-            if (executableElementRelated.Count != updatedElementRelated.Count)
+            if (existingElementRelated.Count != updatedElementRelated.Count)
             {
-                Log.Verbose("{method}: Element related ({type}) are different. Existing related count: {executableElementRelated} ** Updated related count: {updatedElementRelated}", nameof(CompareRelated), relatedType, executableElementRelated.Count, updatedElementRelated.Count);
+                Log.Verbose("{method}: Element related ({type}) are different. Existing related count: {executableElementRelated} ** Updated related count: {updatedElementRelated}", nameof(CompareRelated), relatedType, existingElementRelated.Count, updatedElementRelated.Count);
                 return false;
             }
             else
@@ -399,7 +399,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 foreach (var u in updatedElementRelated)
                 {
                     bool compareMatch = false;
-                    foreach (var e in executableElementRelated)
+                    foreach (var e in existingElementRelated)
                     {
                         if (u.Id.Equals(e.Id))
                         {
@@ -518,7 +518,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                     {
                         // More than one element can carry the same id. With getLastVersion, the
                         // one with the highest numeric "version" attribute wins.
-                        float maxVersion = relevantElements.Max(e2 => e2.GetAttributeValue<float>("version"));
+                        float maxVersion = relevantElements.Max(e => e.GetAttributeValue<float>("version"));
                         element = relevantElements.Find(e => e.GetAttributeValue<float>("version") == maxVersion);
                     }
                 }
@@ -565,7 +565,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                     // For example, released versions 2.0 and 3.0 give a maximum of 3, so the match
                     // is "3.0". A maximum of 3.5 also gives "3.0", so that element is only found
                     // if it also exists.
-                    float version = (float)Math.Truncate(relevantElements.Max(e2 => e2.GetAttributeValue<float>("version")));
+                    float version = (float)Math.Truncate(relevantElements.Max(e => e.GetAttributeValue<float>("version")));
                     // The match compares version strings, not numbers, so a version stored in any
                     // other format than "N.0" is never found here.
                     element = relevantElements.Find(e => e.GetAttributeValue<string>("version") == $"{version}.0");
@@ -599,13 +599,13 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 if (string.IsNullOrWhiteSpace(solmanRootCategoryId))
                 {
                     // Create root Category, connect to Symbio root and save the id
-                    Element _rootCategoryElement = SapSolManService.HelperServices.CommonSymbioUtility.CreateCategoryElement(name, elementType, null, null, systemData);
-                    ElementCollection elementCollUpdate = new ElementCollection { Elements = new List<Element> { _rootCategoryElement } };
+                    Element rootCategoryElement = SapSolManService.HelperServices.CommonSymbioUtility.CreateCategoryElement(name, elementType, null, null, systemData);
+                    ElementCollection elementCollUpdate = new ElementCollection { Elements = new List<Element> { rootCategoryElement } };
 
-                    _rootCategoryElement = _symbioService.CreateOrUpdateElementAsync(elementCollUpdate, systemData.SymbioApiUrl, systemData.SymbioToken,
+                    rootCategoryElement = _symbioService.CreateOrUpdateElementAsync(elementCollUpdate, systemData.SymbioApiUrl, systemData.SymbioToken,
                         facetName, "Detail", systemData.MandatoryLanguages, nameof(GetOrCreateRootCategoryElement)).Result
                         ?.Elements?.FirstOrDefault();
-                    if (_rootCategoryElement == null)
+                    if (rootCategoryElement == null)
                     {
                         Log.Error("{method}: Creating root category failed.", nameof(GetOrCreateRootCategoryElement));
                         return null;
@@ -613,14 +613,14 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
 
                     // The result of the attach step is ignored. The id is stored even if the
                     // category could not be linked under the repository root.
-                    AddRootCategoryToRootElement(_rootCategoryElement, facetName, systemData);
+                    AddRootCategoryToRootElement(rootCategoryElement, facetName, systemData);
 
                     // save the id for further use
-                    _configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(_rootCategoryElement.Id)).Wait();
+                    _configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(rootCategoryElement.Id)).Wait();
 
                     // The category is read back through the "tree" view so that the returned
                     // element carries its current children.
-                    symbioElement = _symbioService.GetElement(Convert.ToString(_rootCategoryElement.Id), facetName, "tree",
+                    symbioElement = _symbioService.GetElement(Convert.ToString(rootCategoryElement.Id), facetName, "tree",
                        systemData.SymbioApiUrl, systemData.SymbioToken);
                 }
                 else
@@ -774,10 +774,10 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 // When the root hierarchy or its first element is null, the category is not added.
                 // The call below still sends the collection as it is.
                 symbioRootElement?.Elements?.FirstOrDefault()?.Children?.Add(rootElement);
-                var element = _symbioService.CreateOrUpdateElementAsync(symbioRootElement, systemData.SymbioApiUrl, systemData.SymbioToken,
+                var result = _symbioService.CreateOrUpdateElementAsync(symbioRootElement, systemData.SymbioApiUrl, systemData.SymbioToken,
                     facetName, "tree", systemData.MandatoryLanguages, nameof(AddRootCategoryToRootElement)).Result;
 
-                return element?.Count > 0;
+                return result?.Count > 0;
             }
             catch (Exception ex)
             {
