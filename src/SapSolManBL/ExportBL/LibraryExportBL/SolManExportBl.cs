@@ -599,7 +599,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 if (string.IsNullOrWhiteSpace(solmanRootCategoryId))
                 {
                     // Create root Category, connect to Symbio root and save the id
-                    Element rootCategoryElement = SapSolManService.HelperServices.CommonSymbioUtility.CreateCategoryElement(name, elementType, null, null, systemData);
+                    Element rootCategoryElement = CommonSymbioUtility.CreateCategoryElement(name, elementType, null, null, systemData);
                     ElementCollection elementCollUpdate = new ElementCollection { Elements = new List<Element> { rootCategoryElement } };
 
                     rootCategoryElement = _symbioService.CreateOrUpdateElementAsync(elementCollUpdate, systemData.SymbioApiUrl, systemData.SymbioToken,
@@ -629,7 +629,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                        systemData.SymbioApiUrl, systemData.SymbioToken);
                 }
                 // The element is cleaned the same way on both paths before it is returned.
-                SapSolManService.HelperServices.CommonSymbioUtility.RemoveUnnecessaryAttributes(symbioElement);
+                CommonSymbioUtility.RemoveUnnecessaryAttributes(symbioElement);
 
                 return symbioElement;
             }
@@ -768,7 +768,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
         {
             try
             {
-                var symbioRootElement = SapSolManService.HelperServices.CommonSymbioUtility.GetSymbioRootHierarchy(facetName, systemData, _symbioService);
+                var symbioRootElement = CommonSymbioUtility.GetSymbioRootHierarchy(facetName, systemData, _symbioService);
                 CommonSymbioUtility.RemoveUnnecessaryAttributes(rootElement);
 
                 // When the root hierarchy or its first element is null, the category is not added.
