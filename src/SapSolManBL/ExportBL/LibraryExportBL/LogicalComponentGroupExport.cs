@@ -158,12 +158,12 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
                 // in the repository is changed.
                 if (!GetLogicalComponentGroupFromSolMan(systemData, out var logicalComponentGroupSetRoot)) return true;
 
-                var applicationsCollectionElement = GetOrCreateRootCategoryElement("SAP Logical Component Groups", "buildingBlock", "it",
+                var lcgRootElement = GetOrCreateRootCategoryElement("SAP Logical Component Groups", "buildingBlock", "it",
                     "systemsRoot", systemData);
 
                 // Without the shared root category, new groups would have no parent, so the sync
                 // stops here.
-                if (applicationsCollectionElement == null) return true;
+                if (lcgRootElement == null) return true;
                 if (logicalComponentGroupSetRoot?.root?.items == null) return true;
 
                 // Only groups not yet in the repository are collected here. Changed ones are
@@ -206,7 +206,7 @@ namespace SolManConnector.SapSolManBL.ExportBL.LibraryExportBL
 
                 // The parent link is made only after saving, because linking needs the saved
                 // elements.
-                ConnectElementsWithParentInSymbio(elementsCollection.Elements, applicationsCollectionElement, "it", systemData);
+                ConnectElementsWithParentInSymbio(elementsCollection.Elements, lcgRootElement, "it", systemData);
 
                 ReleaseElements(elementsCollection.Elements, systemData);
                 Log.Information("SyncLibraryElements:*** SYNCHRONIZATION OF LOGICAL COMPONENT GROUPS HAS FINISHED ***");
