@@ -201,7 +201,7 @@ namespace SolManConnector.SapSolManService.HelperServices
                 SetNameForEveryMandatoryLanguage(name, systemData, category);
 
                 if (!string.IsNullOrWhiteSpace(idAttribute))
-                    category.SetAttributeValue(idAttribute, (int)CultureInfo.InvariantCulture.LCID, sectionNodeId);
+                    category.SetAttributeValue(idAttribute, CultureInfo.InvariantCulture.LCID, sectionNodeId);
 
                 return category;
             }
@@ -315,9 +315,9 @@ namespace SolManConnector.SapSolManService.HelperServices
 
             // This flags the document as owned by SolMan and stores its id and type for later
             // matching.
-            symbioElement.SetAttributeValue("customSolmanownership", (int)CultureInfo.InvariantCulture.LCID, true);
-            symbioElement.SetAttributeValue("customSolmandocumentid", (int)CultureInfo.InvariantCulture.LCID, documentId);
-            symbioElement.SetAttributeValue("customSolmandocumenttype", (int)CultureInfo.InvariantCulture.LCID, solManDocument.SectionNodeObjectType);
+            symbioElement.SetAttributeValue("customSolmanownership", CultureInfo.InvariantCulture.LCID, true);
+            symbioElement.SetAttributeValue("customSolmandocumentid", CultureInfo.InvariantCulture.LCID, documentId);
+            symbioElement.SetAttributeValue("customSolmandocumenttype", CultureInfo.InvariantCulture.LCID, solManDocument.SectionNodeObjectType);
             symbioElement.Related.Add("author", new List<Element>() { symbioService.GetSymbioTokenProxy(systemData) });
 
             // Runs last, so the owner taken from TEAMMEMBERID overwrites any owner set before this
