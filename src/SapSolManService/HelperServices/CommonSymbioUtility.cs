@@ -249,7 +249,7 @@ namespace SolManConnector.SapSolManService.HelperServices
         public static Element CreateDocumentElement(SectionNode solManDocument, ExternalSystemDataSolMan systemData, ISymbioRestBL symbioService, ISapSolManServiceWrapper solmanServiceWrapper, IConfigStore configStore)
         {
             string title = string.Empty;
-            string fullAdress = string.Empty;
+            string fullAddress = string.Empty;
 
             // Best-practice documents take their title and URL from the node itself; all others
             // are fetched from SolMan.
@@ -269,13 +269,13 @@ namespace SolManConnector.SapSolManService.HelperServices
                     return null;
 
                 title = document.DocTitle;
-                fullAdress = url;
+                fullAddress = url;
             }
 
             if (isBestPracticeDocument)
             {
                 title = CommonSolmanUtility.GetDocumentNameFromNode(solManDocument);
-                fullAdress = CommonSolmanUtility.GetUrlFromDocumentNode(solManDocument);
+                fullAddress = CommonSolmanUtility.GetUrlFromDocumentNode(solManDocument);
             }
 
             // Titles with this prefix mark entries that link back to Symbio, and these are skipped
@@ -300,12 +300,12 @@ namespace SolManConnector.SapSolManService.HelperServices
                     symbioElement.SetAttributeValue("description", mandatoryLang, description.ToHtmlDecoded());
             }
 
-            if (!string.IsNullOrEmpty(fullAdress))
+            if (!string.IsNullOrEmpty(fullAddress))
             {
                 var link = new Link()
                 {
-                    Address = fullAdress,
-                    FullAddress = fullAdress,
+                    Address = fullAddress,
+                    FullAddress = fullAddress,
                     Title = title
                 };
                 var listOfLinks = new List<Link>() { link };
@@ -349,7 +349,7 @@ namespace SolManConnector.SapSolManService.HelperServices
                     {
                         // When several versions share the id, the one with the highest numeric
                         // "version" is picked; on a tie, the first one found wins.
-                        float maxVersion = elementsFromColl.Max(e2 => e2.GetAttributeValue<float>("version"));
+                        float maxVersion = elementsFromColl.Max(e => e.GetAttributeValue<float>("version"));
                         element = elementsFromColl.Find(e => e.GetAttributeValue<float>("version") == maxVersion);
                     }
                 }
@@ -400,11 +400,11 @@ namespace SolManConnector.SapSolManService.HelperServices
                     }
 
                     // Connect the category into the architecture root
-                    bool result1Success = AddRootCategoryToRootElement(createCategory, facetName, systemData, symbioService);
+                    bool addedToRoot = AddRootCategoryToRootElement(createCategory, facetName, systemData, symbioService);
 
                     // If linking to the architecture root fails, the id is not saved, so the next
                     // call creates another category, and null is returned for this call.
-                    if (result1Success)
+                    if (addedToRoot)
                     {
                         // Save Id of the newly created document root parent category onto config store
                         configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(createCategory.Id)).Wait();
@@ -516,19 +516,19 @@ namespace SolManConnector.SapSolManService.HelperServices
             }
 
             // Set when at least one language has no name, not only when all of them are empty.
-            bool allLanguagesEmpty = false;
+            bool anyLanguageEmpty = false;
 
             foreach (var lang in mandatoryLanguages)
             {
-                string attVallue = element.GetAttributeValue<string>("name", lang);
-                if (string.IsNullOrWhiteSpace(attVallue))
+                string nameValue = element.GetAttributeValue<string>("name", lang);
+                if (string.IsNullOrWhiteSpace(nameValue))
                 {
-                    allLanguagesEmpty = true;
+                    anyLanguageEmpty = true;
                     break;
                 }
             }
 
-            if (!allLanguagesEmpty)
+            if (!anyLanguageEmpty)
                 return;
 
             bool alreadyAdded = false;
@@ -536,11 +536,11 @@ namespace SolManConnector.SapSolManService.HelperServices
             // exists, "Unknown" is used through the empty-name fallback.
             foreach (var lang in mandatoryLanguages)
             {
-                string attVallue = element.GetAttributeValue<string>("name", lang);
-                if (string.IsNullOrWhiteSpace(attVallue))
+                string nameValue = element.GetAttributeValue<string>("name", lang);
+                if (string.IsNullOrWhiteSpace(nameValue))
                     continue;
 
-                SetNameForEveryMandatoryLanguage(attVallue, mandatoryLanguages, element);
+                SetNameForEveryMandatoryLanguage(nameValue, mandatoryLanguages, element);
                 alreadyAdded = true;
                 break;
             }
