@@ -52,7 +52,7 @@ namespace SolManConnector.SapSolManService.SapSerialization
                 // deserialization fails rather than merging them.
                 jsonObject.SectionStructures = nodeChildParentRelationsObject.ToDictionary(
                     jo => (string)jo["parent_occ"],
-                    jo => (HashSet<string>)((JArray)jo["children"]).ToObject<HashSet<string>>()
+                    jo => ((JArray)jo["children"]).ToObject<HashSet<string>>()
                 );
 
                 //GRAPHICS
@@ -95,10 +95,10 @@ namespace SolManConnector.SapSolManService.SapSerialization
                 Section sectionNodes = new Section("NODES", version);
                 Section sectionNodeStructures  = new Section("NODES-STRUCTURE", version);
 
-                var rootObject2 = ConstructJsonStructure(rootObject, sectionElementNames, sectionGraphics, sectionNodes, sectionNodeStructures, jsonObject);
+                ConstructJsonStructure(rootObject, sectionElementNames, sectionGraphics, sectionNodes, sectionNodeStructures, jsonObject);
 
                 Log.Verbose("{method}: Finished serializing SolMan Data.", "Serialize");
-                return JsonConvert.SerializeObject(rootObject2);
+                return JsonConvert.SerializeObject(rootObject);
             }
             catch (Exception e)
             {
@@ -115,32 +115,32 @@ namespace SolManConnector.SapSolManService.SapSerialization
         internal RootObject ConstructJsonStructure(RootObject rootObject, 
                                                 Section sectionElementNames, 
                                                 Section sectionGraphics, 
-                                                Section sectionNodesSection, 
+                                                Section sectionNodes, 
                                                 Section sectionNodeStructures,
                                                 JsonStructure jsonStructure)
         {
             //ELEMENTS SECTION
-            var elementNameJson = JsonConvert.SerializeObject(jsonStructure.ElementNameHolder).Replace("\"", "\"");
+            var elementNameJson = JsonConvert.SerializeObject(jsonStructure.ElementNameHolder);
 
             //NODES SECTION
-            var sectionNode = JsonConvert.SerializeObject(jsonStructure.SectionNodes).Replace("\"", "\"");
+            var sectionNodesJson = JsonConvert.SerializeObject(jsonStructure.SectionNodes);
 
             //NODES STRUCTURE SECTION
             var jsonStructureSection = SerializeSectionStructure(jsonStructure.SectionStructures);
 
             //GRAPHIC SECTION
-            var jsonGraphics = JsonConvert.SerializeObject(jsonStructure.Graphic).Replace("\"", "\"");
+            var jsonGraphics = JsonConvert.SerializeObject(jsonStructure.Graphic);
 
             // set to Sections
             sectionElementNames.SectionContent = elementNameJson;
-            sectionNodesSection.SectionContent = sectionNode;
+            sectionNodes.SectionContent = sectionNodesJson;
             sectionNodeStructures.SectionContent = jsonStructureSection;
             sectionGraphics.SectionContent = jsonGraphics;
 
             rootObject.Sections = new List<Section>();
             rootObject.Sections.Add(sectionElementNames);
             rootObject.Sections.Add(sectionGraphics);
-            rootObject.Sections.Add(sectionNodesSection);
+            rootObject.Sections.Add(sectionNodes);
             rootObject.Sections.Add(sectionNodeStructures);
 
             return rootObject;
@@ -164,9 +164,9 @@ namespace SolManConnector.SapSolManService.SapSerialization
                     writer.WriteValue(dictItem.Key);
                     writer.WritePropertyName("children");
                     writer.WriteStartArray();
-                    foreach (var children in dictItem.Value)
+                    foreach (var child in dictItem.Value)
                     {
-                        writer.WriteValue(children);
+                        writer.WriteValue(child);
                     }
 
                     writer.WriteEnd();
