@@ -77,9 +77,9 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                     // The SolMan error body is read as a flat string dictionary, and its values
                     // are joined in order. For example, {"code":"X1","message":"Bad scope"}
                     // becomes "X1; Bad scope".
-                    Dictionary<string, string> res =
+                    Dictionary<string, string> errorContent =
                         exception.GetContentAsAsync<Dictionary<string, string>>().Result;
-                    string msg = string.Join("; ", res.Values);
+                    string msg = string.Join("; ", errorContent.Values);
                     Log.Error(
                         "{method}: Error getting the SolMan structure (second attempt).Scope id ={scopeId}. Check if the scope is not corrupt {msg}",
                         nameof(GetAllStructure), scopeId, (msg + exception.Message + exception.InnerException?.Message));
@@ -183,13 +183,13 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                 // "true"/"false". Link generation is therefore opt-in per tenant.
                 bool.TryParse(configStore.GetAsync("generateDocLinks_" + externalSystem.SymbioTenantId).Result,
                     out bool generateDocLinks);
-                DocumentRoot res =
+                DocumentRoot documentRoot =
                     _solmanApiService
                         .GetSapSolManApi(externalSystem, configStore).GetDocument(externalSystem.SolManBranchId, documentId).Result;
                 string docLink = string.Empty;
                 // A URL stored on the document always wins, and a link is generated only when the
                 // document holds no URL and the tenant flag is set.
-                if (res.Document.IsDocumentUrl)
+                if (documentRoot.Document.IsDocumentUrl)
                 {
                     docLink = _solmanApiService
                         .GetSapSolManApi(externalSystem, configStore).GetDocumentValue(externalSystem.SolManBranchId, documentId).Result;
@@ -211,7 +211,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                 }
 
                 Log.Verbose("{method}: Finished.", nameof(GetDocument));
-                return (res.Document, docLink);
+                return (documentRoot.Document, docLink);
             }
             catch (Exception e)
             {
@@ -264,9 +264,9 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                 }
                 catch (ApiException exception)
                 {
-                    Dictionary<string, string> res =
+                    Dictionary<string, string> errorContent =
                         exception.GetContentAsAsync<Dictionary<string, string>>().Result;
-                    string msg = string.Join("; ", res.Values);
+                    string msg = string.Join("; ", errorContent.Values);
                     Log.Error("{method}: Error when creating document in SolMan. {msg}", nameof(CreateDocument),
                         msg + exception.Message + exception.InnerException?.Message);
                     throw;
@@ -321,9 +321,9 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
             }
             catch (ApiException exception)
             {
-                Dictionary<string, string> res =
+                Dictionary<string, string> errorContent =
                     exception.GetContentAsAsync<Dictionary<string, string>>().Result;
-                string msg = string.Join("; ", res.Values);
+                string msg = string.Join("; ", errorContent.Values);
 
                 Log.Warning(
                     "{method}: Error getting branches from the SolMan solution( SolutionId='{solutionId}')! {msg}",
@@ -455,9 +455,9 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
                 }
                 catch (ApiException refitException)
                 {
-                    Dictionary<string, string> res =
+                    Dictionary<string, string> errorContent =
                         refitException.GetContentAsAsync<Dictionary<string, string>>().Result;
-                    string msg = string.Join("; ", res.Values);
+                    string msg = string.Join("; ", errorContent.Values);
                     Log.Error(
                         "{method}: Error updating the SolMan structure (second attempt). Problem in sending request to SolMan. {rftMsg}. Content: {cont}",
                         nameof(UpdateSolManStructure), (refitException.Message + refitException.InnerException?.Message), msg);
