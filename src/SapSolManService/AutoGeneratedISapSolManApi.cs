@@ -43,10 +43,10 @@ namespace SolManConnector.SapSolManService
             return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.SymbioExportStructure.Document.DocumentRoot>)func(Client, arguments);
         }
 
-        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.Branches.Branches> SolManConnector.SapSolManService.ISapSolManApi.GetAllBranchesForSolutionAsync(string filterM)
+        System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.Branches.Branches> SolManConnector.SapSolManService.ISapSolManApi.GetAllBranchesForSolutionAsync(string filter)
         {
             
-            var arguments = new object[] { filterM };
+            var arguments = new object[] { filter };
             var func = requestBuilder.BuildRestResultFuncForMethod("GetAllBranchesForSolutionAsync", new Type[] { typeof(string) }	);
             return (System.Threading.Tasks.Task<SolManConnector.SapSolManService.Model.Branches.Branches>)func(Client, arguments);
         }

@@ -27,7 +27,7 @@ namespace SolManConnector.SapSolManService
         /// The $filter text is passed as is, so the caller must build valid OData syntax.
         /// </summary>
         [Get("/sap/opu/odata/sap/ProcessManagement/BranchSet")]
-        Task<Branches> GetAllBranchesForSolutionAsync([AliasAs("$filter")] string filterM);
+        Task<Branches> GetAllBranchesForSolutionAsync([AliasAs("$filter")] string filter);
 
         [Get("/sap/opu/odata/sap/ProcessManagement/SolutionSet?$format=json")]
         Task<Solutions> GetAllSolutionsAsync();
