@@ -6,7 +6,7 @@ namespace SolManConnector.SapSolManService.HelperServices
 {
     public class IdentityManager
     {
-        #region Singelton
+        #region Singleton
 
         /// <summary>
         /// Lazily created without locking, so parallel first calls may each create an instance; the
@@ -15,7 +15,7 @@ namespace SolManConnector.SapSolManService.HelperServices
         static IdentityManager instance;
         private IdentityManager() { }
 
-        #endregion Singelton
+        #endregion Singleton
 
         public static string GetSolManIds(string idString, string typeString, int length = 22)
         {
@@ -40,10 +40,10 @@ namespace SolManConnector.SapSolManService.HelperServices
 
                 // The same id and type always give the same short id, so repeated syncs map onto
                 // the same element.
-                byte[] encryptedValue =
+                byte[] hashValue =
                    md5.ComputeHash(Encoding.UTF8.GetBytes(idString + typeString));
 
-                string data = Convert.ToBase64String(encryptedValue, 0, encryptedValue.Length);
+                string data = Convert.ToBase64String(hashValue, 0, hashValue.Length);
 
                 // The 16-byte hash gives 24 Base64 characters ending in "=="; cutting the last two
                 // leaves 22.
