@@ -44,7 +44,7 @@ namespace SolManConnector.Controllers
             LogContext.PushProperty("TenantId", id);
 
             var scopeSyncState = this._facade.GetSyncStatus(ConfigStorePrefix.STATUSSCOPE + id);
-            var libSyncState = this._facade.GetSyncStatus(ConfigStorePrefix.STATUSLIBARY + id);
+            var libSyncState = this._facade.GetSyncStatus(ConfigStorePrefix.STATUSLIBRARY + id);
 
             // A running scope sync is checked before a running library sync, so only one message
             // shows when both run.
@@ -94,7 +94,7 @@ namespace SolManConnector.Controllers
             // Only reached when no sync is running and no pending result is owed to this tenant.
             var scopes = this._facade.GetSolManScopes(id);
 
-            var lastSuccessSync = this._facade.GetSyncStatusFromConfigStore(ConfigStorePrefix.LAST_SUCESS_SYNC_SCOPE + id);
+            var lastSuccessSync = this._facade.GetSyncStatusFromConfigStore(ConfigStorePrefix.LAST_SUCCESS_SYNC_SCOPE + id);
             var lastSync = this._facade.GetSyncStatusFromConfigStore(ConfigStorePrefix.LAST_SYNC_SCOPE + id);
             var lastSyncInfo = this._facade.GetSyncStatusFromConfigStore(ConfigStorePrefix.LAST_SYNC_INFO_SCOPE + id);
             var scopeModel = new ScopeSelection(scopes)

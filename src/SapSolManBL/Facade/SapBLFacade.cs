@@ -256,7 +256,7 @@ namespace SolManConnector.SapSolManBL.Facade
 
         public bool UpdateGlobalElements(string tenantId)
         {
-            var statusKey = ConfigStorePrefix.STATUSLIBARY + tenantId;
+            var statusKey = ConfigStorePrefix.STATUSLIBRARY + tenantId;
             _indexer.SolManSyncStateInfo[statusKey] = new SolManSyncStateInfo(SyncState.InProcess, DateTime.UtcNow, null);
             try
             {
@@ -311,7 +311,7 @@ namespace SolManConnector.SapSolManBL.Facade
                 if (!success)
                     return $"Synchronization of the scope {scopeName} failed";
 
-                _configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SUCESS_SYNC_SCOPE + tenantId, $"{time} - Success").Wait();
+                _configStore.AddOrUpdateAsync(ConfigStorePrefix.LAST_SUCCESS_SYNC_SCOPE + tenantId, $"{time} - Success").Wait();
                 return $"Synchronization of the scope {scopeName} finished with success";
             }
             catch (Exception e)

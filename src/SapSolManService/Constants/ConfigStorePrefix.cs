@@ -35,13 +35,13 @@ namespace SolManConnector.SapSolManService.Constants
         /// Keys read by GetSyncStatus to find a running scope or library sync.
         /// </summary>
         public const string STATUSSCOPE = "statusScope_";
-        public const string STATUSLIBARY = "statusLibrary_";
+        public const string STATUSLIBRARY = "statusLibrary_";
 
         /// <summary>
         /// Written when the library step fails; the time uses invariant culture.
         /// </summary>
         public const string LAST_SYNC_LIBRARY = "lastSyncLibrary_";
-        public const string LAST_SUCESS_SYNC_LIBRARY = "lastSucessSyncLibrary_";
+        public const string LAST_SUCCESS_SYNC_LIBRARY = "lastSucessSyncLibrary_";
         public const string LAST_SYNC_INFO_LIBRARY = "lastSyncInfoLibrary_";
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace SolManConnector.SapSolManService.Constants
         /// selection page.
         /// </summary>
         public const string LAST_SYNC_SCOPE = "lastSyncScope_";
-        public const string LAST_SUCESS_SYNC_SCOPE = "lastSucessSyncScope_";
+        public const string LAST_SUCCESS_SYNC_SCOPE = "lastSucessSyncScope_";
         /// <summary>
         /// Holds "result, time" from the POST handler and is shown once after a sync.
         /// </summary>

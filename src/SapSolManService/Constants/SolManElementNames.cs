@@ -11,7 +11,7 @@ namespace SolManConnector.SapSolManService.Constants
         /// These values are display names in the SolMan structure, including spaces and the
         /// "Business Processes" wording. Matching depends on exact text.
         /// </summary>
-        public const string BUSINESSPROCCESSES = "Business Processes";
+        public const string BUSINESSPROCESSES = "Business Processes";
         public const string DIAGRAM = "Diagrams";
         public const string DOCUMENTGROUP = "Documentation";
         public const string EXECGROUP = "Executable";

@@ -365,7 +365,7 @@ namespace SolManConnector.SapSolManService.Constants
         /// Returns a list of non-changeble SolMan objects.
         /// </summary>
         /// <returns>List of non-changeble SolMan objects.</returns>
-        public static IEnumerable<string> NotChangebleElements()
+        public static IEnumerable<string> NotChangeableElements()
         {
             // These root and root group types are the fixed anchors of the solution structure and
             // the library trees. None of them appears in the basic or deletion sets, so a change
