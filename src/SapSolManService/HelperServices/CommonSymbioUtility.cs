@@ -59,7 +59,7 @@ namespace SolManConnector.SapSolManService.HelperServices
             // Only a user with the architect role is taken as owner; anyone else falls back to the
             // token proxy.
             var role = "architect";
-            var ownerId = symbioService.GetSymbioTokenProxy(systemData);
+            var owner = symbioService.GetSymbioTokenProxy(systemData);
 
             // With no team member id, the token proxy becomes the owner without a user lookup.
             if (teamMemberId != null)
@@ -74,19 +74,19 @@ namespace SolManConnector.SapSolManService.HelperServices
                 var elements = symbioService.GetElements(systemData.SymbioApiUrl, systemData.SymbioToken, "users", "Detail", null, $"customSapuserid -eq '{teamMemberId.Replace("'", "''")}'");
                 var user = elements?.Elements?.FirstOrDefault();
                 if (IsInRole(user, role))
-                    ownerId = user;
+                    owner = user;
                 else
                     Log.Logger.Warning("User for team member id {teamMemberId} could not be retrieved from Symbio.", teamMemberId);
             }
 
-            if (ownerId == null)
+            if (owner == null)
                 return;
 
             // The old owner entry is removed first because adding a key that already exists to the
             // related dictionary would throw.
             symbioElement.Related.Remove("owner");
             // Only the id and type of the owner are sent, not the full user element.
-            symbioElement.Related.Add("owner", new List<Element>() { new Element() { Id = ownerId.Id, Type = ownerId.Type } });
+            symbioElement.Related.Add("owner", new List<Element>() { new Element() { Id = owner.Id, Type = owner.Type } });
         }
 
         /// <summary>
@@ -387,30 +387,30 @@ namespace SolManConnector.SapSolManService.HelperServices
                 if (string.IsNullOrWhiteSpace(rootCategoryElementId))
                 {
                     // Create new element
-                    var createCategory = CreateCategoryElement(name, elementType, null, null, systemData);
+                    var newCategory = CreateCategoryElement(name, elementType, null, null, systemData);
                     // The category is created first, so that the tree update below can refer to
                     // its server-assigned id.
-                    var result = symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element> { createCategory } }, systemData.SymbioApiUrl, systemData.SymbioToken, facetName, "Detail", systemData.MandatoryLanguages, nameof(GetOrCreateRootCategoryElement)).Result;
-                    createCategory = result?.Elements?.FirstOrDefault();
+                    var result = symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element> { newCategory } }, systemData.SymbioApiUrl, systemData.SymbioToken, facetName, "Detail", systemData.MandatoryLanguages, nameof(GetOrCreateRootCategoryElement)).Result;
+                    newCategory = result?.Elements?.FirstOrDefault();
 
-                    if (createCategory == null)
+                    if (newCategory == null)
                     {
                         Log.Error("{method}: Creating category on the document root failed.", nameof(GetOrCreateRootCategoryElement));
                         return null;
                     }
 
                     // Connect the category into the architecture root
-                    bool addedToRoot = AddRootCategoryToRootElement(createCategory, facetName, systemData, symbioService);
+                    bool addedToRoot = AddRootCategoryToRootElement(newCategory, facetName, systemData, symbioService);
 
                     // If linking to the architecture root fails, the id is not saved, so the next
                     // call creates another category, and null is returned for this call.
                     if (addedToRoot)
                     {
                         // Save Id of the newly created document root parent category onto config store
-                        configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(createCategory.Id)).Wait();
+                        configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(newCategory.Id)).Wait();
 
                         // Get root category element
-                        categoryElement = symbioService.GetElement(Convert.ToString(createCategory.Id), facetName, "tree", systemData.SymbioApiUrl, systemData.SymbioToken);
+                        categoryElement = symbioService.GetElement(Convert.ToString(newCategory.Id), facetName, "tree", systemData.SymbioApiUrl, systemData.SymbioToken);
                     }
                 }
                 else
