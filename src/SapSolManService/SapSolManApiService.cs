@@ -50,7 +50,7 @@ namespace SolManConnector.SapSolManService
                 throw new InvalidOperationException("The api password was missing.");
             // A factory rather than an instance, so Refit builds a handler whose token and cookie
             // fields start from the values given here.
-            Func<HttpMessageHandler> httpMessageHandler =
+            Func<HttpMessageHandler> httpMessageHandlerFactory =
                 () => new SolManHttpClientHandler(externalSystem, csrfToken, cookies, configStore);
             // When a fixed instance was injected it is returned as is, so the checks above still
             // run but the handler, token and cookies are never used.
@@ -59,7 +59,7 @@ namespace SolManConnector.SapSolManService
                        {
                            ContentSerializer = new NewtonsoftJsonContentSerializer(),
                            UrlParameterFormatter = new SolManUrlParameterFormatter(),
-                           HttpMessageHandlerFactory = httpMessageHandler
+                           HttpMessageHandlerFactory = httpMessageHandlerFactory
                        });
         }
     }
