@@ -347,9 +347,7 @@ namespace SolManConnector.SapSolManService.SapSolManServiceWrapper
         {
             try
             {
-                LogicalComponentGroupSetRoot lcGroup =
-                    await _solmanApiService.GetSapSolManApi(externalSystem, configStore).GetLogicalComponentGroupSetAsync(externalSystem.SolManSolutionId);
-                return lcGroup;
+                return await _solmanApiService.GetSapSolManApi(externalSystem, configStore).GetLogicalComponentGroupSetAsync(externalSystem.SolManSolutionId);
             }
             catch (Exception e)
             {
