@@ -59,7 +59,7 @@ namespace SolManConnector.SapSolManService.HelperServices
             // Only a user with the architect role is taken as owner; anyone else falls back to the
             // token proxy.
             var role = "architect";
-            var ownerId = symbioService.GetSymbioTokenProxy(systemData);
+            var owner = symbioService.GetSymbioTokenProxy(systemData);
 
             // With no team member id, the token proxy becomes the owner without a user lookup.
             if (teamMemberId != null)
@@ -74,19 +74,19 @@ namespace SolManConnector.SapSolManService.HelperServices
                 var elements = symbioService.GetElements(systemData.SymbioApiUrl, systemData.SymbioToken, "users", "Detail", null, $"customSapuserid -eq '{teamMemberId.Replace("'", "''")}'");
                 var user = elements?.Elements?.FirstOrDefault();
                 if (IsInRole(user, role))
-                    ownerId = user;
+                    owner = user;
                 else
                     Log.Logger.Warning("User for team member id {teamMemberId} could not be retrieved from Symbio.", teamMemberId);
             }
 
-            if (ownerId == null)
+            if (owner == null)
                 return;
 
             // The old owner entry is removed first because adding a key that already exists to the
             // related dictionary would throw.
             symbioElement.Related.Remove("owner");
             // Only the id and type of the owner are sent, not the full user element.
-            symbioElement.Related.Add("owner", new List<Element>() { new Element() { Id = ownerId.Id, Type = ownerId.Type } });
+            symbioElement.Related.Add("owner", new List<Element>() { new Element() { Id = owner.Id, Type = owner.Type } });
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace SolManConnector.SapSolManService.HelperServices
                 SetNameForEveryMandatoryLanguage(name, systemData, category);
 
                 if (!string.IsNullOrWhiteSpace(idAttribute))
-                    category.SetAttributeValue(idAttribute, (int)CultureInfo.InvariantCulture.LCID, sectionNodeId);
+                    category.SetAttributeValue(idAttribute, CultureInfo.InvariantCulture.LCID, sectionNodeId);
 
                 return category;
             }
@@ -249,7 +249,7 @@ namespace SolManConnector.SapSolManService.HelperServices
         public static Element CreateDocumentElement(SectionNode solManDocument, ExternalSystemDataSolMan systemData, ISymbioRestBL symbioService, ISapSolManServiceWrapper solmanServiceWrapper, IConfigStore configStore)
         {
             string title = string.Empty;
-            string fullAdress = string.Empty;
+            string fullAddress = string.Empty;
 
             // Best-practice documents take their title and URL from the node itself; all others
             // are fetched from SolMan.
@@ -269,13 +269,13 @@ namespace SolManConnector.SapSolManService.HelperServices
                     return null;
 
                 title = document.DocTitle;
-                fullAdress = url;
+                fullAddress = url;
             }
 
             if (isBestPracticeDocument)
             {
                 title = CommonSolmanUtility.GetDocumentNameFromNode(solManDocument);
-                fullAdress = CommonSolmanUtility.GetUrlFromDocumentNode(solManDocument);
+                fullAddress = CommonSolmanUtility.GetUrlFromDocumentNode(solManDocument);
             }
 
             // Titles with this prefix mark entries that link back to Symbio, and these are skipped
@@ -300,12 +300,12 @@ namespace SolManConnector.SapSolManService.HelperServices
                     symbioElement.SetAttributeValue("description", mandatoryLang, description.ToHtmlDecoded());
             }
 
-            if (!string.IsNullOrEmpty(fullAdress))
+            if (!string.IsNullOrEmpty(fullAddress))
             {
                 var link = new Link()
                 {
-                    Address = fullAdress,
-                    FullAddress = fullAdress,
+                    Address = fullAddress,
+                    FullAddress = fullAddress,
                     Title = title
                 };
                 var listOfLinks = new List<Link>() { link };
@@ -315,9 +315,9 @@ namespace SolManConnector.SapSolManService.HelperServices
 
             // This flags the document as owned by SolMan and stores its id and type for later
             // matching.
-            symbioElement.SetAttributeValue("customSolmanownership", (int)CultureInfo.InvariantCulture.LCID, true);
-            symbioElement.SetAttributeValue("customSolmandocumentid", (int)CultureInfo.InvariantCulture.LCID, documentId);
-            symbioElement.SetAttributeValue("customSolmandocumenttype", (int)CultureInfo.InvariantCulture.LCID, solManDocument.SectionNodeObjectType);
+            symbioElement.SetAttributeValue("customSolmanownership", CultureInfo.InvariantCulture.LCID, true);
+            symbioElement.SetAttributeValue("customSolmandocumentid", CultureInfo.InvariantCulture.LCID, documentId);
+            symbioElement.SetAttributeValue("customSolmandocumenttype", CultureInfo.InvariantCulture.LCID, solManDocument.SectionNodeObjectType);
             symbioElement.Related.Add("author", new List<Element>() { symbioService.GetSymbioTokenProxy(systemData) });
 
             // Runs last, so the owner taken from TEAMMEMBERID overwrites any owner set before this
@@ -349,7 +349,7 @@ namespace SolManConnector.SapSolManService.HelperServices
                     {
                         // When several versions share the id, the one with the highest numeric
                         // "version" is picked; on a tie, the first one found wins.
-                        float maxVersion = elementsFromColl.Max(e2 => e2.GetAttributeValue<float>("version"));
+                        float maxVersion = elementsFromColl.Max(e => e.GetAttributeValue<float>("version"));
                         element = elementsFromColl.Find(e => e.GetAttributeValue<float>("version") == maxVersion);
                     }
                 }
@@ -387,30 +387,30 @@ namespace SolManConnector.SapSolManService.HelperServices
                 if (string.IsNullOrWhiteSpace(rootCategoryElementId))
                 {
                     // Create new element
-                    var createCategory = CreateCategoryElement(name, elementType, null, null, systemData);
+                    var newCategory = CreateCategoryElement(name, elementType, null, null, systemData);
                     // The category is created first, so that the tree update below can refer to
                     // its server-assigned id.
-                    var result = symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element> { createCategory } }, systemData.SymbioApiUrl, systemData.SymbioToken, facetName, "Detail", systemData.MandatoryLanguages, nameof(GetOrCreateRootCategoryElement)).Result;
-                    createCategory = result?.Elements?.FirstOrDefault();
+                    var result = symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element> { newCategory } }, systemData.SymbioApiUrl, systemData.SymbioToken, facetName, "Detail", systemData.MandatoryLanguages, nameof(GetOrCreateRootCategoryElement)).Result;
+                    newCategory = result?.Elements?.FirstOrDefault();
 
-                    if (createCategory == null)
+                    if (newCategory == null)
                     {
                         Log.Error("{method}: Creating category on the document root failed.", nameof(GetOrCreateRootCategoryElement));
                         return null;
                     }
 
                     // Connect the category into the architecture root
-                    bool result1Success = AddRootCategoryToRootElement(createCategory, facetName, systemData, symbioService);
+                    bool addedToRoot = AddRootCategoryToRootElement(newCategory, facetName, systemData, symbioService);
 
                     // If linking to the architecture root fails, the id is not saved, so the next
                     // call creates another category, and null is returned for this call.
-                    if (result1Success)
+                    if (addedToRoot)
                     {
                         // Save Id of the newly created document root parent category onto config store
-                        configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(createCategory.Id)).Wait();
+                        configStore.AddOrUpdateAsync(configStoreName + "_" + systemData.SymbioTenantId, Convert.ToString(newCategory.Id)).Wait();
 
                         // Get root category element
-                        categoryElement = symbioService.GetElement(Convert.ToString(createCategory.Id), facetName, "tree", systemData.SymbioApiUrl, systemData.SymbioToken);
+                        categoryElement = symbioService.GetElement(Convert.ToString(newCategory.Id), facetName, "tree", systemData.SymbioApiUrl, systemData.SymbioToken);
                     }
                 }
                 else
@@ -516,19 +516,19 @@ namespace SolManConnector.SapSolManService.HelperServices
             }
 
             // Set when at least one language has no name, not only when all of them are empty.
-            bool allLanguagesEmpty = false;
+            bool anyLanguageEmpty = false;
 
             foreach (var lang in mandatoryLanguages)
             {
-                string attVallue = element.GetAttributeValue<string>("name", lang);
-                if (string.IsNullOrWhiteSpace(attVallue))
+                string nameValue = element.GetAttributeValue<string>("name", lang);
+                if (string.IsNullOrWhiteSpace(nameValue))
                 {
-                    allLanguagesEmpty = true;
+                    anyLanguageEmpty = true;
                     break;
                 }
             }
 
-            if (!allLanguagesEmpty)
+            if (!anyLanguageEmpty)
                 return;
 
             bool alreadyAdded = false;
@@ -536,11 +536,11 @@ namespace SolManConnector.SapSolManService.HelperServices
             // exists, "Unknown" is used through the empty-name fallback.
             foreach (var lang in mandatoryLanguages)
             {
-                string attVallue = element.GetAttributeValue<string>("name", lang);
-                if (string.IsNullOrWhiteSpace(attVallue))
+                string nameValue = element.GetAttributeValue<string>("name", lang);
+                if (string.IsNullOrWhiteSpace(nameValue))
                     continue;
 
-                SetNameForEveryMandatoryLanguage(attVallue, mandatoryLanguages, element);
+                SetNameForEveryMandatoryLanguage(nameValue, mandatoryLanguages, element);
                 alreadyAdded = true;
                 break;
             }
