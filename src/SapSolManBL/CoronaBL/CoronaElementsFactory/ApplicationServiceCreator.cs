@@ -70,7 +70,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                 throw;
             }
         }
-        public string GetNameOfComxplexCustomAttribute()
+        public string GetNameOfComplexCustomAttribute()
         {
             return "customSolmanexecutablenodesids";
         }
@@ -97,7 +97,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                     // Runs only when a stored value exists; with none there is nothing to mark for
                     // deletion and nothing is saved.
                     var newComplexAttribute =  _complexCustomAttributeService.SymbioToSolManUpdateElementAndMarkForDeletion(baseElement, jsonStructure, removedTransactions, complexAttribute);
-                    SaveNewCoxmplexAttribute(baseElement, systemData, newComplexAttribute, customAttributeName);
+                    SaveNewComplexAttribute(baseElement, systemData, newComplexAttribute, customAttributeName);
                 }
             }
             catch (Exception e)
@@ -160,7 +160,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
 
         }
 
-        private void SaveNewCoxmplexAttribute(Element baseElement, ExternalSystemDataSolMan systemData, string newComplexAttributeValue, string customAttributeName)
+        private void SaveNewComplexAttribute(Element baseElement, ExternalSystemDataSolMan systemData, string newComplexAttributeValue, string customAttributeName)
         {
             // Only identity and version fields are sent, so the update carries the one attribute
             // and no other content of the element.
@@ -175,7 +175,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
             elementToUpdate.SetAttributeValue<string>(customAttributeName, CultureInfo.InvariantCulture.LCID, newComplexAttributeValue);
             _symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element>() { elementToUpdate } },
                                                         systemData.SymbioApiUrl, systemData.SymbioToken, "Processes",
-                                                        "Detail", systemData.MandatoryLanguages, nameof(SaveNewCoxmplexAttribute)).Wait();
+                                                        "Detail", systemData.MandatoryLanguages, nameof(SaveNewComplexAttribute)).Wait();
         }
     }
 }

@@ -82,7 +82,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
             // so items removed from the model are still marked.
             foreach (var coronaCreator in _coronaCreatorServices)
             {
-                var attributeName = coronaCreator.GetNameOfComxplexCustomAttribute();
+                var attributeName = coronaCreator.GetNameOfComplexCustomAttribute();
                 coronaCreator.RemoveSymbioDeletedItemsFromSolman(element, jsonStructure, systemData, attributeName);
             }
         }

@@ -76,7 +76,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                     //create document
                     var complexCoronaElement = CreateDocument(jsonStructure, coronaParent, coronaElement, systemData, elementId, null, documentStereotype, documentName, coronaSolManDocumentId, documentDescription, documentSolManType);
                     if (complexCoronaElement != null && complexCoronaElement.Type != "bestPracticeTask")
-                        SaveNewCoxmplexAttribute(complexCoronaElement, systemData, complexCoronaElement.GetAttributeValue<string>("customSolmandocumentnodesids", CultureInfo.InvariantCulture.LCID), "customSolmandocumentnodesids");
+                        SaveNewComplexAttribute(complexCoronaElement, systemData, complexCoronaElement.GetAttributeValue<string>("customSolmandocumentnodesids", CultureInfo.InvariantCulture.LCID), "customSolmandocumentnodesids");
                 }
                 else
                 {
@@ -98,7 +98,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                         if (complexCoronaElement != null && complexCoronaElement?.Type != "bestPracticeTask")
                         {
                             var newComplexValue = complexCoronaElement.GetAttributeValue<string>("customSolmandocumentnodesids", CultureInfo.InvariantCulture.LCID);
-                            SaveNewCoxmplexAttribute(complexCoronaElement, systemData, newComplexValue, "customSolmandocumentnodesids");
+                            SaveNewComplexAttribute(complexCoronaElement, systemData, newComplexValue, "customSolmandocumentnodesids");
                         }
                     }
                 }
@@ -118,7 +118,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
         /// Must match the attribute name that CreateDocument and AddCoronaElementToJsonStructure
         /// read and write.
         /// </summary>
-        public string GetNameOfComxplexCustomAttribute()
+        public string GetNameOfComplexCustomAttribute()
         {
             return "customSolmandocumentnodesids";
         }
@@ -157,7 +157,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                 if (!string.IsNullOrWhiteSpace(attributeValue))
                 {
                     var newComplexValue = _complexCustomAttributeService.SymbioToSolManUpdateElementAndMarkForDeletion(element, jsonStructure, attachedElements, attributeValue);
-                    SaveNewCoxmplexAttribute(element, systemData, newComplexValue, customAttributeName);
+                    SaveNewComplexAttribute(element, systemData, newComplexValue, customAttributeName);
                 }
             }
         }
@@ -303,14 +303,14 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
         /// Sends a minimal element carrying only identity fields and the one attribute, so no other
         /// attributes are overwritten.
         /// </summary>
-        private void SaveNewCoxmplexAttribute(Element element, ExternalSystemDataSolMan systemData, string newComplexAttributeValue, string customAttributeName)
+        private void SaveNewComplexAttribute(Element element, ExternalSystemDataSolMan systemData, string newComplexAttributeValue, string customAttributeName)
         {
             var newElement = new Element { Id = element.Id, Type = element.Type, CreationId = element.CreationId, VersionId = element.VersionId };
             newElement.SetAttributeValue(customAttributeName, CultureInfo.InvariantCulture.LCID, newComplexAttributeValue);
             _symbioService.CreateOrUpdateElementAsync(new ElementCollection
             {
                 Elements = new List<Element>() { newElement }
-            }, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(SaveNewCoxmplexAttribute)).Wait();
+            }, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(SaveNewComplexAttribute)).Wait();
         }
 
         private bool StereotypeIsFromSolMan(string documentStereotype, ExternalSystemDataSolMan systemData)

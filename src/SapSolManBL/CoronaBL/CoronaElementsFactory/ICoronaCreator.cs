@@ -15,7 +15,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
         /// <summary>
         /// Returns the name of the complex custom attribute this creator reads and writes.
         /// </summary>
-        string GetNameOfComxplexCustomAttribute();
+        string GetNameOfComplexCustomAttribute();
         void RemoveSymbioDeletedItemsFromSolman(Element element, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData, string customAttributeName);
     }
 }
