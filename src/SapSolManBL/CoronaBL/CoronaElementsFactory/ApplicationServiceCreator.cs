@@ -34,32 +34,32 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
             {
                 // The base element is reloaded from the process detail view so its stored
                 // attribute is current before a new value is attached and saved back.
-                var transactionElement = _symbioService.GetElement(baseElementId, "Processes", "Detail", systemData.SymbioApiUrl, systemData.SymbioToken);
+                var baseElement = _symbioService.GetElement(baseElementId, "Processes", "Detail", systemData.SymbioApiUrl, systemData.SymbioToken);
                 var executableElement = _symbioService.GetElement(coronaElement.Id.ToString(), "it", "Detail", systemData.SymbioApiUrl, systemData.SymbioToken);
-                var execuatableType = executableElement.GetAttributeValue<string>("customExecutabletype");
+                var executableType = executableElement.GetAttributeValue<string>("customExecutabletype");
                 // Only tasks, with executables coming from the solution manager and having a type,
                 // are exported; anything else is skipped silently.
-                if (!ExecutableValidForSolutionManager(transactionElement, coronaElement, execuatableType)) return;
-                var (groupNodeId, coronaElementId) = GetIdsForExecutable(transactionElement, executableElement);
-                var execuatableName = executableElement.GetAttributeValue<string>("name", 1033);
-                var executableTransalatedType = GetExecutableType(execuatableType);
+                if (!ExecutableValidForSolutionManager(baseElement, coronaElement, executableType)) return;
+                var (groupNodeId, coronaElementId) = GetIdsForExecutable(baseElement, executableElement);
+                var executableName = executableElement.GetAttributeValue<string>("name", 1033);
+                var executableTranslatedType = GetExecutableType(executableType);
                 // Executable types with no mapping are skipped after a warning rather than
                 // exported with an empty type.
-                if (string.IsNullOrEmpty(executableTransalatedType)) return;
+                if (string.IsNullOrEmpty(executableTranslatedType)) return;
                 // Records the new node ID on the task's complex attribute in memory; the save
                 // below persists it, so it must come after this call.
-                var solmanExecutableStructId = _complexCustomAttributeService.SymbioToSolManAttachNewValue(transactionElement, coronaElement, "customSolmanexecutablenodesids", executableTransalatedType);
+                var solmanExecutableStructId = _complexCustomAttributeService.SymbioToSolManAttachNewValue(baseElement, coronaElement, "customSolmanexecutablenodesids", executableTranslatedType);
                 var baseElementSolmanId = IdentityManager.GetSolManIds(baseElementId, IdentificationType.ELEMENT, 22);
                 // Every executable of a task shares one group node whose ID is derived from the
                 // task ID.
                 jsonStructure.SetGroupNode(groupNodeId, "Executable", "EXECGRP", baseElementSolmanId);
-                ElementName elementName = new ElementName(solmanExecutableStructId, execuatableName, "E");
+                ElementName elementName = new ElementName(solmanExecutableStructId, executableName, "E");
                 jsonStructure.ElementNameHolder.ElementNames.Add(elementName);
-                jsonStructure.SectionNodes.Add(new SectionNode(solmanExecutableStructId, executableTransalatedType, "", coronaElementId));
+                jsonStructure.SectionNodes.Add(new SectionNode(solmanExecutableStructId, executableTranslatedType, "", coronaElementId));
                 jsonStructure.SetNodeStructure(solmanExecutableStructId, groupNodeId);
                 // Blocks on the async save; any failure surfaces through the catch below and is
                 // rethrown.
-                _symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element>() { transactionElement } },
+                _symbioService.CreateOrUpdateElementAsync(new ElementCollection() { Elements = new List<Element>() { baseElement } },
                                                         systemData.SymbioApiUrl, systemData.SymbioToken, "Processes",
                                                         "Detail", systemData.MandatoryLanguages, "AddCoronaElementToJsonStructure").Wait();
                 Log.Verbose("{method}: Finished attaching corona element. ElementId = '{id}'.", nameof(AddCoronaElementToJsonStructure), coronaElement.Id);
@@ -86,17 +86,17 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                 baseElement = _symbioService.GetElement(Convert.ToString(baseElement.Id),
                                                         "Processes", "Detail", systemData.SymbioApiUrl,
                                                         systemData.SymbioToken);
-                List<Element> removedTransactions = null;
+                List<Element> attachedTransactions = null;
                 // A task with no "transactions" group is treated as having an empty list, so every
                 // stored entry is compared against nothing.
-                if (!(baseElement?.Related?.TryGetValue("transactions", out removedTransactions) == true) ||
-                    removedTransactions == null) removedTransactions = new List<Element>();
+                if (!(baseElement?.Related?.TryGetValue("transactions", out attachedTransactions) == true) ||
+                    attachedTransactions == null) attachedTransactions = new List<Element>();
                 var complexAttribute = GetComplexAttribute(baseElement, systemData, customAttributeName);
                 if (!string.IsNullOrWhiteSpace(complexAttribute))
                 {
                     // Runs only when a stored value exists; with none there is nothing to mark for
                     // deletion and nothing is saved.
-                    var newComplexAttribute =  _complexCustomAttributeService.SymbioToSolManUpdateElementAndMarkForDeletion(baseElement, jsonStructure, removedTransactions, complexAttribute);
+                    var newComplexAttribute =  _complexCustomAttributeService.SymbioToSolManUpdateElementAndMarkForDeletion(baseElement, jsonStructure, attachedTransactions, complexAttribute);
                     SaveNewComplexAttribute(baseElement, systemData, newComplexAttribute, customAttributeName);
                 }
             }

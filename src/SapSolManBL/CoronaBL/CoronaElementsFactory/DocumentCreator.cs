@@ -139,11 +139,11 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
                     elementKey = Convert.ToString(element.Id);
                 element = _symbioService.GetElement(elementKey, "Processes", "Detail", systemData.SymbioApiUrl, systemData.SymbioToken, null);
                 List<Element> attachedElements = null;
-                var isGuideines = element?.Related?.TryGetValue("guidelines", out attachedElements);
+                var hasGuidelines = element?.Related?.TryGetValue("guidelines", out attachedElements);
 
                 // When there are no guidelines the list is empty, so every stored id can be marked
                 // for deletion.
-                if (isGuideines != true || attachedElements == null)
+                if (hasGuidelines != true || attachedElements == null)
                     attachedElements = new List<Element>();
 
                 var attributeValue = element?.GetAttributeValue<string>(customAttributeName);
@@ -319,8 +319,7 @@ namespace SolManConnector.SapSolManBL.CoronaBL.CoronaElementsFactory
             if (string.IsNullOrEmpty(documentStereotype))
                 return false;
             var documentTypes = _solManService.GetAllDocumentTypesAsync(systemData, _configStore).Result;
-            var stereotype = documentTypes.Any(x => x.DoctypeId.Equals(documentStereotype));
-            return stereotype;
+            return documentTypes.Any(x => x.DoctypeId.Equals(documentStereotype));
         }
     }
 }
