@@ -22,8 +22,8 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
             // Order matters: the artifact ID must exist before the reference entity embeds it in
             // its data, and the collection links the subprocess GUID to the reference.
             var subProcessEntityId = SetSubProcessElement(jsonStructure, diagram, element, processElement, systemData);
-            var fantomEntityId = SetArtifactElement(diagram, element, processElement);
-            var referenceEntityId = SetReferenceElement(diagram, element, fantomEntityId);
+            var artifactEntityId = SetArtifactElement(diagram, element, processElement);
+            var referenceEntityId = SetReferenceElement(diagram, element, artifactEntityId);
             // The subprocess side of the collection is its GUID, not its entity ID, matching the
             // AssignmentCollId set on the subprocess entity.
             diagram.SetCollection(subProcessEntityId, referenceEntityId);
@@ -72,7 +72,7 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
         {
             // The reference ID comes from the shape ID, so each placed shape gets its own
             // reference even when several shapes share one artifact.
-            var referenceId = IdentityManager.GetSolManIds(System.Convert.ToString(((ShapeContentProperties)element.Properties).ShapeId), IdentificationType.REFERENCEID, 32);
+            var referenceId = IdentityManager.GetSolManIds(System.Convert.ToString(element.Properties.ShapeId), IdentificationType.REFERENCEID, 32);
             string data = GetDataInformation(artifactId, referenceId);
             SolManLayout layout = new SolManLayout
             {
@@ -99,9 +99,9 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
             var customId = element.GetAttributeValue<string>("customSolmanid");
             // A non-blank customSolmanid attribute overrides the generated ID; whitespace-only
             // values count as absent.
-            var id = string.IsNullOrWhiteSpace(customId) ? IdentityManager.GetSolManIds(System.Convert.ToString(((ShapeContentProperties)element.Properties).ShapeId), IdentificationType.SUBPROCESSID, 32) : customId;
-            var subprocessGuid = IdentityManager.GetSolManIds(System.Convert.ToString(((ShapeContentProperties)element.Properties).ShapeId), IdentificationType.GUID, 32);
-            var attributeName = IdentityManager.GetSolManIds(System.Convert.ToString(((ShapeContentProperties)element.Properties).ShapeId), IdentificationType.NAME, 32);
+            var id = string.IsNullOrWhiteSpace(customId) ? IdentityManager.GetSolManIds(System.Convert.ToString(element.Properties.ShapeId), IdentificationType.SUBPROCESSID, 32) : customId;
+            var subprocessGuid = IdentityManager.GetSolManIds(System.Convert.ToString(element.Properties.ShapeId), IdentificationType.GUID, 32);
+            var subprocessNameId = IdentityManager.GetSolManIds(System.Convert.ToString(element.Properties.ShapeId), IdentificationType.NAME, 32);
             var name = element.GetAttributeValue<string>("name", 1033);
             // Adds the lane if needed and returns the ID to use as this entity's parent.
             var parentId = AddLaneForDiagramElement(jsonStructure, diagram, element, processElement, systemData);
@@ -117,13 +117,13 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
                 GId = subprocessGuid,
                 ParentId = parentId,
                 Type = "SUBPROCESS",
-                Name = attributeName,
+                Name = subprocessNameId,
                 Layout = layout,
                 HasAssignment = "X",
                 AssignmentCollId = subprocessGuid,
                 ModelBased = "X"
             };
-            diagram.SetTexts(name, attributeName);
+            diagram.SetTexts(name, subprocessNameId);
             diagram.Entities.Add(entity);
             return subprocessGuid;
         }
