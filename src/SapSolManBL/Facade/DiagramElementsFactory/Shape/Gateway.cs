@@ -98,17 +98,14 @@ namespace SolManConnector.SapSolManBL.Facade.DiagramElementsFactory.Shape
                     inlineDecorator = "Marker";
                     break;
             }
-            var emptyDecorator = string.Empty;
 
             if (string.IsNullOrEmpty(inlineDecorator))
             {
-                return emptyDecorator;
+                return string.Empty;
             }
             // The value is an ABAP XML context string with a leading byte-order mark; only
             // DECORATOR1 varies, and the other tags are sent empty.
-            string decorator = $"\uFEFF<?xml version='1.0'encoding='utf-16'?><asx:abap xmlns:asx='http://www.sap.com/abapxml' version='1.0'><asx:values><CONTEXT><DECORATOR><DECORATOR1>{inlineDecorator}</DECORATOR1><DECORATOR2/><DECORATOR3/></DECORATOR><IS_ADHOC/><IS_COLLAPSED/><IS_NON_INTERRUPTING/><IS_COMPLEX/></CONTEXT></asx:values></asx:abap>";
-
-            return decorator;
+            return $"\uFEFF<?xml version='1.0'encoding='utf-16'?><asx:abap xmlns:asx='http://www.sap.com/abapxml' version='1.0'><asx:values><CONTEXT><DECORATOR><DECORATOR1>{inlineDecorator}</DECORATOR1><DECORATOR2/><DECORATOR3/></DECORATOR><IS_ADHOC/><IS_COLLAPSED/><IS_NON_INTERRUPTING/><IS_COMPLEX/></CONTEXT></asx:values></asx:abap>";
         }
     }
 }
