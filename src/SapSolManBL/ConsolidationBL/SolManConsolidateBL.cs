@@ -19,14 +19,14 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
     public class SolManConsolidateBL : ISolManConsolidateBL
     {
         private readonly IConfigStore _configStore;
-        private readonly IEnumerable<IRelatedElementConsolidation> _relatedElementConsolidatonServices;
+        private readonly IEnumerable<IRelatedElementConsolidation> _relatedElementConsolidationServices;
         private readonly ISymbioRestBL _symbioService;
 
-        public SolManConsolidateBL(ISymbioRestBL symbioService, IConfigStore configStore, IEnumerable<IRelatedElementConsolidation> relatedElementConsolidatonServices)
+        public SolManConsolidateBL(ISymbioRestBL symbioService, IConfigStore configStore, IEnumerable<IRelatedElementConsolidation> relatedElementConsolidationServices)
         {
             _configStore = configStore;
             _symbioService = symbioService;
-            _relatedElementConsolidatonServices = relatedElementConsolidatonServices;
+            _relatedElementConsolidationServices = relatedElementConsolidationServices;
         }
 
 
@@ -59,15 +59,15 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
                    // Released tasks are left as they are. Tasks without a process step reference
                    // id have nothing to match in the export.
                    if (task.State == "released") return;
-                   var procesStepRefId = task.GetAttributeValue<string>("customSolmanprocessreferencestepid");
-                   if (string.IsNullOrWhiteSpace(procesStepRefId)) return;
+                   var processStepRefId = task.GetAttributeValue<string>("customSolmanprocessreferencestepid");
+                   if (string.IsNullOrWhiteSpace(processStepRefId)) return;
 
                    //Guidlines -- Documents - Knowledge Facet
-                   var consolidateDocuments = ConsolidateDocuments(procesStepRefId, task, jsonStructure, systemData);
+                   var consolidateDocuments = ConsolidateDocuments(processStepRefId, task, jsonStructure, systemData);
                    //Original Process
-                   var consolidateProcessStepOriginals = ConsolidateProcessStepOriginals(procesStepRefId, task, jsonStructure, systemData);
+                   var consolidateProcessStepOriginals = ConsolidateProcessStepOriginals(processStepRefId, task, jsonStructure, systemData);
                    //TRANSACTIONS -- Executables - Executables Facet
-                   var consolidateExecutables = ConsolidateExecutables(procesStepRefId, task, jsonStructure, systemData);
+                   var consolidateExecutables = ConsolidateExecutables(processStepRefId, task, jsonStructure, systemData);
 
                    // All three consolidations have already run and changed the task in memory. The
                    // task is saved only if it keeps at least one related element and at least one
@@ -93,14 +93,14 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
         }
 
 
-        private bool ConsolidateDocuments(string procesStepRefId, Element element, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
+        private bool ConsolidateDocuments(string processStepRefId, Element element, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
             var consolidationService = GetService<RelatedElementConsolidation>();
 
-            var knowledgeDocumentElements = consolidationService.GetRelatedElementsFromJsonStructure(procesStepRefId, "DOCUGRP",
+            var knowledgeDocumentElements = consolidationService.GetRelatedElementsFromJsonStructure(processStepRefId, "DOCUGRP",
                                                                "customSolmandocumentid", "knowledge", jsonStructure, systemData);
 
-            var additionalInformationDocumentElements = consolidationService.GetRelatedElementsFromJsonStructure(procesStepRefId, "TESTGRP",
+            var additionalInformationDocumentElements = consolidationService.GetRelatedElementsFromJsonStructure(processStepRefId, "TESTGRP",
                                                                 "customSolmandocumentid", "knowledge", jsonStructure, systemData);
             // Documents from both groups are merged into one map. After the union, each element
             // key may appear only once, because ToDictionary rejects duplicate keys.
@@ -119,11 +119,11 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
             return needsUpdate;
         }
 
-        private bool ConsolidateExecutables(string procesStepRefId, Element task, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
+        private bool ConsolidateExecutables(string processStepRefId, Element task, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
             var consolidationService = GetService<RelatedElementConsolidation>();
 
-            var executables = consolidationService.GetRelatedElementsFromJsonStructure(procesStepRefId, "EXECGRP",
+            var executables = consolidationService.GetRelatedElementsFromJsonStructure(processStepRefId, "EXECGRP",
                                                                        "id", "it", jsonStructure, systemData);
             var symbioRelated = consolidationService.GetRelatedElementsFromSymbio(task, "transactions");
             var (addedElements, removedElements, needsUpdate) = consolidationService.CompareStructures(executables, symbioRelated);
@@ -138,13 +138,13 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
 
         }
 
-        private bool ConsolidateProcessStepOriginals(string procesStepRefId, Element task, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
+        private bool ConsolidateProcessStepOriginals(string processStepRefId, Element task, JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
             // Uses the derived service, which links at most one original process step and treats
             // the configured default ids as "no original".
             var consolidationService = GetService<ProcessStepOriginalConsolidation>();
             var processStepOriginals = consolidationService
-                                           .GetRelatedElementsFromJsonStructure(procesStepRefId, "PROCSTEPGRP",
+                                           .GetRelatedElementsFromJsonStructure(processStepRefId, "PROCSTEPGRP",
                                                                    "id", "bestPracticeTasks", jsonStructure, systemData);
             var symbioRelated = consolidationService.GetRelatedElementsFromSymbio(task, "nonLocalBestPracticeTasks");
 
@@ -209,7 +209,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL
         private IRelatedElementConsolidation GetService<T>() where T : IRelatedElementConsolidation
         {
             var className = typeof(T).FullName;
-            return this._relatedElementConsolidatonServices.FirstOrDefault(x => x.GetType().FullName.Equals(className));
+            return this._relatedElementConsolidationServices.FirstOrDefault(x => x.GetType().FullName.Equals(className));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
         /// CompareStructures, depend on that call having run first.
         /// </summary>
         private string _defaultSAPProcessStepOriginalId;
-        private string _defaultSNonSAPProcessStepOriginalId;
+        private string _defaultNonSAPProcessStepOriginalId;
         public ProcessStepOriginalConsolidation(ISymbioRestBL symbioService, IConfigStore configStore)
                      :base(symbioService, configStore)
         {
@@ -69,7 +69,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
             // Both defaults are read before the dummy check below, because IsSolManDummyId
             // compares against them. They are read again on every call.
             _defaultSAPProcessStepOriginalId = _configStore.GetAsync($"DEFAULT_PROCESS_STEP_ORIGINAL_{systemData.SymbioTenantId}").Result;
-            _defaultSNonSAPProcessStepOriginalId = _configStore.GetAsync($"DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_{systemData.SymbioTenantId}").Result;
+            _defaultNonSAPProcessStepOriginalId = _configStore.GetAsync($"DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL_{systemData.SymbioTenantId}").Result;
 
             if (IsSolManDummyId(processStepId))
                 return relatedElements;
@@ -109,7 +109,7 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
             return
                 solmanElementId.Equals(_defaultSAPProcessStepOriginalId)
                                          ||
-                solmanElementId.Equals(_defaultSNonSAPProcessStepOriginalId);
+                solmanElementId.Equals(_defaultNonSAPProcessStepOriginalId);
         }
     }
 }
