@@ -7,6 +7,7 @@ using SolManConnector.Utility;
 using Symbio.Service.Core.ConfigStore;
 using Symbio.Service.Core.Data;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -29,9 +30,9 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
             {
                 Element relatedElement = PrepareElementForRelated(e);
 
-                if (task.Related.TryGetValue(relatedType, out List<Element> tasks))
+                if (task.Related.TryGetValue(relatedType, out List<Element> existingRelated))
                 {
-                    tasks.Add(relatedElement);
+                    existingRelated.Add(relatedElement);
                 }
                 else
                 {
@@ -123,15 +124,15 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
 
         public virtual void RemoveOldRelated(Element task, List<Element> relatedToRemove, string relatedType)
         {
-            if (task.Related.TryGetValue(relatedType, out List<Element> tasks))
+            if (task.Related.TryGetValue(relatedType, out List<Element> existingRelated))
             {
                 foreach (Element element in relatedToRemove)
                 {
-                    for (int i = 0;i < tasks.Count; i++)
+                    for (int i = 0;i < existingRelated.Count; i++)
                     {
-                        if (element.Id == tasks[i].Id)
+                        if (element.Id == existingRelated[i].Id)
                         {
-                            tasks.RemoveAt(i);
+                            existingRelated.RemoveAt(i);
                             i--;
 
                             break;
@@ -154,13 +155,13 @@ namespace SolManConnector.SapSolManBL.ConsolidationBL.RelatedElementConsolidatio
                 sb.Append(key).Append(',').Append(keyVal.Value.SectionNodeId).Append(',').Append(keyVal.Value.SectionNodeObjectType).Append(';');
             }
 
-            task.SetAttributeValue(customAttributeName, 127, sb.ToString()); 
+            task.SetAttributeValue(customAttributeName, CultureInfo.InvariantCulture.LCID, sb.ToString()); 
         }
 
         protected Element GetElementFromElementCollection(string idAttribute, string id, ElementCollection elementColl)
         {
             return elementColl?.Count > 1
-                ? elementColl?.Elements?.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, 127) == id)
+                ? elementColl?.Elements?.FirstOrDefault(x => x.GetAttributeValue<string>(idAttribute, CultureInfo.InvariantCulture.LCID) == id)
                 : elementColl?.Elements?.FirstOrDefault();
         }
 
