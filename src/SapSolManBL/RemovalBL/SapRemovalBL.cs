@@ -98,10 +98,10 @@ namespace SolManConnector.SapSolManBL.RemovalBL
 
                 // First throws when the element is absent from the structure, so callers are
                 // expected to confirm existence beforehand with the check method above.
-                var nodeTemp = jsonStructure.SectionNodes.First(x => x.SectionNodeId == elementIdSolMan);
-                nodeTemp.SectionNodeDeleted = "X";
-                sectionNodeForDelete.Add(nodeTemp);
-                serilogLogger.Verbose($"MarkElementsForDeletion: Node {nodeTemp.SectionNodeId}, {nodeTemp.SectionNodeObjectType} marked for removal.");
+                var elementNode = jsonStructure.SectionNodes.First(x => x.SectionNodeId == elementIdSolMan);
+                elementNode.SectionNodeDeleted = "X";
+                sectionNodeForDelete.Add(elementNode);
+                serilogLogger.Verbose($"MarkElementsForDeletion: Node {elementNode.SectionNodeId}, {elementNode.SectionNodeObjectType} marked for removal.");
 
                 var end = false;
 
@@ -120,20 +120,20 @@ namespace SolManConnector.SapSolManBL.RemovalBL
                     {
                         var parentId = itemNode.Key;
 
-                        var nodeTemp2 = jsonStructure.SectionNodes.First(x => x.SectionNodeId == parentId);
+                        var parentNode = jsonStructure.SectionNodes.First(x => x.SectionNodeId == parentId);
 
                         // A root node of this type is never marked, so the walk always halts at
                         // the top of the tree even when the root would be left empty.
-                        if (nodeTemp2.SectionNodeObjectType != "E2EROOT")
+                        if (parentNode.SectionNodeObjectType != "E2EROOT")
                         {
-                            nodeTemp2.SectionNodeDeleted = "X";
+                            parentNode.SectionNodeDeleted = "X";
 
                             // The current id moves up to the parent so that the next pass tests
                             // whether the grandparent would be left empty in turn.
                             elementIdSolMan = parentId;
 
-                            sectionNodeForDelete.Add(nodeTemp2);
-                            serilogLogger.Verbose($"MarkElementsForDeletion: Node {nodeTemp2.SectionNodeId}, {nodeTemp2.SectionNodeObjectType} marked for removal.");
+                            sectionNodeForDelete.Add(parentNode);
+                            serilogLogger.Verbose($"MarkElementsForDeletion: Node {parentNode.SectionNodeId}, {parentNode.SectionNodeObjectType} marked for removal.");
                         }
                         else
                         {
