@@ -167,7 +167,7 @@ namespace SolManConnector.ZFSpecificLogic
 
         private bool ElementsExistInSymbio(string symbioResponsibleRoleId, string organizationId,
             string responsibleRoleQmId, Element responsibleRole, Element responsibleRoleQM,
-            Element responsibleOrganizationRoleQM)
+            Element responsibleOrganization)
         {
             if (responsibleRole == null)
             {
@@ -183,7 +183,7 @@ namespace SolManConnector.ZFSpecificLogic
                 return false;
             }
 
-            if (responsibleOrganizationRoleQM == null)
+            if (responsibleOrganization == null)
             {
                 Log.Error(
                     $"{nameof(AttachResponsibleRoleToElement)}:###ZF SPECIFIC Error: Responsible organization is not found in Symbio. Organization id:{organizationId}.");
