@@ -32,7 +32,7 @@ namespace SolManConnector.SapSolManBL.Facade
         /// Adds a process-link group under the process, with one REF_PROC reference for each
         /// sub-process shape in the diagram.
         /// </summary>
-        public void AddProcessLinkReferenceNodes(Element element, JsonStructure jsonStructure, string diagramGroupId, string processId, IEnumerable<Element> hasSubProcessesinDiagram, string parentId)
+        public void AddProcessLinkReferenceNodes(Element element, JsonStructure jsonStructure, string diagramGroupId, string processId, IEnumerable<Element> subProcessesInDiagram, string parentId)
         {
             string plgId;
             // Groups are keyed by parentId when it is set, so the sub-processes of one root share
@@ -45,7 +45,7 @@ namespace SolManConnector.SapSolManBL.Facade
 
             jsonStructure.SetGroupNode(plgId, "Process Links", "PROCLINKGRP", processId);
 
-            foreach (var subProcess in hasSubProcessesinDiagram)
+            foreach (var subProcess in subProcessesInDiagram)
             {
                 string subProcessId = IdentityManager.GetSolManIds(Convert.ToString(subProcess.Id), "ELEMENT", 22);
                 // The reference id joins the ids of the diagram element and the sub-process, so
@@ -78,11 +78,11 @@ namespace SolManConnector.SapSolManBL.Facade
 
                 jsonStructure.SetGroupNode(pstgId, "Process Steps", "PROCSTEPGRP", processId);
                 
-                foreach(var element1 in diagramElements.Elements.Where(x => x.Type.Equals("task")))
+                foreach(var taskElement in diagramElements.Elements.Where(x => x.Type.Equals("task")))
                 {
-                    var originalId = GetProcessStepOriginalId(element1, dummySolManIds, systemData);
+                    var originalId = GetProcessStepOriginalId(taskElement, dummySolManIds, systemData);
 
-                    jsonStructure.AddProcessStepReferenceNode(element1, pstgId, originalId);
+                    jsonStructure.AddProcessStepReferenceNode(taskElement, pstgId, originalId);
                 }
 
             }
@@ -121,16 +121,16 @@ namespace SolManConnector.SapSolManBL.Facade
                 // Traversal starts at every element with no predecessors. A diagram where every
                 // element has one, such as a pure cycle, produces no diagram at all, because the
                 // method returns before the Add below.
-                var elementsWithoutPredecesccesors = GetElementsWithoutPredesccesors(diagramElements);
+                var elementsWithoutPredecessors = GetElementsWithoutPredecessors(diagramElements);
 
-                if (elementsWithoutPredecesccesors == null || elementsWithoutPredecesccesors.Count == 0)
+                if (elementsWithoutPredecessors == null || elementsWithoutPredecessors.Count == 0)
                     return;
 
-                foreach (var elementWithoutPredecesccesors in elementsWithoutPredecesccesors)
+                foreach (var elementWithoutPredecessors in elementsWithoutPredecessors)
                 {
                     // rootElement, when given, keeps group ids anchored to the top-level process
                     // through nested sub-process diagrams. Otherwise this diagram is its own root.
-                    SynchronizeDiagramElement(jsonStructure, diagram, elementWithoutPredecesccesors, null, rootElement ?? element, element, systemData, diagramElements, string.Empty, dummySolManIds);
+                    SynchronizeDiagramElement(jsonStructure, diagram, elementWithoutPredecessors, null, rootElement ?? element, element, systemData, diagramElements, string.Empty, dummySolManIds);
                 }
 
                 jsonStructure.Graphic.GraphicNode.Diagrams.Add(diagram);
@@ -174,13 +174,13 @@ namespace SolManConnector.SapSolManBL.Facade
                 diagram.SetGraphAttributes(diagramId, diagramText, diagramGId, diagramType);
                 diagram.AddPoolToDiagram(processId, processGId, diagramGId);
 
-                var elementsWithoutPredecesccesors = GetElementsWithoutPredesccesors(diagramElements);
-                if (elementsWithoutPredecesccesors == null || elementsWithoutPredecesccesors.Count == 0)
+                var elementsWithoutPredecessors = GetElementsWithoutPredecessors(diagramElements);
+                if (elementsWithoutPredecessors == null || elementsWithoutPredecessors.Count == 0)
                     return;
 
-                foreach (var elementWithoutPredecesccesors in elementsWithoutPredecesccesors)
+                foreach (var elementWithoutPredecessors in elementsWithoutPredecessors)
                 {
-                    SynchronizeDiagramElement(jsonStructure, diagram, elementWithoutPredecesccesors, null, rootElement ?? processDiagramElement,
+                    SynchronizeDiagramElement(jsonStructure, diagram, elementWithoutPredecessors, null, rootElement ?? processDiagramElement,
                         processDiagramElement, systemData, diagramElements, string.Empty, dummySolManIds);
                 }
 
@@ -202,7 +202,7 @@ namespace SolManConnector.SapSolManBL.Facade
             }
         }
 
-        private void AddElementAndConnectWithPredescessor(JsonStructure jsonStructure, Diagram diagram, Element<ElementContentProperties> element, Element<ElementContentProperties> predecessorElement, Element rootElement, ExternalSystemDataSolMan systemData, string conditionName)
+        private void AddElementAndConnectWithPredecessor(JsonStructure jsonStructure, Diagram diagram, Element<ElementContentProperties> element, Element<ElementContentProperties> predecessorElement, Element rootElement, ExternalSystemDataSolMan systemData, string conditionName)
         {
             bool syncSubProcessReferences = GetSyncSubProcessReferenceFlag(systemData);
             var diagramElement = _diagramElementFactory.CreateDiagramElement(element, rootElement, syncSubProcessReferences);
@@ -247,14 +247,14 @@ namespace SolManConnector.SapSolManBL.Facade
                     
                 AddProcessStepsNodes(element, jsonStructure, diagramElements, processId, rootSubProcessId, dummySolManIds, systemData);
 
-                var hasSubProcessesinDiagram = diagramElements.Elements.Where(x => x.Type.Equals("subProcess"));
+                var subProcessesInDiagram = diagramElements.Elements.Where(x => x.Type.Equals("subProcess"));
                 bool syncSubProcessReferences = GetSyncSubProcessReferenceFlag(systemData);
                 
                 // Both operands are bool, so the non-short-circuit & is evaluated like &&. The
                 // config flag lookup still runs even when there are no sub-processes.
-                if (hasSubProcessesinDiagram.Any() & syncSubProcessReferences)
+                if (subProcessesInDiagram.Any() & syncSubProcessReferences)
                 {
-                    AddProcessLinkReferenceNodes(element, jsonStructure, diagramGroupId, processId, hasSubProcessesinDiagram, rootSubProcessId);
+                    AddProcessLinkReferenceNodes(element, jsonStructure, diagramGroupId, processId, subProcessesInDiagram, rootSubProcessId);
                 }
 
                 Log.Verbose($"{nameof(CreateNodeStructureForDiagram)}: Finished creating node structures for diagram for element: ElementId = '{element.Id}'");
@@ -290,11 +290,11 @@ namespace SolManConnector.SapSolManBL.Facade
                     
                     jsonStructure.SetGroupNode(psrGroupId, "Process Steps", "PROCSTEPGRP", processId);
                     
-                    foreach (var element1 in diagramElements.Elements.Where(x => x.Type.Equals("task")))
+                    foreach (var taskElement in diagramElements.Elements.Where(x => x.Type.Equals("task")))
                     {
-                        var originalId = GetProcessStepOriginalId(element1, dummySolManIds, systemData);
+                        var originalId = GetProcessStepOriginalId(taskElement, dummySolManIds, systemData);
 
-                        jsonStructure.AddProcessStepReferenceNode(element1, psrGroupId, originalId);
+                        jsonStructure.AddProcessStepReferenceNode(taskElement, psrGroupId, originalId);
                     }
 
                 }
@@ -341,23 +341,23 @@ namespace SolManConnector.SapSolManBL.Facade
         /// <summary>
         /// Start points of the flow graph. Order follows the content list.
         /// </summary>
-        private List<Element<ElementContentProperties>> GetElementsWithoutPredesccesors(ElementCollection<Element<ElementContentProperties>> diagramElements)
+        private List<Element<ElementContentProperties>> GetElementsWithoutPredecessors(ElementCollection<Element<ElementContentProperties>> diagramElements)
         {
             Log.Verbose("GetElementsWithoutPredesccesors: Started getting elements without predecessors.");
 
-            var elementsWithoutPredesccesors = new List<Element<ElementContentProperties>>();
+            var elementsWithoutPredecessors = new List<Element<ElementContentProperties>>();
 
             foreach (var element in diagramElements.Elements)
             {
                 if (!element.Properties.Predecessors.Any())
                 {
-                    elementsWithoutPredesccesors.Add(element);
+                    elementsWithoutPredecessors.Add(element);
                 }
             }
 
-            Log.Verbose($"{nameof(GetElementsWithoutPredesccesors)}: Started getting elements without predecessors. Count = {elementsWithoutPredesccesors.Count}.");
+            Log.Verbose($"{nameof(GetElementsWithoutPredecessors)}: Started getting elements without predecessors. Count = {elementsWithoutPredecessors.Count}.");
 
-            return elementsWithoutPredesccesors;
+            return elementsWithoutPredecessors;
         }
 
         private Element GetProcessElement(string id, ExternalSystemDataSolMan systemData)
@@ -367,9 +367,7 @@ namespace SolManConnector.SapSolManBL.Facade
             var symbioToken = _configStore.GetAsync($"token_{systemData.SymbioTenantId}").Result;
             var symbioApiUrl = _configStore.GetAsync($"symbioUrl_{systemData.SymbioTenantId}").Result;
 
-            var processElement = _symbioService.GetProcessFacetElement(id, symbioApiUrl, symbioToken);
-            
-            return processElement;
+            return _symbioService.GetProcessFacetElement(id, symbioApiUrl, symbioToken);
         }
 
         private string GetProcessStepOriginalId(Element<ElementContentProperties> taskElement, DummySolManIds dummySolManIds, ExternalSystemDataSolMan systemData)
@@ -431,11 +429,11 @@ namespace SolManConnector.SapSolManBL.Facade
         /// Finds every element that lists the given shape as a predecessor. This is a linear scan
         /// for each call.
         /// </summary>
-        private List<Element<ElementContentProperties>> GetSuccessors(ElementCollection<Element<ElementContentProperties>> diagramElements, Element<ElementContentProperties> predescessor)
+        private List<Element<ElementContentProperties>> GetSuccessors(ElementCollection<Element<ElementContentProperties>> diagramElements, Element<ElementContentProperties> predecessor)
         {
             Log.Verbose("GetSuccessors: Started getting successors for the element.");
 
-            Guid shapeId = predescessor.Properties.ShapeId;
+            Guid shapeId = predecessor.Properties.ShapeId;
 
             var successors = new List<Element<ElementContentProperties>>();
 
@@ -500,7 +498,7 @@ namespace SolManConnector.SapSolManBL.Facade
 
                 if (!elementIsCondition)
                 {
-                    AddElementAndConnectWithPredescessor(jsonStructure, diagram, element, predecessorElement, rootElement, systemData, conditionName);
+                    AddElementAndConnectWithPredecessor(jsonStructure, diagram, element, predecessorElement, rootElement, systemData, conditionName);
                 }
 
                 var successors = GetSuccessors(diagramElements, element);
@@ -589,10 +587,10 @@ namespace SolManConnector.SapSolManBL.Facade
 
             if (taskElement.Related.TryGetValue(relatedType, out List<Element> relatedElements))
             {
-                foreach (var teEl in relatedElements)
+                foreach (var relatedElement in relatedElements)
                 {
-                    string stereotype = teEl?.Stereotype;
-                    if (IsApplicationServiceFromSolman(teEl) || (stereotype?.Equals(stereotypeName) ?? false))
+                    string stereotype = relatedElement?.Stereotype;
+                    if (IsApplicationServiceFromSolman(relatedElement) || (stereotype?.Equals(stereotypeName) ?? false))
                         hasSapRelated = true;
                     else
                         hasNonSapRelated = true;
