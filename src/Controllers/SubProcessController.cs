@@ -96,7 +96,7 @@ namespace SolManConnector.Controllers
                     return;
                 }
 
-                string syncResult = _facade.SyncronizeElementWithRootPathToSolMan(tenantId, subProcessId);
+                string syncResult = _facade.SynchronizeElementWithRootPathToSolMan(tenantId, subProcessId);
                 _configStore.AddOrUpdateAsync($"lastSyncInfoSubProcess_{subProcessId}", $"{syncResult}, {System.DateTime.UtcNow.ToString("dddd, dd MMMM yyyy HH:mm:ss", CultureInfo.InvariantCulture)}");
             });
 

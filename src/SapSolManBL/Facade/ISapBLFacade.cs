@@ -78,8 +78,8 @@ namespace SolManConnector.SapSolManBL.Facade
         /// <summary>
         /// Two overloads: one takes the data and element, one takes ids and returns a result text.
         /// </summary>
-        void SyncronizeElementWithRootPathToSolMan(ExternalSystemDataSolMan systemData, Element element);
-        string SyncronizeElementWithRootPathToSolMan(string tenantId, string elementId);
+        void SynchronizeElementWithRootPathToSolMan(ExternalSystemDataSolMan systemData, Element element);
+        string SynchronizeElementWithRootPathToSolMan(string tenantId, string elementId);
 
         bool UpdateGlobalElements(string tenantId);
 

@@ -211,7 +211,7 @@ namespace SolManConnector.SapSolManBL.Facade
             return SynchronizeScope(tenantId, scopeId, _structureExportBL.ImportBestPracticeStructureToSymbio);
         }
 
-        public void SyncronizeElementWithRootPathToSolMan(ExternalSystemDataSolMan systemData, Element element)
+        public void SynchronizeElementWithRootPathToSolMan(ExternalSystemDataSolMan systemData, Element element)
         {
             try
             {
@@ -230,18 +230,18 @@ namespace SolManConnector.SapSolManBL.Facade
             }
             catch (Exception e)
             {
-                Log.Error("{method}: Synchronizing the element {id} to SolMan failed. {msg}", nameof(SyncronizeElementWithRootPathToSolMan), element?.Id, e.Message);
+                Log.Error("{method}: Synchronizing the element {id} to SolMan failed. {msg}", nameof(SynchronizeElementWithRootPathToSolMan), element?.Id, e.Message);
                 throw;
             }
         }
 
-        public string SyncronizeElementWithRootPathToSolMan(string tenantId, string elementId)
+        public string SynchronizeElementWithRootPathToSolMan(string tenantId, string elementId)
         {
             try
             {
                 var systemData = GetSystemData(tenantId);
                 var element = _symbioService.GetElement(elementId, SymbioFacetNames.PROCESSES, "Detail", systemData.SymbioApiUrl, systemData.SymbioToken);
-                SyncronizeElementWithRootPathToSolMan(systemData, element);
+                SynchronizeElementWithRootPathToSolMan(systemData, element);
                 return "Synchronization of the sub process to SAP Solution Manager finished with success";
             }
             catch (Exception e)

@@ -86,7 +86,7 @@ namespace SapSolManConnector.EventHandlers
                         {
                             if (customSyncElementValue)
                             {
-                                Task.Run(()=> _facade.SyncronizeElementWithRootPathToSolMan(systemData, element));
+                                Task.Run(()=> _facade.SynchronizeElementWithRootPathToSolMan(systemData, element));
                             }
                             else
                             {
@@ -129,7 +129,7 @@ namespace SapSolManConnector.EventHandlers
             {
                 case "SymbioToSolManSync":
                     if(elementEvent.Data?.Elements?.FirstOrDefault()?.Type == "subProcess")
-                        Task.Run(() => _facade.SyncronizeElementWithRootPathToSolMan(systemData, elementEvent?.Data?.Elements?.FirstOrDefault()));
+                        Task.Run(() => _facade.SynchronizeElementWithRootPathToSolMan(systemData, elementEvent?.Data?.Elements?.FirstOrDefault()));
                     break;
                 case "SolManToSymbioGlobalElementsSync":
                     Task.Run(() =>
