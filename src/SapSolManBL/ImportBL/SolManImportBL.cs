@@ -143,14 +143,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
             // A missing or unparsable setting leaves legacy mode off.
             bool.TryParse(_configStore.GetAsync("legacyProcessSync_" + systemData.SymbioTenantId).Result, out bool legacyProcessSync);
 
-            var newJsonStructure = _solManServiceWrapper.GetAllStructure(systemData, null, null, _configStore,
+            var existingJsonStructure = _solManServiceWrapper.GetAllStructure(systemData, null, null, _configStore,
                 _configStore.GetAsync("scopeId_" + systemData.SymbioTenantId).Result);
 
             //get e2e object id
-            var e2EId = newJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "E2EROOT")?.SectionNodeId;
+            var e2EId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "E2EROOT")?.SectionNodeId;
 
             //get lib PSA folder group object id
-            var libProcStepPachFolderGroupId = newJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "LIBPROCSTEPACHFOLDERGRP")?.SectionNodeId;
+            var libProcStepPachFolderGroupId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "LIBPROCSTEPACHFOLDERGRP")?.SectionNodeId;
 
             // The ID is stored on the element so later steps (diagram and Symbio write-back) use
             // the same SolMan ID.
@@ -161,17 +161,17 @@ namespace SolManConnector.SapSolManBL.ImportBL
             var symbioElements = GetRootPathElements(element, systemData.SymbioTenantId, e2EId);
 
             //add root path elements to the new empty structure
-            var newJsonStructure2 = new JsonStructure();
-            var procGroupId = AddRootElementsV2(newJsonStructure2, newJsonStructure, e2EId);
+            var newJsonStructure = new JsonStructure();
+            var procGroupId = AddRootElementsV2(newJsonStructure, existingJsonStructure, e2EId);
 
-            var dummyIds = GetDummySolManObject(newJsonStructure2, systemData);
+            var dummyIds = GetDummySolManObject(newJsonStructure, systemData);
 
             //get tasks objects
             var tasks = new List<Element<ElementContentProperties>>();
             GetTasks(element.VersionId ?? System.Guid.Empty, systemData, tasks);
 
             //add PSO's
-            AddLibProcessStepLibraryElements(newJsonStructure2, systemData, tasks, libProcStepPachFolderGroupId);
+            AddLibProcessStepLibraryElements(newJsonStructure, systemData, tasks, libProcStepPachFolderGroupId);
 
             Dictionary<string, string>? groupObjectTypes;
 
@@ -183,17 +183,17 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 var solmanDiagramId = IdentityManager.GetSolManIds(element.Id.ToString(), "COLLABDIA");
 
                 //get group solmanId
-                var groupSolmanId = newJsonStructure.SectionNodes.SingleOrDefault(x => x.SectionNodeId == subprocessSolmanId)?.SectionNodeId;
+                var groupSolmanId = existingJsonStructure.SectionNodes.SingleOrDefault(x => x.SectionNodeId == subprocessSolmanId)?.SectionNodeId;
 
                 if (groupSolmanId != null)
                 {
                     // When the process already exists in SolMan with a DIAGRAMGRP, the existing
                     // diagram ID under it replaces the generated one.
-                    newJsonStructure.SectionStructures.TryGetValue(groupSolmanId, out var children);
-                    var diagramGroupId = newJsonStructure.SectionNodes
+                    existingJsonStructure.SectionStructures.TryGetValue(groupSolmanId, out var children);
+                    var diagramGroupId = existingJsonStructure.SectionNodes
                         .SingleOrDefault(x => children?.Contains(x.SectionNodeId) == true && x.SectionNodeObjectType == "DIAGRAMGRP")
                         ?.SectionNodeId;
-                    if (diagramGroupId != null && newJsonStructure.SectionStructures.TryGetValue(diagramGroupId, out var guids))
+                    if (diagramGroupId != null && existingJsonStructure.SectionStructures.TryGetValue(diagramGroupId, out var guids))
                         solmanDiagramId = guids.First();
                 }
 
@@ -202,14 +202,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 // the element itself is the process and index 0 is the scenario.
                 for (int i = symbioElements.Count - 1; i > 0; i--)
                 {
-                    procGroupId = AddFolder(symbioElements[i], newJsonStructure2, procGroupId, systemData);
+                    procGroupId = AddFolder(symbioElements[i], newJsonStructure, procGroupId, systemData);
                 }
 
-                procGroupId = AddScenario(symbioElements[0], newJsonStructure2, procGroupId, systemData);
-                groupObjectTypes = AddProcess(element, newJsonStructure2, newJsonStructure, procGroupId, systemData);
+                procGroupId = AddScenario(symbioElements[0], newJsonStructure, procGroupId, systemData);
+                groupObjectTypes = AddProcess(element, newJsonStructure, existingJsonStructure, procGroupId, systemData);
 
-                _coronaService.AddAllCoronaElements(newJsonStructure2, element, systemData);
-                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, element, newJsonStructure2, _configStore, systemData, _solManServiceWrapper);
+                _coronaService.AddAllCoronaElements(newJsonStructure, element, systemData);
+                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, element, newJsonStructure, _configStore, systemData, _solManServiceWrapper);
                 // The copy keeps the attributes from before the element's ID and diagram type are
                 // overwritten below.
                 symbioPsrTarget = CommonUtility.AttributeDeepCopy(element);
@@ -224,25 +224,25 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 // demands.
                 for (int i = symbioElements.Count - 1; i > 1; i--)
                 {
-                    procGroupId = AddFolder(symbioElements[i], newJsonStructure2, procGroupId, systemData);
+                    procGroupId = AddFolder(symbioElements[i], newJsonStructure, procGroupId, systemData);
                 }
-                procGroupId = AddScenario(symbioElements[1], newJsonStructure2, procGroupId, systemData);
-                groupObjectTypes = AddProcess(symbioElements[0], newJsonStructure2, newJsonStructure, procGroupId, systemData);
-                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, symbioElements[0], newJsonStructure2, _configStore, systemData, _solManServiceWrapper);
+                procGroupId = AddScenario(symbioElements[1], newJsonStructure, procGroupId, systemData);
+                groupObjectTypes = AddProcess(symbioElements[0], newJsonStructure, existingJsonStructure, procGroupId, systemData);
+                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, symbioElements[0], newJsonStructure, _configStore, systemData, _solManServiceWrapper);
                 symbioPsrTarget = symbioElements[0];
                 if (element.Type.Equals("subProcess") || element.Type.Equals("mainProcess"))
-                    _coronaService.AddAllCoronaElements(newJsonStructure2, element, systemData);
+                    _coronaService.AddAllCoronaElements(newJsonStructure, element, systemData);
             }
 
             // In legacy mode the write-back goes to the copy taken before the element was
             // repointed to the diagram ID.
             if (element.Type.Equals("subProcess") || element.Type.Equals("mainProcess"))
-                SaveSolManElementIdToSymbio(legacyProcessSync ? symbioPsrTarget : element, subprocessSolmanId, systemData, newJsonStructure2);
+                SaveSolManElementIdToSymbio(legacyProcessSync ? symbioPsrTarget : element, subprocessSolmanId, systemData, newJsonStructure);
 
-            _sapDiagramBL.SynchronizeSubProcess(element, symbioPsrTarget, newJsonStructure2,
+            _sapDiagramBL.SynchronizeSubProcess(element, symbioPsrTarget, newJsonStructure,
                 systemData, null, dummyIds, groupObjectTypes);
 
-            return newJsonStructure2;
+            return newJsonStructure;
         }
 
         public bool ValidateProcessStructure(Element element)
