@@ -338,8 +338,8 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 jsonStructure.SetNodeStructure(libProcStepRootId, libRootGrpId);
                 jsonStructure.SetNodeStructure(libRootGrpId, libRootId);
 
-                var libRootId2 = _configStore.GetAsync("ROOTGRP_" + tenantId).Result;
-                jsonStructure.SetNodeStructure(libRootId, libRootId2);
+                var rootGrpId = _configStore.GetAsync("ROOTGRP_" + tenantId).Result;
+                jsonStructure.SetNodeStructure(libRootId, rootGrpId);
             }
 
             Log.Verbose("AddLibRootElements: Finished adding lib root elements to json structure.");
@@ -546,11 +546,10 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 _configStore.AddOrUpdateAsync(configStoreNameForElement + "_" + systemData.SymbioTenantId, defaultSolManProcessStepOriginalGuid);
             }
 
-            var dummyElementName = elementName;
-            jsonStructure.ElementNameHolder.SetElementName(defaultSolManProcessStepOriginalGuid, dummyElementName);
+            jsonStructure.ElementNameHolder.SetElementName(defaultSolManProcessStepOriginalGuid, elementName);
             var node = new SectionNode(defaultSolManProcessStepOriginalGuid, "PROCSTEP");
             node.SectionNodeAttributes.Add(new SectionNodeAttribute("TCASSIGNMENTTYPE", string.Empty, "A"));
-            node.SectionNodeAttributes.Add(new SectionNodeAttribute("DESCRIPTION","E", dummyElementName));
+            node.SectionNodeAttributes.Add(new SectionNodeAttribute("DESCRIPTION","E", elementName));
 
             var dummyElementDescription = XmlHelperService.RemoveXmlAttributesAndComments(elementDescription);
             node.SectionNodeAttributes.Add(new SectionNodeAttribute("MEMO", "E", dummyElementDescription));
@@ -622,8 +621,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             var defaultNonSapSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepPachGrpId, "DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL", 
                 DUMMY_NON_SAP_ELEMENT_NAME, DUMMY_NON_SAP_ELEMENT_DESCRIPTION, DUMMY_NON_SAP_ELEMENT_ID, systemData);
 
-            var dummyIds = new DummySolManIds {DummySAPSolmanId = defaultSolManProcessStepOriginalGuid, DummyNonSAPSolmanId = defaultNonSapSolManProcessStepOriginalGuid};
-            return dummyIds;
+            return new DummySolManIds {DummySAPSolmanId = defaultSolManProcessStepOriginalGuid, DummyNonSAPSolmanId = defaultNonSapSolManProcessStepOriginalGuid};
         }
 
         /// <summary>
@@ -663,12 +661,12 @@ namespace SolManConnector.SapSolManBL.ImportBL
             if (subProcessChildren.Elements == null)
                 subProcessChildren.Elements = new List<Element>();
 
-            var childSubProceeses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
+            var childSubProcesses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
                                                               && !subProcessChildren.Elements.Any(y => y.Id.Equals(x.Id)));
-            var parrentSubProceeses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
+            var parentSubProcesses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
                                                               && subProcessChildren.Elements.Any(y => y.Id.Equals(x.Id)));
 
-            return (childSubProceeses, parrentSubProceeses);
+            return (childSubProcesses, parentSubProcesses);
         }
 
         private Element GetSymbioElement(Element element, string tenantId)
@@ -677,14 +675,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 $"{nameof(GetSymbioElement)}: Started getting Symbio element ( ElementId = '{element.Id}').");
             try
             {
-                var symbioElement = System.Convert.ToString(element.VersionId ?? element.Id);
+                var symbioElementId = System.Convert.ToString(element.VersionId ?? element.Id);
                 var symbioToken = _configStore.GetAsync("token_" + tenantId).Result;
                 var symbioUrl = _configStore.GetAsync("symbioUrl_" + tenantId).Result;
-                var symbioElementRes =
-                    _symbioService.GetElement(symbioElement, "Processes", "Detail", symbioUrl, symbioToken);
+                var symbioElement =
+                    _symbioService.GetElement(symbioElementId, "Processes", "Detail", symbioUrl, symbioToken);
                 Log.Verbose(
                     $"{nameof(GetSymbioElement)}: Finished getting Symbio element ( ElementId = '{element.Id}').");
-                return symbioElementRes;
+                return symbioElement;
             }
             catch (Exception e)
             {
@@ -707,12 +705,12 @@ namespace SolManConnector.SapSolManBL.ImportBL
             if (subProcessTasks != null)
                 tasks.AddRange(subProcessTasks);
 
-            var subProceesesWithChild = subProcess.Elements?.Where(x => x.Type.Equals("subProcess"));
-            if (subProceesesWithChild != null)
-                foreach (var subProcess2 in subProceesesWithChild)
+            var subProcessesWithChild = subProcess.Elements?.Where(x => x.Type.Equals("subProcess"));
+            if (subProcessesWithChild != null)
+                foreach (var subProcessShape in subProcessesWithChild)
                 {
-                    if (subProcessChildren.Elements != null && subProcessChildren.Elements.Any(x => x.Id.Equals(subProcess2.Id)))
-                        GetTasks(subProcess2.Id ?? System.Guid.Empty, systemData, tasks);
+                    if (subProcessChildren.Elements != null && subProcessChildren.Elements.Any(x => x.Id.Equals(subProcessShape.Id)))
+                        GetTasks(subProcessShape.Id ?? System.Guid.Empty, systemData, tasks);
                 }
         }
 
@@ -853,7 +851,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     return;
                 if (string.IsNullOrWhiteSpace(taskBestPracticesRelationListAttribute))
                 {
-                    PopulateTaskBestPraciceTaskRelationsList(elementWithid, subProcessTasks);
+                    PopulateTaskBestPracticeTaskRelationsList(elementWithid, subProcessTasks);
                 }
                 else
                 {
@@ -873,7 +871,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             }
         }
 
-        private static void PopulateTaskBestPraciceTaskRelationsList(Element elementWithid, IEnumerable<Element<ElementContentProperties>> subProcessTasks)
+        private static void PopulateTaskBestPracticeTaskRelationsList(Element elementWithid, IEnumerable<Element<ElementContentProperties>> subProcessTasks)
         {
             // Builds one "creationId,solmanId;" entry per task. A task without customSolmanid gets
             // an ID derived from its CreationId.
@@ -921,7 +919,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
 
             // The attribute is rebuilt from the current tasks, so the next run compares against
             // this state. It becomes null when there are no tasks.
-            var sbx = new StringBuilder();
+            var sb = new StringBuilder();
             string? taskBestPracticesRelationListNew;
 
             foreach (var subProcessTask in subProcessTasks)
@@ -929,9 +927,9 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 var taskSymbioId = subProcessTask.GetAttributeValue<string>("customSolmanid");
                 if (string.IsNullOrEmpty(taskSymbioId))
                     taskSymbioId = IdentityManager.GetSolManIds(Convert.ToString(subProcessTask.CreationId), "ELEMENT");
-                sbx.Append(subProcessTask.CreationId).Append(',').Append(taskSymbioId).Append(';');
+                sb.Append(subProcessTask.CreationId).Append(',').Append(taskSymbioId).Append(';');
             }
-            taskBestPracticesRelationListNew = sbx.ToString();
+            taskBestPracticesRelationListNew = sb.ToString();
             if (string.IsNullOrWhiteSpace(taskBestPracticesRelationListNew))
                 taskBestPracticesRelationListNew = null;
             elementWithid.SetAttributeValue("customSolmantaskspsrs", CultureInfo.InvariantCulture.LCID, taskBestPracticesRelationListNew);
@@ -983,7 +981,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
         private void SaveSolManElementIdToSymbio(Element element, string solmanElementId,
             ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
         {
-            var elementWithid = new ElementCollection
+            var elementCollection = new ElementCollection
             {
                 Elements = new List<Element>()
             };
@@ -1003,11 +1001,11 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     systemData.SymbioApiUrl, systemData.SymbioToken);
                 ManageProcessStepReferencesForSubprocess(element, subprocessContent, jsonStructure, symbioElement);
             }
-            elementWithid.Elements.Add(symbioElement);
+            elementCollection.Elements.Add(symbioElement);
 
             // Blocks until Symbio stores the SolMan ID. The element sent carries only identifiers
             // plus the attributes set here.
-            _symbioService.CreateOrUpdateElementAsync(elementWithid, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(SaveSolManElementIdToSymbio)).Wait();
+            _symbioService.CreateOrUpdateElementAsync(elementCollection, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(SaveSolManElementIdToSymbio)).Wait();
         }
 
         private bool SynchronizeParent(JsonStructure jsonStructure, ref string lastChildId, Element element,
@@ -1063,13 +1061,13 @@ namespace SolManConnector.SapSolManBL.ImportBL
         private bool SynchronizeRootAndLibraryElements(JsonStructure jsonStructure, string lastChildId,
             ExternalSystemDataSolMan systemData, Element? subprocessElement)
         {
-            var inistialTasks = new List<Element<ElementContentProperties>>();
-            GetTasks(subprocessElement.Id ?? System.Guid.Empty, systemData, inistialTasks);
+            var initialTasks = new List<Element<ElementContentProperties>>();
+            GetTasks(subprocessElement.Id ?? System.Guid.Empty, systemData, initialTasks);
 
             AddRootElements(jsonStructure, lastChildId, systemData.SymbioTenantId);
             AddLibRootElements(jsonStructure, systemData.SymbioTenantId);
 
-            AddLibProcessStepLibraryElements(jsonStructure, systemData, inistialTasks);
+            AddLibProcessStepLibraryElements(jsonStructure, systemData, initialTasks);
 
             return true;
         }
@@ -1138,8 +1136,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             }
 
             jsonStructure.SetNodeStructure(elementId, procGroupId);
-            lastChildId = procGroupId;
-            return lastChildId;
+            return procGroupId;
         }
 
         private void SynchronizeSubProcessReferencesWithRootPath(JsonStructure jsonStructure,
