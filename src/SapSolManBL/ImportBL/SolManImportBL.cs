@@ -59,7 +59,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
         #endregion
 
         public void AddLibProcessStepLibraryElements(JsonStructure jsonStructure,
-            ExternalSystemDataSolMan systemData, List<Element<ElementContentProperties>> tasks, string libProcStepPachFolderGroupId = "")
+            ExternalSystemDataSolMan systemData, List<Element<ElementContentProperties>> tasks, string libProcStepAchFolderGroupId = "")
         {
             Log.Verbose("AddLibProcessStepLibraryElements: Started adding Process Steps to json structure.");
 
@@ -69,8 +69,8 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 {
                     // An empty group ID means no caller supplied it, so it is resolved or created
                     // here.
-                    if (string.IsNullOrWhiteSpace(libProcStepPachFolderGroupId))
-                        libProcStepPachFolderGroupId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
+                    if (string.IsNullOrWhiteSpace(libProcStepAchFolderGroupId))
+                        libProcStepAchFolderGroupId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
 
                     foreach (var item in tasks)
                     {
@@ -98,7 +98,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
 
                             jsonStructure.SectionNodes.Add(node);
 
-                            CreateStructureNodesWithRootPath(solmanId, symbioId, libProcStepPachFolderGroupId,
+                            CreateStructureNodesWithRootPath(solmanId, symbioId, libProcStepAchFolderGroupId,
                                 jsonStructure, systemData);
                         }
                     }
@@ -150,7 +150,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             var e2EId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "E2EROOT")?.SectionNodeId;
 
             //get lib PSA folder group object id
-            var libProcStepPachFolderGroupId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "LIBPROCSTEPACHFOLDERGRP")?.SectionNodeId;
+            var libProcStepAchFolderGroupId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "LIBPROCSTEPACHFOLDERGRP")?.SectionNodeId;
 
             // The ID is stored on the element so later steps (diagram and Symbio write-back) use
             // the same SolMan ID.
@@ -171,7 +171,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             GetTasks(element.VersionId ?? System.Guid.Empty, systemData, tasks);
 
             //add PSO's
-            AddLibProcessStepLibraryElements(newJsonStructure, systemData, tasks, libProcStepPachFolderGroupId);
+            AddLibProcessStepLibraryElements(newJsonStructure, systemData, tasks, libProcStepAchFolderGroupId);
 
             Dictionary<string, string>? groupObjectTypes;
 
@@ -560,7 +560,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             return defaultSolManProcessStepOriginalGuid;
         }
 
-        private void CreateStructureNodesWithRootPath(string solmanId, string symbioId, string libProcStepPachFolderGroupId,
+        private void CreateStructureNodesWithRootPath(string solmanId, string symbioId, string libProcStepAchFolderGroupId,
             JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
             Log.Verbose("CreateStructureNodesWithRootPath: Started adding structure nodes for process step (ID: " + solmanId + ", SymbioID: " + symbioId + ") to json structure.");
@@ -595,7 +595,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     }
                     else if (bpRootPath.Elements[i].Type == "bestPracticeTaskArchitecture")
                     {
-                        jsonStructure.SetNodeStructure(solmanId, libProcStepPachFolderGroupId);
+                        jsonStructure.SetNodeStructure(solmanId, libProcStepAchFolderGroupId);
                         Log.Verbose("CreateStructureNodesWithRootPath: Finished adding structure nodes for process step (ID: " + solmanId + ", SymbioID: " + symbioId + ") to json structure.");
                         return;
                     }
@@ -614,11 +614,11 @@ namespace SolManConnector.SapSolManBL.ImportBL
         /// </summary>
         private DummySolManIds GetDummySolManObject(JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
-            var libProcStepPachGrpId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
+            var libProcStepAchFolderGroupId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
 
-            var defaultSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepPachGrpId, "DEFAULT_PROCESS_STEP_ORIGINAL", 
+            var defaultSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepAchFolderGroupId, "DEFAULT_PROCESS_STEP_ORIGINAL", 
                 DUMMY_SAP_ELEMENT_NAME, DUMMY_SAP_ELEMENT_DESCRIPTION, DUMMY_SAP_ELEMENT_ID, systemData);
-            var defaultNonSapSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepPachGrpId, "DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL", 
+            var defaultNonSapSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepAchFolderGroupId, "DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL", 
                 DUMMY_NON_SAP_ELEMENT_NAME, DUMMY_NON_SAP_ELEMENT_DESCRIPTION, DUMMY_NON_SAP_ELEMENT_ID, systemData);
 
             return new DummySolManIds {DummySAPSolmanId = defaultSolManProcessStepOriginalGuid, DummyNonSAPSolmanId = defaultNonSapSolManProcessStepOriginalGuid};
@@ -723,16 +723,16 @@ namespace SolManConnector.SapSolManBL.ImportBL
             ExternalSystemDataSolMan systemData)
         {
             var libProcStepRootId = _configStore.GetAsync("LIBPROCSTEPROOT_" + systemData.SymbioTenantId).Result;
-            var libProcStepPachFolderGroupId =
+            var libProcStepAchFolderGroupId =
                 _configStore.GetAsync("LIBPROCSTEPACHFOLDERGRP_" + systemData.SymbioTenantId).Result;
 
-            if (!string.IsNullOrEmpty(libProcStepPachFolderGroupId) &&
-                jsonStructure.SectionNodes.Any(x => x.SectionNodeId.Equals(libProcStepPachFolderGroupId)))
+            if (!string.IsNullOrEmpty(libProcStepAchFolderGroupId) &&
+                jsonStructure.SectionNodes.Any(x => x.SectionNodeId.Equals(libProcStepAchFolderGroupId)))
             {
-                return libProcStepPachFolderGroupId;
+                return libProcStepAchFolderGroupId;
             }
 
-            if (string.IsNullOrWhiteSpace(libProcStepPachFolderGroupId))
+            if (string.IsNullOrWhiteSpace(libProcStepAchFolderGroupId))
             {
                 var xCsrfVal = _configStore.GetAsync("X-CSRF-Token_" + systemData.SymbioTenantId).Result;
                 var cookies = _configStore.GetAsync("Cookies_" + systemData.SymbioTenantId).Result;
@@ -745,23 +745,23 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     if (structureWrapper.SectionStructures.Any(x =>
                         x.Key == libProcStepRootId && x.Value.Any(y => y.Contains(group.SectionNodeId))))
                     {
-                        libProcStepPachFolderGroupId = group.SectionNodeId;
+                        libProcStepAchFolderGroupId = group.SectionNodeId;
                         break;
                     }
                 }
             }
 
-            if (string.IsNullOrWhiteSpace(libProcStepPachFolderGroupId))
-                libProcStepPachFolderGroupId =
+            if (string.IsNullOrWhiteSpace(libProcStepAchFolderGroupId))
+                libProcStepAchFolderGroupId =
                     IdentityManager.GetSolManIds("LIBPROCSTEPACHFOLDERGRP", "ROOT");
 
             _configStore.AddOrUpdateAsync("LIBPROCSTEPACHFOLDERGRP_" + systemData.SymbioTenantId,
-                libProcStepPachFolderGroupId);
+                libProcStepAchFolderGroupId);
 
-            jsonStructure.ElementNameHolder.SetElementName(libProcStepPachFolderGroupId, "Process Steps Folder");
-            jsonStructure.SectionNodes.Add(new SectionNode(libProcStepPachFolderGroupId, "LIBPROCSTEPACHFOLDERGRP"));
-            jsonStructure.SetNodeStructure(libProcStepPachFolderGroupId, libProcStepRootId);
-            return libProcStepPachFolderGroupId;
+            jsonStructure.ElementNameHolder.SetElementName(libProcStepAchFolderGroupId, "Process Steps Folder");
+            jsonStructure.SectionNodes.Add(new SectionNode(libProcStepAchFolderGroupId, "LIBPROCSTEPACHFOLDERGRP"));
+            jsonStructure.SetNodeStructure(libProcStepAchFolderGroupId, libProcStepRootId);
+            return libProcStepAchFolderGroupId;
         }
         private void HandleMainAndSubprocessAsRelatives(Element selectedElement, ExternalSystemDataSolMan systemData)
         {
