@@ -59,7 +59,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
         #endregion
 
         public void AddLibProcessStepLibraryElements(JsonStructure jsonStructure,
-            ExternalSystemDataSolMan systemData, List<Element<ElementContentProperties>> tasks, string libProcStepPachFolderGroupId = "")
+            ExternalSystemDataSolMan systemData, List<Element<ElementContentProperties>> tasks, string libProcStepAchFolderGroupId = "")
         {
             Log.Verbose("AddLibProcessStepLibraryElements: Started adding Process Steps to json structure.");
 
@@ -69,8 +69,8 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 {
                     // An empty group ID means no caller supplied it, so it is resolved or created
                     // here.
-                    if (string.IsNullOrWhiteSpace(libProcStepPachFolderGroupId))
-                        libProcStepPachFolderGroupId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
+                    if (string.IsNullOrWhiteSpace(libProcStepAchFolderGroupId))
+                        libProcStepAchFolderGroupId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
 
                     foreach (var item in tasks)
                     {
@@ -98,7 +98,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
 
                             jsonStructure.SectionNodes.Add(node);
 
-                            CreateStructureNodesWithRootPath(solmanId, symbioId, libProcStepPachFolderGroupId,
+                            CreateStructureNodesWithRootPath(solmanId, symbioId, libProcStepAchFolderGroupId,
                                 jsonStructure, systemData);
                         }
                     }
@@ -143,14 +143,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
             // A missing or unparsable setting leaves legacy mode off.
             bool.TryParse(_configStore.GetAsync("legacyProcessSync_" + systemData.SymbioTenantId).Result, out bool legacyProcessSync);
 
-            var newJsonStructure = _solManServiceWrapper.GetAllStructure(systemData, null, null, _configStore,
+            var existingJsonStructure = _solManServiceWrapper.GetAllStructure(systemData, null, null, _configStore,
                 _configStore.GetAsync("scopeId_" + systemData.SymbioTenantId).Result);
 
             //get e2e object id
-            var e2EId = newJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "E2EROOT")?.SectionNodeId;
+            var e2EId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "E2EROOT")?.SectionNodeId;
 
             //get lib PSA folder group object id
-            var libProcStepPachFolderGroupId = newJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "LIBPROCSTEPACHFOLDERGRP")?.SectionNodeId;
+            var libProcStepAchFolderGroupId = existingJsonStructure.SectionNodes.FirstOrDefault(x => x.SectionNodeObjectType == "LIBPROCSTEPACHFOLDERGRP")?.SectionNodeId;
 
             // The ID is stored on the element so later steps (diagram and Symbio write-back) use
             // the same SolMan ID.
@@ -161,17 +161,17 @@ namespace SolManConnector.SapSolManBL.ImportBL
             var symbioElements = GetRootPathElements(element, systemData.SymbioTenantId, e2EId);
 
             //add root path elements to the new empty structure
-            var newJsonStructure2 = new JsonStructure();
-            var procGroupId = AddRootElementsV2(newJsonStructure2, newJsonStructure, e2EId);
+            var newJsonStructure = new JsonStructure();
+            var procGroupId = AddRootElementsV2(newJsonStructure, existingJsonStructure, e2EId);
 
-            var dummyIds = GetDummySolManObject(newJsonStructure2, systemData);
+            var dummyIds = GetDummySolManObject(newJsonStructure, systemData);
 
             //get tasks objects
             var tasks = new List<Element<ElementContentProperties>>();
             GetTasks(element.VersionId ?? System.Guid.Empty, systemData, tasks);
 
             //add PSO's
-            AddLibProcessStepLibraryElements(newJsonStructure2, systemData, tasks, libProcStepPachFolderGroupId);
+            AddLibProcessStepLibraryElements(newJsonStructure, systemData, tasks, libProcStepAchFolderGroupId);
 
             Dictionary<string, string>? groupObjectTypes;
 
@@ -183,17 +183,17 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 var solmanDiagramId = IdentityManager.GetSolManIds(element.Id.ToString(), "COLLABDIA");
 
                 //get group solmanId
-                var groupSolmanId = newJsonStructure.SectionNodes.SingleOrDefault(x => x.SectionNodeId == subprocessSolmanId)?.SectionNodeId;
+                var groupSolmanId = existingJsonStructure.SectionNodes.SingleOrDefault(x => x.SectionNodeId == subprocessSolmanId)?.SectionNodeId;
 
                 if (groupSolmanId != null)
                 {
                     // When the process already exists in SolMan with a DIAGRAMGRP, the existing
                     // diagram ID under it replaces the generated one.
-                    newJsonStructure.SectionStructures.TryGetValue(groupSolmanId, out var children);
-                    var diagramGroupId = newJsonStructure.SectionNodes
+                    existingJsonStructure.SectionStructures.TryGetValue(groupSolmanId, out var children);
+                    var diagramGroupId = existingJsonStructure.SectionNodes
                         .SingleOrDefault(x => children?.Contains(x.SectionNodeId) == true && x.SectionNodeObjectType == "DIAGRAMGRP")
                         ?.SectionNodeId;
-                    if (diagramGroupId != null && newJsonStructure.SectionStructures.TryGetValue(diagramGroupId, out var guids))
+                    if (diagramGroupId != null && existingJsonStructure.SectionStructures.TryGetValue(diagramGroupId, out var guids))
                         solmanDiagramId = guids.First();
                 }
 
@@ -202,14 +202,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 // the element itself is the process and index 0 is the scenario.
                 for (int i = symbioElements.Count - 1; i > 0; i--)
                 {
-                    procGroupId = AddFolder(symbioElements[i], newJsonStructure2, procGroupId, systemData);
+                    procGroupId = AddFolder(symbioElements[i], newJsonStructure, procGroupId, systemData);
                 }
 
-                procGroupId = AddScenario(symbioElements[0], newJsonStructure2, procGroupId, systemData);
-                groupObjectTypes = AddProcess(element, newJsonStructure2, newJsonStructure, procGroupId, systemData);
+                procGroupId = AddScenario(symbioElements[0], newJsonStructure, procGroupId, systemData);
+                groupObjectTypes = AddProcess(element, newJsonStructure, existingJsonStructure, procGroupId, systemData);
 
-                _coronaService.AddAllCoronaElements(newJsonStructure2, element, systemData);
-                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, element, newJsonStructure2, _configStore, systemData, _solManServiceWrapper);
+                _coronaService.AddAllCoronaElements(newJsonStructure, element, systemData);
+                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, element, newJsonStructure, _configStore, systemData, _solManServiceWrapper);
                 // The copy keeps the attributes from before the element's ID and diagram type are
                 // overwritten below.
                 symbioPsrTarget = CommonUtility.AttributeDeepCopy(element);
@@ -224,25 +224,25 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 // demands.
                 for (int i = symbioElements.Count - 1; i > 1; i--)
                 {
-                    procGroupId = AddFolder(symbioElements[i], newJsonStructure2, procGroupId, systemData);
+                    procGroupId = AddFolder(symbioElements[i], newJsonStructure, procGroupId, systemData);
                 }
-                procGroupId = AddScenario(symbioElements[1], newJsonStructure2, procGroupId, systemData);
-                groupObjectTypes = AddProcess(symbioElements[0], newJsonStructure2, newJsonStructure, procGroupId, systemData);
-                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, symbioElements[0], newJsonStructure2, _configStore, systemData, _solManServiceWrapper);
+                procGroupId = AddScenario(symbioElements[1], newJsonStructure, procGroupId, systemData);
+                groupObjectTypes = AddProcess(symbioElements[0], newJsonStructure, existingJsonStructure, procGroupId, systemData);
+                _documentLinkCreatorService.CreateDocumentLinkForProcess(element, symbioElements[0], newJsonStructure, _configStore, systemData, _solManServiceWrapper);
                 symbioPsrTarget = symbioElements[0];
                 if (element.Type.Equals("subProcess") || element.Type.Equals("mainProcess"))
-                    _coronaService.AddAllCoronaElements(newJsonStructure2, element, systemData);
+                    _coronaService.AddAllCoronaElements(newJsonStructure, element, systemData);
             }
 
             // In legacy mode the write-back goes to the copy taken before the element was
             // repointed to the diagram ID.
             if (element.Type.Equals("subProcess") || element.Type.Equals("mainProcess"))
-                SaveSolManElementIdToSymbio(legacyProcessSync ? symbioPsrTarget : element, subprocessSolmanId, systemData, newJsonStructure2);
+                SaveSolManElementIdToSymbio(legacyProcessSync ? symbioPsrTarget : element, subprocessSolmanId, systemData, newJsonStructure);
 
-            _sapDiagramBL.SynchronizeSubProcess(element, symbioPsrTarget, newJsonStructure2,
+            _sapDiagramBL.SynchronizeSubProcess(element, symbioPsrTarget, newJsonStructure,
                 systemData, null, dummyIds, groupObjectTypes);
 
-            return newJsonStructure2;
+            return newJsonStructure;
         }
 
         public bool ValidateProcessStructure(Element element)
@@ -338,8 +338,8 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 jsonStructure.SetNodeStructure(libProcStepRootId, libRootGrpId);
                 jsonStructure.SetNodeStructure(libRootGrpId, libRootId);
 
-                var libRootId2 = _configStore.GetAsync("ROOTGRP_" + tenantId).Result;
-                jsonStructure.SetNodeStructure(libRootId, libRootId2);
+                var rootGrpId = _configStore.GetAsync("ROOTGRP_" + tenantId).Result;
+                jsonStructure.SetNodeStructure(libRootId, rootGrpId);
             }
 
             Log.Verbose("AddLibRootElements: Finished adding lib root elements to json structure.");
@@ -546,11 +546,10 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 _configStore.AddOrUpdateAsync(configStoreNameForElement + "_" + systemData.SymbioTenantId, defaultSolManProcessStepOriginalGuid);
             }
 
-            var dummyElementName = elementName;
-            jsonStructure.ElementNameHolder.SetElementName(defaultSolManProcessStepOriginalGuid, dummyElementName);
+            jsonStructure.ElementNameHolder.SetElementName(defaultSolManProcessStepOriginalGuid, elementName);
             var node = new SectionNode(defaultSolManProcessStepOriginalGuid, "PROCSTEP");
             node.SectionNodeAttributes.Add(new SectionNodeAttribute("TCASSIGNMENTTYPE", string.Empty, "A"));
-            node.SectionNodeAttributes.Add(new SectionNodeAttribute("DESCRIPTION","E", dummyElementName));
+            node.SectionNodeAttributes.Add(new SectionNodeAttribute("DESCRIPTION","E", elementName));
 
             var dummyElementDescription = XmlHelperService.RemoveXmlAttributesAndComments(elementDescription);
             node.SectionNodeAttributes.Add(new SectionNodeAttribute("MEMO", "E", dummyElementDescription));
@@ -561,7 +560,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             return defaultSolManProcessStepOriginalGuid;
         }
 
-        private void CreateStructureNodesWithRootPath(string solmanId, string symbioId, string libProcStepPachFolderGroupId,
+        private void CreateStructureNodesWithRootPath(string solmanId, string symbioId, string libProcStepAchFolderGroupId,
             JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
             Log.Verbose("CreateStructureNodesWithRootPath: Started adding structure nodes for process step (ID: " + solmanId + ", SymbioID: " + symbioId + ") to json structure.");
@@ -596,7 +595,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     }
                     else if (bpRootPath.Elements[i].Type == "bestPracticeTaskArchitecture")
                     {
-                        jsonStructure.SetNodeStructure(solmanId, libProcStepPachFolderGroupId);
+                        jsonStructure.SetNodeStructure(solmanId, libProcStepAchFolderGroupId);
                         Log.Verbose("CreateStructureNodesWithRootPath: Finished adding structure nodes for process step (ID: " + solmanId + ", SymbioID: " + symbioId + ") to json structure.");
                         return;
                     }
@@ -615,15 +614,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
         /// </summary>
         private DummySolManIds GetDummySolManObject(JsonStructure jsonStructure, ExternalSystemDataSolMan systemData)
         {
-            var libProcStepPachGrpId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
+            var libProcStepAchFolderGroupId = HandleLibProcStepAchFolderGroup(jsonStructure, systemData);
 
-            var defaultSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepPachGrpId, "DEFAULT_PROCESS_STEP_ORIGINAL", 
+            var defaultSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepAchFolderGroupId, "DEFAULT_PROCESS_STEP_ORIGINAL", 
                 DUMMY_SAP_ELEMENT_NAME, DUMMY_SAP_ELEMENT_DESCRIPTION, DUMMY_SAP_ELEMENT_ID, systemData);
-            var defaultNonSapSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepPachGrpId, "DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL", 
+            var defaultNonSapSolManProcessStepOriginalGuid = CreateDefaultProcessStepOriginal(jsonStructure, libProcStepAchFolderGroupId, "DEFAULT_NON_SAP_PROCESS_STEP_ORIGINAL", 
                 DUMMY_NON_SAP_ELEMENT_NAME, DUMMY_NON_SAP_ELEMENT_DESCRIPTION, DUMMY_NON_SAP_ELEMENT_ID, systemData);
 
-            var dummyIds = new DummySolManIds {DummySAPSolmanId = defaultSolManProcessStepOriginalGuid, DummyNonSAPSolmanId = defaultNonSapSolManProcessStepOriginalGuid};
-            return dummyIds;
+            return new DummySolManIds {DummySAPSolmanId = defaultSolManProcessStepOriginalGuid, DummyNonSAPSolmanId = defaultNonSapSolManProcessStepOriginalGuid};
         }
 
         /// <summary>
@@ -663,12 +661,12 @@ namespace SolManConnector.SapSolManBL.ImportBL
             if (subProcessChildren.Elements == null)
                 subProcessChildren.Elements = new List<Element>();
 
-            var childSubProceeses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
+            var childSubProcesses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
                                                               && !subProcessChildren.Elements.Any(y => y.Id.Equals(x.Id)));
-            var parrentSubProceeses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
+            var parentSubProcesses = subProcess.Elements.Where(x => x.Type.Equals("subProcess")
                                                               && subProcessChildren.Elements.Any(y => y.Id.Equals(x.Id)));
 
-            return (childSubProceeses, parrentSubProceeses);
+            return (childSubProcesses, parentSubProcesses);
         }
 
         private Element GetSymbioElement(Element element, string tenantId)
@@ -677,14 +675,14 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 $"{nameof(GetSymbioElement)}: Started getting Symbio element ( ElementId = '{element.Id}').");
             try
             {
-                var symbioElement = System.Convert.ToString(element.VersionId ?? element.Id);
+                var symbioElementId = System.Convert.ToString(element.VersionId ?? element.Id);
                 var symbioToken = _configStore.GetAsync("token_" + tenantId).Result;
                 var symbioUrl = _configStore.GetAsync("symbioUrl_" + tenantId).Result;
-                var symbioElementRes =
-                    _symbioService.GetElement(symbioElement, "Processes", "Detail", symbioUrl, symbioToken);
+                var symbioElement =
+                    _symbioService.GetElement(symbioElementId, "Processes", "Detail", symbioUrl, symbioToken);
                 Log.Verbose(
                     $"{nameof(GetSymbioElement)}: Finished getting Symbio element ( ElementId = '{element.Id}').");
-                return symbioElementRes;
+                return symbioElement;
             }
             catch (Exception e)
             {
@@ -707,12 +705,12 @@ namespace SolManConnector.SapSolManBL.ImportBL
             if (subProcessTasks != null)
                 tasks.AddRange(subProcessTasks);
 
-            var subProceesesWithChild = subProcess.Elements?.Where(x => x.Type.Equals("subProcess"));
-            if (subProceesesWithChild != null)
-                foreach (var subProcess2 in subProceesesWithChild)
+            var subProcessesWithChild = subProcess.Elements?.Where(x => x.Type.Equals("subProcess"));
+            if (subProcessesWithChild != null)
+                foreach (var subProcessShape in subProcessesWithChild)
                 {
-                    if (subProcessChildren.Elements != null && subProcessChildren.Elements.Any(x => x.Id.Equals(subProcess2.Id)))
-                        GetTasks(subProcess2.Id ?? System.Guid.Empty, systemData, tasks);
+                    if (subProcessChildren.Elements != null && subProcessChildren.Elements.Any(x => x.Id.Equals(subProcessShape.Id)))
+                        GetTasks(subProcessShape.Id ?? System.Guid.Empty, systemData, tasks);
                 }
         }
 
@@ -725,16 +723,16 @@ namespace SolManConnector.SapSolManBL.ImportBL
             ExternalSystemDataSolMan systemData)
         {
             var libProcStepRootId = _configStore.GetAsync("LIBPROCSTEPROOT_" + systemData.SymbioTenantId).Result;
-            var libProcStepPachFolderGroupId =
+            var libProcStepAchFolderGroupId =
                 _configStore.GetAsync("LIBPROCSTEPACHFOLDERGRP_" + systemData.SymbioTenantId).Result;
 
-            if (!string.IsNullOrEmpty(libProcStepPachFolderGroupId) &&
-                jsonStructure.SectionNodes.Any(x => x.SectionNodeId.Equals(libProcStepPachFolderGroupId)))
+            if (!string.IsNullOrEmpty(libProcStepAchFolderGroupId) &&
+                jsonStructure.SectionNodes.Any(x => x.SectionNodeId.Equals(libProcStepAchFolderGroupId)))
             {
-                return libProcStepPachFolderGroupId;
+                return libProcStepAchFolderGroupId;
             }
 
-            if (string.IsNullOrWhiteSpace(libProcStepPachFolderGroupId))
+            if (string.IsNullOrWhiteSpace(libProcStepAchFolderGroupId))
             {
                 var xCsrfVal = _configStore.GetAsync("X-CSRF-Token_" + systemData.SymbioTenantId).Result;
                 var cookies = _configStore.GetAsync("Cookies_" + systemData.SymbioTenantId).Result;
@@ -747,23 +745,23 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     if (structureWrapper.SectionStructures.Any(x =>
                         x.Key == libProcStepRootId && x.Value.Any(y => y.Contains(group.SectionNodeId))))
                     {
-                        libProcStepPachFolderGroupId = group.SectionNodeId;
+                        libProcStepAchFolderGroupId = group.SectionNodeId;
                         break;
                     }
                 }
             }
 
-            if (string.IsNullOrWhiteSpace(libProcStepPachFolderGroupId))
-                libProcStepPachFolderGroupId =
+            if (string.IsNullOrWhiteSpace(libProcStepAchFolderGroupId))
+                libProcStepAchFolderGroupId =
                     IdentityManager.GetSolManIds("LIBPROCSTEPACHFOLDERGRP", "ROOT");
 
             _configStore.AddOrUpdateAsync("LIBPROCSTEPACHFOLDERGRP_" + systemData.SymbioTenantId,
-                libProcStepPachFolderGroupId);
+                libProcStepAchFolderGroupId);
 
-            jsonStructure.ElementNameHolder.SetElementName(libProcStepPachFolderGroupId, "Process Steps Folder");
-            jsonStructure.SectionNodes.Add(new SectionNode(libProcStepPachFolderGroupId, "LIBPROCSTEPACHFOLDERGRP"));
-            jsonStructure.SetNodeStructure(libProcStepPachFolderGroupId, libProcStepRootId);
-            return libProcStepPachFolderGroupId;
+            jsonStructure.ElementNameHolder.SetElementName(libProcStepAchFolderGroupId, "Process Steps Folder");
+            jsonStructure.SectionNodes.Add(new SectionNode(libProcStepAchFolderGroupId, "LIBPROCSTEPACHFOLDERGRP"));
+            jsonStructure.SetNodeStructure(libProcStepAchFolderGroupId, libProcStepRootId);
+            return libProcStepAchFolderGroupId;
         }
         private void HandleMainAndSubprocessAsRelatives(Element selectedElement, ExternalSystemDataSolMan systemData)
         {
@@ -853,7 +851,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     return;
                 if (string.IsNullOrWhiteSpace(taskBestPracticesRelationListAttribute))
                 {
-                    PopulateTaskBestPraciceTaskRelationsList(elementWithid, subProcessTasks);
+                    PopulateTaskBestPracticeTaskRelationsList(elementWithid, subProcessTasks);
                 }
                 else
                 {
@@ -873,7 +871,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             }
         }
 
-        private static void PopulateTaskBestPraciceTaskRelationsList(Element elementWithid, IEnumerable<Element<ElementContentProperties>> subProcessTasks)
+        private static void PopulateTaskBestPracticeTaskRelationsList(Element elementWithid, IEnumerable<Element<ElementContentProperties>> subProcessTasks)
         {
             // Builds one "creationId,solmanId;" entry per task. A task without customSolmanid gets
             // an ID derived from its CreationId.
@@ -921,7 +919,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
 
             // The attribute is rebuilt from the current tasks, so the next run compares against
             // this state. It becomes null when there are no tasks.
-            var sbx = new StringBuilder();
+            var sb = new StringBuilder();
             string? taskBestPracticesRelationListNew;
 
             foreach (var subProcessTask in subProcessTasks)
@@ -929,9 +927,9 @@ namespace SolManConnector.SapSolManBL.ImportBL
                 var taskSymbioId = subProcessTask.GetAttributeValue<string>("customSolmanid");
                 if (string.IsNullOrEmpty(taskSymbioId))
                     taskSymbioId = IdentityManager.GetSolManIds(Convert.ToString(subProcessTask.CreationId), "ELEMENT");
-                sbx.Append(subProcessTask.CreationId).Append(',').Append(taskSymbioId).Append(';');
+                sb.Append(subProcessTask.CreationId).Append(',').Append(taskSymbioId).Append(';');
             }
-            taskBestPracticesRelationListNew = sbx.ToString();
+            taskBestPracticesRelationListNew = sb.ToString();
             if (string.IsNullOrWhiteSpace(taskBestPracticesRelationListNew))
                 taskBestPracticesRelationListNew = null;
             elementWithid.SetAttributeValue("customSolmantaskspsrs", CultureInfo.InvariantCulture.LCID, taskBestPracticesRelationListNew);
@@ -983,7 +981,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
         private void SaveSolManElementIdToSymbio(Element element, string solmanElementId,
             ExternalSystemDataSolMan systemData, JsonStructure jsonStructure)
         {
-            var elementWithid = new ElementCollection
+            var elementCollection = new ElementCollection
             {
                 Elements = new List<Element>()
             };
@@ -1003,11 +1001,11 @@ namespace SolManConnector.SapSolManBL.ImportBL
                     systemData.SymbioApiUrl, systemData.SymbioToken);
                 ManageProcessStepReferencesForSubprocess(element, subprocessContent, jsonStructure, symbioElement);
             }
-            elementWithid.Elements.Add(symbioElement);
+            elementCollection.Elements.Add(symbioElement);
 
             // Blocks until Symbio stores the SolMan ID. The element sent carries only identifiers
             // plus the attributes set here.
-            _symbioService.CreateOrUpdateElementAsync(elementWithid, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(SaveSolManElementIdToSymbio)).Wait();
+            _symbioService.CreateOrUpdateElementAsync(elementCollection, systemData.SymbioApiUrl, systemData.SymbioToken, "Processes", "Detail", systemData.MandatoryLanguages, nameof(SaveSolManElementIdToSymbio)).Wait();
         }
 
         private bool SynchronizeParent(JsonStructure jsonStructure, ref string lastChildId, Element element,
@@ -1063,13 +1061,13 @@ namespace SolManConnector.SapSolManBL.ImportBL
         private bool SynchronizeRootAndLibraryElements(JsonStructure jsonStructure, string lastChildId,
             ExternalSystemDataSolMan systemData, Element? subprocessElement)
         {
-            var inistialTasks = new List<Element<ElementContentProperties>>();
-            GetTasks(subprocessElement.Id ?? System.Guid.Empty, systemData, inistialTasks);
+            var initialTasks = new List<Element<ElementContentProperties>>();
+            GetTasks(subprocessElement.Id ?? System.Guid.Empty, systemData, initialTasks);
 
             AddRootElements(jsonStructure, lastChildId, systemData.SymbioTenantId);
             AddLibRootElements(jsonStructure, systemData.SymbioTenantId);
 
-            AddLibProcessStepLibraryElements(jsonStructure, systemData, inistialTasks);
+            AddLibProcessStepLibraryElements(jsonStructure, systemData, initialTasks);
 
             return true;
         }
@@ -1138,8 +1136,7 @@ namespace SolManConnector.SapSolManBL.ImportBL
             }
 
             jsonStructure.SetNodeStructure(elementId, procGroupId);
-            lastChildId = procGroupId;
-            return lastChildId;
+            return procGroupId;
         }
 
         private void SynchronizeSubProcessReferencesWithRootPath(JsonStructure jsonStructure,
