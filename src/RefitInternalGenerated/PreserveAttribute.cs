@@ -1,11 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using System.Linq.Expressions;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Newtonsoft.Json;
-using Refit;
 
 namespace solmanconnector.RefitInternalGenerated
 {
